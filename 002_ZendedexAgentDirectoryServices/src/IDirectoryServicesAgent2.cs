@@ -1,0 +1,12 @@
+using Arellia.Agent;
+
+namespace Zendedex.Agent.DirectoryServices
+{
+    public interface IDirectoryServicesAgent2 : IDirectoryServicesAgent
+    {
+        /// <summary>
+        /// Runs the agent under the given controller.
+        /// </summary>
+        void OnRun(IAgentController controller);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Zendedex.Agent.LocalSecurity.ServiceModel;
+
+using Arellia.Data.Contracts.Agent.LocalSecurity.Services;
+
+/// <summary>
+/// Creates a server client for each call. Each request gets its own instance.
+/// </summary>
+public interface ILocalSecurityClientFactory
+{
+    ILocalSecurity Create();
+}

@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace Zendedex.Agent.FileInventory.DirectoryHashing
+{
+    internal interface IConcatenationStreamProvider
+    {
+        Stream GetNextStream();
+    }
+}

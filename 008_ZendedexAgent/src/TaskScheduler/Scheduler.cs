@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+
+namespace Zendedex.Agent.TaskScheduler
+{
+	public class ScheduledTask
+	{
+	    public Timer Timer { get; internal set; }
+        internal TimeSpan Period { get; set; }
+        internal ITypedHandlerContainer Callback { get; set; }
+        internal ITypedHandlerContainer ErrorCallback { get; set; }
+
+		public string TaskId { get; private set; }
+
+        public DateTime NextRun { get; set; }
+	    public DateTime StartTime { get; set; }
+        public ScheduledTask()
+		{
+		    TaskId = Guid.NewGuid().ToString("N");
+		}
+
+		public ScheduledTask(string taskId)
+		{
+			TaskId = taskId;
+		}
+	}
+
+    public class DoubleTypedHandlerContainer<T1, T2> : ITypedHandlerContainer
+    {
+        private readonly Action<T1, T2> _handler;
+
+        public DoubleTypedHandlerContainer(Action<T1, T2> handler)
+        {
+            _handler = handler;
+        }
+
+        public void Invoke(object obj)
+        {
+	        _handler?.Invoke((T1) obj, default(T2));
+        }
+
+        public void Invoke(object obj1, object obj2)
+        {
+	        _handler?.Invoke((T1) obj1, (T2) obj2);
+        }
+    }
+
+    public class Scheduler
+    {
+		public static ConcurrentDictionary<string, ScheduledTask> Tasks { get; private set; } = new ConcurrentDictionary<string, ScheduledTask>();
+
+		public static ScheduledTask Schedule<T>(string taskId, Action<T> callback, T state, DateTime when)
+		{
+            return Schedule<T>(taskId, callback, null, state, when, TimeSpan.Zero);
+		}
+
+        public static ScheduledTask Schedule<T>(string taskId, Action<T> callback, Action<T,Exception> onError, T state, DateTime when, TimeSpan period)
+        {
+            TimeSpan timeDiff = when - DateTime.Now;
+            if (timeDiff < TimeSpan.Zero)
+            {
+                timeDiff = DateTime.Now.TimeOfDay;
+            }
+            DateTime nextRun = DateTime.MinValue;
+            if (period.TotalMilliseconds > 0)
+            {
+                nextRun = DateTime.Now.Add(period);
+            }
+            var scheduledTask = new ScheduledTask(taskId) { StartTime = when, NextRun = nextRun, Period = period, Callback = new TypedHandlerContainer<T>(callback), ErrorCallback = new DoubleTypedHandlerContainer<T,Exception>(onError)};
+            Tasks.TryAdd(scheduledTask.TaskId, scheduledTask);
+            scheduledTask.Timer = new Timer((timerTask) =>
+            {
+                var state1 = (ScheduledTask)timerTask;
+                try
+                {
+                    state1.Callback?.Invoke(state);
+                }
+                catch (Exception ex)
+                {
+	                state1.ErrorCallback?.Invoke(state, ex);
+                }
+
+                if (state1.NextRun == DateTime.MinValue)
+                {
+                    RemoveScheduledTask(state1);
+                }
+                else
+                {
+                    state1.NextRun = state1.NextRun.Add(state1.Period);
+                }
+            }, scheduledTask, timeDiff, period);
+            return scheduledTask;
+        }
+
+
+        public static void Cancel(string taskId)
+        {
+            ScheduledTask task;
+            if (Tasks.TryGetValue(taskId, out task))
+            {
+                RemoveScheduledTask(task);
+            }
+        }
+
+        private static void RemoveScheduledTask(ScheduledTask taskState)
+        {
+            if (taskState.Timer != null)
+            {
+                taskState.Timer.Dispose();
+                taskState.Timer = null;
+            }
+            Tasks.TryRemove(taskState.TaskId, out taskState);
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace Zendedex.DirectoryServices.Converters
+{
+	public class GuidNDirectoryObjectPropertyConverter : BaseObjectPropertyConverter, IDirectoryObjectPropertyConverter
+	{
+		public string Name => "BinaryGUIDN";
+		public Type ToType => typeof(Guid?);
+
+		public GuidNDirectoryObjectPropertyConverter()
+		{ }
+
+		public override (bool IsConverted, object Value) TryConvert(object value)
+		{
+			(bool, Guid?) converted = value is byte[] bytes && bytes.Length >= 16
+				? (true, (Guid?)new Guid(bytes))
+				: (true, null);
+			return (converted.Item1, converted.Item2);
+		}
+	}
+}
