@@ -1,4 +1,4 @@
-using Arellia.Agent;
+using Elderen.Agent;
 
 namespace Zendedex.Agent.DirectoryServices
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using Microsoft.AspNetCore.Mvc;
 using System.Dynamic;
 using System.Web;
-using Arellia.Data.Contracts.Agent.ClientItems;
+using Elderen.Data.Contracts.Agent.ClientItems;
 using Zendedex.Agent.Common.ClientItems;
 using Zendedex.Agent.Common.ServiceModel.Models;
 
@@ -25,7 +25,7 @@ namespace Zendedex.Agent.LocalWeb.Controllers
 		public ClientItem[] GetItemsByType(Guid? typeId)
 		{
 			// A null typeId is passed through unchanged to the manager.
-			var itemManager = Arellia.ServiceLocation.Resolve<IClientItemManager>();
+			var itemManager = Elderen.ServiceLocation.Resolve<IClientItemManager>();
 			var items = itemManager.GetItemsByType(typeId);
 			
 			return items.Values.ToArray();
@@ -35,7 +35,7 @@ namespace Zendedex.Agent.LocalWeb.Controllers
 		[Route("updated")]
 		public ClientItemUpdateResult[] UpdateClientItems(Guid categoryId, Guid subCategoryId)
 		{
-			var itemManager = Arellia.ServiceLocation.Resolve<IClientItemManager>();
+			var itemManager = Elderen.ServiceLocation.Resolve<IClientItemManager>();
 
 			// An empty subCategoryId is sent as null, so the refresh covers the whole category.
 			return itemManager
@@ -49,7 +49,7 @@ namespace Zendedex.Agent.LocalWeb.Controllers
 		[Route("updatedunknown")]
 		public ClientItemUpdateResult[] UpdateUnkownClientItems()
 		{
-			var itemManager = Arellia.ServiceLocation.Resolve<IClientItemManager>();
+			var itemManager = Elderen.ServiceLocation.Resolve<IClientItemManager>();
 			var results = itemManager.UpdateUnknownClientItems();
 
 			// Only the manager result values are returned; their keys are dropped.
@@ -60,7 +60,7 @@ namespace Zendedex.Agent.LocalWeb.Controllers
 		[Route("policiesupdated")]
 		public ClientItemUpdateResult[] UpdateApplicablePolicies()
 		{
-			var itemManager = Arellia.ServiceLocation.Resolve<IClientItemManager>();
+			var itemManager = Elderen.ServiceLocation.Resolve<IClientItemManager>();
 			var results = itemManager.UpdateApplicablePolicies();
 
 			return results.Values.Select(r => new ClientItemUpdateResult(r.ItemId, r.ResultType, r.ClientItem)).ToArray();

@@ -1,4 +1,4 @@
-using Arellia.Data.Contracts.Agent.ResourceDiscovery;
+using Elderen.Data.Contracts.Agent.ResourceDiscovery;
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Generic;
 using Zendedex.Agent.Common.Agents;

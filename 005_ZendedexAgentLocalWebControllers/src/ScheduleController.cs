@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
-using Arellia;
-using Arellia.Diagnostics;
+using Elderen;
+using Elderen.Diagnostics;
 using Microsoft.AspNetCore.Mvc;
 using System.Dynamic;
 using System.Web;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Microsoft.AspNetCore.Mvc;
 using System.Dynamic;
 using System.Web;
-using Arellia.Data.Contracts.Agent;
+using Elderen.Data.Contracts.Agent;
 using Zendedex.Agent.Common.Agents;
 
 namespace Zendedex.Agent.LocalWeb.Controllers

@@ -53,7 +53,7 @@ namespace Zendedex.Agent.FileInventory
                     // Symlinked directories are not followed, which also prevents loops.
                     if (FileSystem.IsReparsePoint(dir))
                     {
-                        Arellia.Diagnostics.Logger.Verbose("Skipping " + dir + " in GetLastWriteTime because it's a symlink!");
+                        Elderen.Diagnostics.Logger.Verbose("Skipping " + dir + " in GetLastWriteTime because it's a symlink!");
                         return false;
                     }                        
 
@@ -116,7 +116,7 @@ namespace Zendedex.Agent.FileInventory
                 {
                     if (FileSystem.IsReparsePoint(dir))
                     {
-                        Arellia.Diagnostics.Logger.Verbose("Skipping " + dir + " in GetSize because it's a symlink!");
+                        Elderen.Diagnostics.Logger.Verbose("Skipping " + dir + " in GetSize because it's a symlink!");
                         return false;
                     }
                         

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Arellia.Diagnostics;
+using Elderen.Diagnostics;
 
 namespace Zendedex.Agent.FileInventory
 {

@@ -1,6 +1,6 @@
 using System;
-using Arellia.Data.Contracts.Agent.Events;
-using Arellia.Diagnostics;
+using Elderen.Data.Contracts.Agent.Events;
+using Elderen.Diagnostics;
 using Zendedex.Agent.Common.Events;
 
 namespace Zendedex.Agent.FileInventory

@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using Arellia.Diagnostics;
+using Elderen.Diagnostics;
 
 namespace Zendedex.Agent.FileInventory
 {

@@ -17,13 +17,15 @@ using Zendedex.Agent.Common.ClientItems;
 using Zendedex.Agent.Common.Configuration;
 using Zendedex.Agent.Common.Exceptions;
 using Zendedex.Agent.Common.Inventory;
-using Zendedex.Agent.Common.Logging;
+using Zendedex.Agent.Common.Runtime;
+using Zendedex.Logging;
 using Zendedex.Agent.Common.ServiceModel;
 using Zendedex.Agent.Common.Threading;
 using Zendedex.Data.Contracts.Agent;
 
 namespace Zendedex.Agent
 {
+    [Export(typeof(IAgentController))]
     public sealed class AgentController : IAgentController, IHostedObject
     {
         public event EventHandler<RegisteredEventArgs> Registered;
@@ -429,7 +431,7 @@ namespace Zendedex.Agent
             {
                 ClientItemManager.UpdateUnknownClientItems();
                 // Also update the "whole agent policy", which says whether or not the agent should be running
-                ClientItemManager.UpdateClientItems<Guid?>(Constants.ClientItemTypes.AgentPolicyId);
+                ClientItemManager.UpdateClientItems(Elderen.Data.Contracts.Agent.Constants.ClientItemTypes.AgentPolicyId, null);
 
             }
             catch (Exception ex)

@@ -1,8 +1,8 @@
 using System;
 using System.Threading;
 
-using Arellia.Parameters;
-using Arellia;
+using Elderen.Parameters;
+using Elderen;
 
 namespace Zendedex.Agent.Bits
 {

@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 
-using Arellia.Parameters;
-using Arellia;
+using Elderen.Parameters;
+using Elderen;
 
 using Zendedex.Agent.Common.Commands;
 

@@ -18,7 +18,7 @@ namespace Zendedex.Agent.External
 
 		public AgentController(IAgentServiceClientFactory<IAgentController> factory)
 		{
-			this._factory = (factory ?? Arellia.ServiceLocation.Resolve<IAgentServiceClientFactory<IAgentController>>());
+			this._factory = (factory ?? Elderen.ServiceLocation.Resolve<IAgentServiceClientFactory<IAgentController>>());
 			this._client = this._factory.CreateClient();
 		}
 

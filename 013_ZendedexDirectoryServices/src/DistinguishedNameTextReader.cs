@@ -2,7 +2,7 @@ namespace Zendedex.DirectoryServices
 {
 	using System;
 	using System.IO;
-	using Arellia.Extensions;
+	using Elderen.Extensions;
 
 	/// <summary>
 	/// Reads a distinguished name one character at a time, resolving backslash escapes: "\," yields

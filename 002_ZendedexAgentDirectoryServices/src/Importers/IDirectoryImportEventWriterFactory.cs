@@ -1,5 +1,5 @@
 using System;
-using Arellia.Agent.Eventing;
+using Elderen.Agent.Eventing;
 
 namespace Zendedex.Agent.DirectoryServices.Importers
 {

@@ -3,15 +3,15 @@ namespace Zendedex.Agent.LocalSecurity.Accounts;
 using System;
 using System.Security.Cryptography;
 using System.Text;
-using Arellia;
-using Arellia.Extensions;
-using Arellia.Security.Cryptography;
+using Elderen;
+using Elderen.Extensions;
+using Elderen.Security.Cryptography;
 using Common;
 using Common.ClientItems;
 using Common.Runtime;
 using Zendedex.Extensions;
 using Unity;
-using RSA = Arellia.Security.Cryptography.RSA;
+using RSA = Elderen.Security.Cryptography.RSA;
 
 /// <summary>
 /// Holds the agent's own service account. Its password is stored RSA-encrypted in the client item

@@ -3,9 +3,9 @@ namespace Zendedex.Agent.LocalSecurity.Commands;
 using System;
 using System.Threading;
 using Accounts;
-using Arellia;
-using Arellia.Diagnostics;
-using Arellia.Parameters;
+using Elderen;
+using Elderen.Diagnostics;
+using Elderen.Parameters;
 using Common;
 using Common.Commands;
 using Common.Events;
@@ -14,7 +14,7 @@ using Security;
 using Mac;
 using ServiceModel;
 using Unity;
-using ParameterValueCollection = Arellia.Parameters.ParameterValueCollection;
+using ParameterValueCollection = Elderen.Parameters.ParameterValueCollection;
 
 /// <summary>
 /// This command is executed by an agent to randomize local passwords.

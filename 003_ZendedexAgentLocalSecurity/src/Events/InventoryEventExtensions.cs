@@ -1,6 +1,6 @@
 using System;
-using Arellia.Data.Contracts.Agent.Constants;
-using Arellia.Diagnostics;
+using Elderen.Data.Contracts.Agent.Constants;
+using Elderen.Diagnostics;
 using Zendedex.Agent.Common.Events;
 using Zendedex.Agent.LocalSecurity.Accounts;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Linq;
-using Arellia.Data.Contracts.Agent.Constants;
-using Arellia.Diagnostics;
+using Elderen.Data.Contracts.Agent.Constants;
+using Elderen.Diagnostics;
 using Zendedex.Agent.Common.Events;
 using Zendedex.Agent.LocalSecurity.Accounts;
 

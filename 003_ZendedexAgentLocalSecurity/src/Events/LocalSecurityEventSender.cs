@@ -1,8 +1,8 @@
 using System;
-using Arellia.Diagnostics;
+using Elderen.Diagnostics;
 using Zendedex.Agent.Common.Events;
 using Zendedex.Agent.Common.Runtime;
-using Arellia.Data.Contracts.Agent.Events;
+using Elderen.Data.Contracts.Agent.Events;
 
 namespace Zendedex.Agent.LocalSecurity.Events
 {
@@ -22,7 +22,7 @@ namespace Zendedex.Agent.LocalSecurity.Events
             }
             catch (Exception)
             {
-                Arellia.Diagnostics.Logger.Error("Error sending event to server.");
+                Elderen.Diagnostics.Logger.Error("Error sending event to server.");
                 throw;
             }
         }

@@ -1,6 +1,6 @@
 using System;
 using System.Xml.Linq;
-using Arellia.Data.Contracts.Agent.Constants;
+using Elderen.Data.Contracts.Agent.Constants;
 using Zendedex.Agent.Common.Events;
 using Zendedex.Agent.Common.Extensions;
 using Zendedex.Agent.LocalSecurity.Accounts;

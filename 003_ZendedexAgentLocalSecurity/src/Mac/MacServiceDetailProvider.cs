@@ -1,5 +1,5 @@
-using Arellia;
-using Arellia.Diagnostics;
+using Elderen;
+using Elderen.Diagnostics;
 using System;
 using System.Collections.Generic;
 using Zendedex.Agent.Common.Runtime;

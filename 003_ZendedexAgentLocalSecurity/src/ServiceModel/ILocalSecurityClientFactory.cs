@@ -1,6 +1,6 @@
 namespace Zendedex.Agent.LocalSecurity.ServiceModel;
 
-using Arellia.Data.Contracts.Agent.LocalSecurity.Services;
+using Elderen.Data.Contracts.Agent.LocalSecurity.Services;
 
 /// <summary>
 /// Creates a server client for each call. Each request gets its own instance.

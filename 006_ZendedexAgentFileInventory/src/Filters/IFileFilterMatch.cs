@@ -1,4 +1,4 @@
-using Arellia.Data.Contracts.Agent.ClientItems;
+using Elderen.Data.Contracts.Agent.ClientItems;
 
 namespace Zendedex.Agent.FileInventory.Filters
 {

@@ -15,16 +15,16 @@ using Zendedex.Agent.Common.ClientItems;
 using Zendedex.Agent.Common.Database;
 using Zendedex.Agent.Common.Database.Model;
 using Zendedex.Agent.Common.Exceptions;
-using Zendedex.Agent.Common.Extensions;
-using Zendedex.Agent.Common.Interfaces;
 using Zendedex.Agent.Common.Runtime;
 using Zendedex.Agent.Common.ServiceModel;
 
 using ClientItem = Elderen.Data.Contracts.Agent.ClientItems.ClientItem;
-using Database = Zendedex.Agent.Common.Database;
 
 namespace Zendedex.Agent.ClientItems
 {
+    using Database = Zendedex.Agent.Common.Database;
+
+    [Export(typeof(IClientItemManager))]
     public sealed class ClientItemManager : IClientItemManager
     {
         public IReadOnlyDictionary<Guid, ClientItem> ApplicablePolicies =>

@@ -51,7 +51,7 @@ namespace Zendedex.Agent.Configuration
         {
             if (sslPolicyErrors != System.Net.Security.SslPolicyErrors.None)
             {
-                Arellia.Diagnostics.Logger.Verbose("Received SSL Policy error for {0} : {1}", certificate.Subject, sslPolicyErrors);
+                Elderen.Diagnostics.Logger.Verbose("Received SSL Policy error for {0} : {1}", certificate.Subject, sslPolicyErrors);
 
                 if (sslPolicyErrors.HasFlag(System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) & validateCertificateChain)
                 {
@@ -67,12 +67,12 @@ namespace Zendedex.Agent.Configuration
                             }
                             if (status.Status != X509ChainStatusFlags.NoError)
                             {
-                                Arellia.Diagnostics.Logger.Warning("Server certificate {0} has chain error {1} - configuration set to ignore", certificate.Subject, status.Status);
+                                Elderen.Diagnostics.Logger.Warning("Server certificate {0} has chain error {1} - configuration set to ignore", certificate.Subject, status.Status);
                                 return false;
                             }
                         }
                     }
-                    Arellia.Diagnostics.Logger.Warning("Server certificate {0} is self signed Untrusted root - configuration set to ignore", certificate.Subject);
+                    Elderen.Diagnostics.Logger.Warning("Server certificate {0} is self signed Untrusted root - configuration set to ignore", certificate.Subject);
                     return false;
                 }
             }

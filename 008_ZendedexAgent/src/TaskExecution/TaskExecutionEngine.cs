@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +11,7 @@ using Elderen.Diagnostics;
 using Zendedex.Agent.Common;
 using Zendedex.Agent.Common.Agents;
 using Zendedex.Agent.Common.Commands;
-using Zendedex.Agent.Common.Logging;
+using Zendedex.Logging;
 using Zendedex.Agent.Common.Runtime;
 using Zendedex.Agent.Common.ServiceModel;
 

@@ -3,7 +3,7 @@ using Zendedex.Agent.Common;
 using Zendedex.Agent.Common.Agents;
 using Zendedex.Agent.Common.Commands;
 using Zendedex.Agent.Common.Configuration;
-using Zendedex.Agent.Common.Logging;
+using Zendedex.Logging;
 using Zendedex.Agent.Common.Runtime;
 using Zendedex.Agent.Common.ServiceModel;
 using Unity;

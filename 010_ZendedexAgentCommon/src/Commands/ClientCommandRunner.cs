@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using Arellia.Parameters;
+using Elderen.Parameters;
 
 namespace Zendedex.Agent.Common.Commands
 {

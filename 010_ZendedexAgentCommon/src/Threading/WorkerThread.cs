@@ -1,6 +1,5 @@
 using System;
 using Zendedex.Agent.Common.Serialization;
-using Zendedex.Annotations;
 using Zendedex.Logging;
 
 namespace Zendedex.Agent.Common.Threading

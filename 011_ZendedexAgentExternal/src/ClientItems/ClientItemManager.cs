@@ -2,8 +2,8 @@ namespace Zendedex.Agent.External.ClientItems
 {
 	using System;
 	using System.Collections.Generic;
-	using Arellia.Core.Collections.Generic;
-	using Arellia.Data.Contracts.Agent.ClientItems;
+	using Elderen.Core.Collections.Generic;
+	using Elderen.Data.Contracts.Agent.ClientItems;
 	using Zendedex.Agent.Common.ClientItems;
 	using Zendedex.Agent.Common.Runtime;
 	using Zendedex.Agent.Common.ServiceModel;

@@ -1,9 +1,9 @@
 namespace Zendedex.Agent.External.Scheduling
 {
 	using System;
-	using Arellia;
-	using Arellia.Data.Contracts.Agent.ClientItems;
-	using Arellia.Diagnostics;
+	using Elderen;
+	using Elderen.Data.Contracts.Agent.ClientItems;
+	using Elderen.Diagnostics;
 	using Zendedex.Agent.Common.Agents;
 	using Zendedex.Agent.Common.Runtime;
 	using Zendedex.Agent.Common.ServiceModel;

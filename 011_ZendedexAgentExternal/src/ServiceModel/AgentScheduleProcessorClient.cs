@@ -1,5 +1,5 @@
-using Arellia;
-using Arellia.Data.Contracts.Agent.ClientItems;
+using Elderen;
+using Elderen.Data.Contracts.Agent.ClientItems;
 using System.Net.Http;
 using System.Net.Security;
 using System;

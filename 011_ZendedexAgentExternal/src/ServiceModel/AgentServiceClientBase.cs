@@ -9,7 +9,7 @@ namespace Zendedex.Agent.External.ServiceModel
 	using Zendedex.Agent.Common.Exceptions;
 	using Zendedex.Agent.Common.ServiceModel;
 	using Zendedex.Agent.Common.Serialization;
-	using Arellia.Diagnostics;
+	using Elderen.Diagnostics;
 
 	/// <summary>
 	/// A base class for TMS agent service clients.  It handles setup of the necessary TMS agent header.

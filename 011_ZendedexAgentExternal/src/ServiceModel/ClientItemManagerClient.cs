@@ -1,6 +1,6 @@
-using Arellia.Core.Collections.Generic;
-using Arellia.Data.Contracts.Agent;
-using Arellia.Data.Contracts.Agent.ClientItems;
+using Elderen.Core.Collections.Generic;
+using Elderen.Data.Contracts.Agent;
+using Elderen.Data.Contracts.Agent.ClientItems;
 using System;
 using System.Collections.Generic;
 using System.Linq;

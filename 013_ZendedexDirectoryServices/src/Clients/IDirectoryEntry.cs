@@ -2,7 +2,7 @@ namespace Zendedex.DirectoryServices.Clients
 {
 	using System;
 	using System.Security.Principal;
-	using Arellia;
+	using Elderen;
 	using Zendedex.DirectoryServices.Constants;
 
 	public interface IDirectoryEntry : IDisposable, INativeObject

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Arellia;
+using Elderen;
 
 namespace Zendedex.DirectoryServices.Converters
 {
@@ -54,7 +54,7 @@ namespace Zendedex.DirectoryServices.Converters
 			return converter;
 		}
 
-		public (bool isConverted, object converted) TryConvert(object value, string converterName)
+		public (bool success, object value) TryConvert(object value, string converterName)
 		{
 			var converter = GetConverter(converterName);
 			if (converter != null)
@@ -66,7 +66,7 @@ namespace Zendedex.DirectoryServices.Converters
 			return (false, null);
 		}
 
-		public (bool isConverted, object converted) TryConvert(object value, Type toType)
+		public (bool success, object value) TryConvert(object value, Type toType)
 		{
 			var converter = GetConverter(toType);
 			if (converter != null)

@@ -8,20 +8,6 @@ namespace Zendedex.DirectoryServices.Converters
     public delegate (bool success, object value) ConverterDelegate(object[] values);
 
     /// <summary>
-    /// Converter identified both by Name and by ToType, matching the provider's two lookups.
-    /// </summary>
-    public interface IDirectoryObjectPropertyConverter
-    {
-        string Name { get; }
-
-        Type ToType { get; }
-
-        (bool success, object value) TryConvert(object value);
-
-        (bool success, object value) TryConvert(string propertyName, IPropertyCollection properties);
-    }
-
-    /// <summary>
     /// Resolves converters by name or target type.
     /// </summary>
     public interface IDirectoryObjectPropertyConverterProvider

@@ -1,4 +1,4 @@
-using Arellia;
+using Elderen;
 using System;
 using System.IO;
 using System.Runtime.Loader;
@@ -80,7 +80,7 @@ namespace Zendedex.Agent.Service
                             }
                             catch (Exception ex)
                             {
-                                 Arellia.Diagnostics.Logger.Exception(ex, "Unexpected error during initialization.");
+                                 Elderen.Diagnostics.Logger.Exception(ex, "Unexpected error during initialization.");
                             }
                         }
                         finally

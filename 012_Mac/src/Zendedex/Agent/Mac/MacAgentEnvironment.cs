@@ -1,6 +1,6 @@
 using System.IO;
-using Arellia;
-using Arellia.Diagnostics;
+using Elderen;
+using Elderen.Diagnostics;
 using Zendedex.Agent.Common;
 using Zendedex.Agent.Common.Runtime;
 

@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
-using Arellia.Diagnostics;
+using Elderen.Diagnostics;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -26,6 +26,8 @@ public sealed class X509AgentCertificateStore : IAgentCertificateStore
     private static readonly Oid X509ClientAuthenticationUsageOid = new Oid("1.3.6.1.5.5.7.3.2");
 
     private static object ClientCertLock = new object();
+    // The machine store is the System keychain on macOS; elsewhere only the user's store can be written.
+    private static readonly StoreLocation AgentStoreLocation = OperatingSystem.IsMacOS() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser;
 
     public X509Certificate2 Certificate
     {
@@ -40,7 +42,7 @@ public sealed class X509AgentCertificateStore : IAgentCertificateStore
                 throw new InvalidOperationException("Cannot set machine cert because certificate provided does not support client authentication and/or signing, or it has expired.");
             try
             {
-                using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+                using (var store = new X509Store(StoreName.My, AgentStoreLocation))
                 {
                     store.Open(OpenFlags.ReadWrite);
                     store.Add(value);
@@ -80,7 +82,7 @@ public sealed class X509AgentCertificateStore : IAgentCertificateStore
             try
             {
                 List<X509Certificate2> serverCertificates;
-                using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+                using (var store = new X509Store(StoreName.My, AgentStoreLocation))
                 {
                     store.Open(OpenFlags.ReadOnly);
                     serverCertificates = store.Certificates.OfType<X509Certificate2>().ToList();
@@ -135,7 +137,7 @@ public sealed class X509AgentCertificateStore : IAgentCertificateStore
 
             try
             {
-                using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+                using (var store = new X509Store(StoreName.My, AgentStoreLocation))
                 {
                     store.Open(OpenFlags.ReadWrite);
                     var certificate = GetX509Certificate2ViaBouncyCastle(SelfSignedCertificatePath);
@@ -170,7 +172,7 @@ public sealed class X509AgentCertificateStore : IAgentCertificateStore
         if (certificate == null)
             throw new ArgumentNullException(nameof(certificate));
 
-        using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+        using (var store = new X509Store(StoreName.My, AgentStoreLocation))
         {
             // MaxAllowed opens with the highest access the process has; the add below needs write
             // access.
@@ -199,7 +201,7 @@ public sealed class X509AgentCertificateStore : IAgentCertificateStore
 
             try
             {
-                using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+                using (var store = new X509Store(StoreName.My, AgentStoreLocation))
                 {
                     store.Open(OpenFlags.ReadOnly);
                     // Candidates must carry the DigitalSignature key usage, pass the

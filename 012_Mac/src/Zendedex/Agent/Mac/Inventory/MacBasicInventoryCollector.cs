@@ -1,5 +1,5 @@
-using Arellia;
-using Arellia.Diagnostics;
+using Elderen;
+using Elderen.Diagnostics;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,7 +34,7 @@ namespace Zendedex.Agent.Mac.Inventory
                 ServiceLocation.DefaultUnityContainer.Resolve<ILocalConfigurationManager>().GetConfiguration("agentconfig");
             // The configured wait is raised to at least 10000 ms; a missing value or 0 gives 10
             // seconds.
-            _dataCollectionMaxWaitPeriodMs = Math.Max(10000, config.GetValue<int>(MaxWaitKey));
+            _dataCollectionMaxWaitPeriodMs = Math.Max(10000, config?.GetValue<int>(MaxWaitKey) ?? 0);
 
             GatherInfoForDataType("SPHardwareDataType");
             GatherInfoForDataType("SPSoftwareDataType");

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Arellia.Data.Contracts.Agent.ClientItems;
-using Arellia.Diagnostics;
-using Arellia.TaskScheduler;
+using Elderen.Data.Contracts.Agent.ClientItems;
+using Elderen.Diagnostics;
+using Elderen.TaskScheduler;
 using Zendedex.Agent.Common;
 using Zendedex.Agent.Common.PropertyLists;
 using Zendedex.Agent.Common.Runtime;

@@ -1,0 +1,6 @@
+namespace Zendedex.Agent.Common.Commands
+{
+    public interface IPowershellCommandRunner
+    {
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+
+namespace Elderen.TaskScheduler
+{
+    /// <summary>
+    /// Months of the year; bit n is month n + 1.
+    /// </summary>
+    [Flags]
+    public enum MonthsOfTheYear : short
+    {
+        January = 0x1,
+        February = 0x2,
+        March = 0x4,
+        April = 0x8,
+        May = 0x10,
+        June = 0x20,
+        July = 0x40,
+        August = 0x80,
+        September = 0x100,
+        October = 0x200,
+        November = 0x400,
+        December = 0x800,
+        AllMonths = 0xFFF
+    }
+}

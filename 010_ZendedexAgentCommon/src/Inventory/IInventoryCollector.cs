@@ -1,0 +1,7 @@
+namespace Zendedex.Agent.Common.Inventory
+{
+    public interface IInventoryCollector<T>
+    {
+        T Collect();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Zendedex.Agent.Common.Policies
+{
+    public interface IPolicyManager
+    {
+    }
+}

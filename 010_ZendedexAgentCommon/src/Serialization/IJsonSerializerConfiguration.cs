@@ -1,0 +1,9 @@
+using Newtonsoft.Json;
+
+namespace Zendedex.Agent.Common.Serialization
+{
+    public interface IJsonSerializerConfiguration
+    {
+        void Configure(JsonSerializerSettings settings);
+    }
+}

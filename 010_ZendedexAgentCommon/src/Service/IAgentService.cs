@@ -1,0 +1,9 @@
+namespace Zendedex.Agent.Common.Service
+{
+    public interface IAgentService
+    {
+        void Start();
+
+        void Stop();
+    }
+}

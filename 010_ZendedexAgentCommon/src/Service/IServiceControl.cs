@@ -1,0 +1,9 @@
+namespace Zendedex.Agent.Common.Service
+{
+    public interface IServiceControl
+    {
+        void Start();
+
+        void Stop();
+    }
+}
