@@ -64,7 +64,7 @@ namespace Zendedex.Agent.ClientItems
 
             // This is a deferred LINQ projection, so the server certificates are read and wrapped
             // again on every Verify call rather than once here.
-            _certs = _certStore.ServerCertificates.Select((Func<System.Security.Cryptography.X509Certificates.X509Certificate2, Certificate2>) (c => new Certificate2(c)));
+            _certs = new[] { _certStore }.SelectMany(s => s.ServerCertificates ?? (IEnumerable<System.Security.Cryptography.X509Certificates.X509Certificate2>)Array.Empty<System.Security.Cryptography.X509Certificates.X509Certificate2>()).Select((Func<System.Security.Cryptography.X509Certificates.X509Certificate2, Certificate2>) (c => new Certificate2(c)));
 
             _xmlVerifier = new XmlSignatureVerifier(_log, clientItemSignatureAlgorithmProvider);
         }

@@ -24,15 +24,15 @@ namespace Zendedex.Agent.ServiceModel
         /// </summary>
         public static AgentRegistration2Client CreateClient(Uri agentBaseUri, X509Certificate2 certificate, X509CertificateValidator serverCertValidator, long maxReceivedMessageSize)
         {
-            var wsBasicHttpBinding = new WSHttpBinding(SecurityMode.Message);
+            var wsBasicHttpBinding = new WSHttpBinding(SecurityMode.Transport);
             wsBasicHttpBinding.Name = "AR_BasicHttpBinding";
             wsBasicHttpBinding.AllowCookies = false;
             wsBasicHttpBinding.MaxReceivedMessageSize = maxReceivedMessageSize;
 
             wsBasicHttpBinding.Security.Message.ClientCredentialType = MessageCredentialType.Certificate;
-            wsBasicHttpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
-            // With no security context, each message carries its own certificate-based security
-            // and no session tokens are kept between calls.
+            wsBasicHttpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
+            // Message security is not available on .NET, so the agent certificate is the TLS
+            // client certificate; the message settings are kept but not used by Transport mode.
             wsBasicHttpBinding.Security.Message.EstablishSecurityContext = false;
             var address = new EndpointAddress(new Uri(agentBaseUri, "AgentRegistration4.svc"));//Can't use WCF routing with mutual cert authentication since certificates only work for agent addressed URLs
             var client = new AgentRegistration2Client(wsBasicHttpBinding, address);

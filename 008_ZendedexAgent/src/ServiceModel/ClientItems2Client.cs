@@ -19,13 +19,13 @@ namespace Zendedex.Agent.ServiceModel
     {
         public static ClientItems2Client CreateClient(Uri agentBaseUri, Guid agentId, X509Certificate2 certificate, X509CertificateValidator serverCertValidator, long maxReceivedMessageSize)
         {
-            var wsBasicHttpBinding = new WSHttpBinding(SecurityMode.Message);
+            var wsBasicHttpBinding = new WSHttpBinding(SecurityMode.Transport);
             wsBasicHttpBinding.Name = "CIC_BasicHttpBinding";
             wsBasicHttpBinding.AllowCookies = false;
             wsBasicHttpBinding.MaxReceivedMessageSize = maxReceivedMessageSize;
 
             wsBasicHttpBinding.Security.Message.ClientCredentialType = MessageCredentialType.Certificate;
-            wsBasicHttpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
+            wsBasicHttpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
             wsBasicHttpBinding.Security.Message.EstablishSecurityContext = false;
             var address = new EndpointAddress(new Uri(agentBaseUri, "ClientItems2.svc"));//Can't use WCF routing with mutual cert authentication since certificates only work for agent addressed URLs
             var client = new ClientItems2Client(wsBasicHttpBinding, address, agentId);
