@@ -387,9 +387,9 @@ namespace Zendedex.Agent
                 var results = ClientItemManager.ProcessApplicablePolicies(platformRegistration.ApplicablePolicies);
                 var success = results.Values.Count(nr => nr.ResultType == ClientItemUpdateResultType.Success);
                 var updated = results.Values.Count(nr => nr.ResultType == ClientItemUpdateResultType.Updated);
-                var failed = results.Values.Count(nr => nr.ResultType == ClientItemUpdateResultType.Failed);
+                var added = results.Values.Count(nr => nr.ResultType == ClientItemUpdateResultType.Added);
                 var removed = results.Values.Count(nr => nr.ResultType == ClientItemUpdateResultType.Removed);
-                Logger.Info("On registration, {0} applicable policies are up to date, {1} added, {2} updated, {3} removed.", success, updated, failed, removed);
+                Logger.Info("On registration, {0} applicable policies are up to date, {1} added, {2} updated, {3} removed.", success, added, updated, removed);
             }
 
             if (!string.IsNullOrEmpty(platformRegistration.SharedSecretBase64))

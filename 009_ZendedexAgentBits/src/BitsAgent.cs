@@ -1,4 +1,6 @@
+using Elderen;
 using Elderen.Diagnostics;
+using Zendedex.Logging;
 using System;
 using System.IO;
 using Zendedex.Agent.Common;
@@ -14,11 +16,11 @@ namespace Zendedex.Agent.Bits
     public class BitsAgent: IAgentHosted
     {
         private IBitsService _bitsService;
-        private readonly ILogger _logger;
+        private readonly IApplicationLog _logger;
         private readonly BitsClientConfiguration _configuration;
         private readonly ILocalConfigurationManager _localConfigurationManager;
         private bool _started;
-        public BitsAgent(ILogger logger, ILocalConfigurationManager localConfigurationManager)
+        public BitsAgent(IApplicationLog logger, ILocalConfigurationManager localConfigurationManager)
         {
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
             _localConfigurationManager = localConfigurationManager ?? throw new ArgumentNullException(nameof(localConfigurationManager));
@@ -68,12 +70,26 @@ namespace Zendedex.Agent.Bits
                 ? fileAccessTimeout
                 : DefaultFileAccessTimeoutInSeconds;
 
-            // TmsBaseUrl is expected to end with a slash, because the file name is later resolved
-            // relative to this URL.
-            _configuration.ServerUrl = $"{AgentState.TmsBaseUrl}Agent/Uploads/";
+            // The file name is later resolved relative to this URL, so the base URL gets the
+            // trailing slash it may lack.
+            var tmsBaseUrl = AgentState.TmsBaseUrl;
+            if (tmsBaseUrl != null && !tmsBaseUrl.EndsWith("/", StringComparison.Ordinal))
+                tmsBaseUrl += "/";
+            _configuration.ServerUrl = $"{tmsBaseUrl}Agent/Uploads/";
 
             var bitsFileUploaderFactory = new BitsFileUploaderFactory();
-            var bitsHttpComm = new BitsHttpCommunication();
+            // TLS as the agent's other clients of the server: the agent certificate is the client
+            // certificate, and the server certificate is checked by the agent's validator.
+            var bitsHttpComm = new BitsHttpCommunication(handler =>
+            {
+                handler.ClientCertificates.Add(AgentState.Current.AgentCertificates.Certificate);
+                var validator = ServiceLocation.Resolve<IServerCertificateValidatorFactory>().Create();
+                handler.ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) =>
+                {
+                    validator.Validate(certificate);
+                    return true;
+                };
+            });
             var bitsLogger = new BitsAgentLoggerAdapter();
 
             // BitsService.Create returns the process-wide singleton, so a second agent reuses the

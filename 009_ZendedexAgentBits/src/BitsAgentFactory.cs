@@ -1,4 +1,5 @@
 using Elderen.Diagnostics;
+using Zendedex.Logging;
 using System;
 using Zendedex.Agent.Common.Configuration;
 using Zendedex.Agent.Common.Runtime;
@@ -13,11 +14,11 @@ namespace Zendedex.Agent.Bits
     [Export("BitsAgentFactory", typeof(IAgentHostedFactory))]
     public sealed class BitsAgentFactory : IAgentHostedFactory
     {
-        private ILogger _logger;
+        private IApplicationLog _logger;
         private ILocalConfigurationManager _localConfiguration;
 
         [InjectionConstructor]
-        public BitsAgentFactory(ILogger logger, ILocalConfigurationManager localConfiguration)
+        public BitsAgentFactory(IApplicationLog logger, ILocalConfigurationManager localConfiguration)
         {
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
             _localConfiguration = localConfiguration ?? throw new ArgumentNullException(nameof(localConfiguration));

@@ -24,12 +24,13 @@ namespace Zendedex.Agent.Bits
                 throw new ArgumentNullException(nameof(localConfiguration));
 
             var bitsConfig = localConfiguration.GetConfiguration("bitsconfig");
-            // The events folder is tmsBitsBaseDirectory itself when set, but Transfer\Ready when
-            // not; only the default path includes Ready.
-            bitsConfig?.TryGetValue("tmsBitsBaseDirectory", out _eventsPath);
-            if (string.IsNullOrWhiteSpace(_eventsPath))
-                _eventsPath = Path.Combine(Path.Combine(AgentEnvironment.ConfigurationPath.FullName, "Transfer"),"Ready");
-               
+            // The Ready folder under the BITS base directory: tmsBitsBaseDirectory when set, else
+            // Transfer in the configuration folder (as BitsAgent).
+            string baseDirectory = null;
+            bitsConfig?.TryGetValue("tmsBitsBaseDirectory", out baseDirectory);
+            if (string.IsNullOrWhiteSpace(baseDirectory))
+                baseDirectory = Path.Combine(AgentEnvironment.ConfigurationPath.FullName, "Transfer");
+            _eventsPath = Path.Combine(baseDirectory, "Ready");
         }
         /// <summary>
         /// Writes to a temp file first so the watched folder never contains a partial event.

@@ -88,21 +88,18 @@ namespace Zendedex.Agent.Bits
                         FileFragmentUploaded?.Invoke(this, new FragmentProcessedEventArgs { FilePath = _filePath, SessionId = _sessionId, BytesSent = totalBytesRead });
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                CancelSession(_sessionId);
-                UploadCancelled?.Invoke(this, new UploadCancelledEventArgs { FilePath = _filePath, SessionId = _sessionId, Error = ex });
-            }
-            finally
-            {
-                // The finally block also runs after the catch, so an errored upload that was not
-                // cancelled gets a close-session and UploadCompleted as well.
+                // Only an upload that was neither stopped nor failed is closed and reported
+                // complete; a stopped one keeps its progress file and is resumed later.
                 if (!_cancellationToken.IsCancellationRequested)
                 {
                     CloseSession(_sessionId);
                     UploadCompleted?.Invoke(this, new UploadCompletedEventArgs { FilePath = _filePath, SessionId = _sessionId });
                 }
+            }
+            catch (Exception ex)
+            {
+                CancelSession(_sessionId);
+                UploadCancelled?.Invoke(this, new UploadCancelledEventArgs { FilePath = _filePath, SessionId = _sessionId, Error = ex });
             }
         }
 

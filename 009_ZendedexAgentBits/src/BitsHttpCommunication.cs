@@ -12,6 +12,13 @@ namespace Zendedex.Agent.Bits
     internal class BitsHttpCommunication : IBitsHttpCommunication
     {
         private const uint ResponseStreamBufferReadSize = 8192;
+        private readonly Action<HttpClientHandler> _configureHandler;
+
+        /// <param name="configureHandler">Sets up each request's handler (e.g. its TLS certificates); null leaves the defaults.</param>
+        public BitsHttpCommunication(Action<HttpClientHandler> configureHandler = null)
+        {
+            _configureHandler = configureHandler;
+        }
 
         /// <summary>
         /// Sends one BITS_POST and blocks until the whole response has been read.
@@ -21,6 +28,7 @@ namespace Zendedex.Agent.Bits
             out IDictionary<string, string> responseHeaders, out byte[] responseBody)
         {
             var httpClientHandler = new HttpClientHandler();
+            _configureHandler?.Invoke(httpClientHandler);
 
             using (var client = new HttpClient(httpClientHandler))
             {

@@ -43,6 +43,7 @@ namespace Zendedex.Agent.Bits
 
         private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
         private bool _started = false;
+        private FileSystemWatcher _readyWatcher;
         
         private BitsService(IBitsFileUploaderFactory uploaderFactory, IBitsClientConfiguration configuration, IBitsHttpCommunication bitsHttpCommunication, IBitsLogger logger)
         {
@@ -86,11 +87,19 @@ namespace Zendedex.Agent.Bits
                 File.Delete(file);
         }
 
+        /// <summary>
+        /// Uploads each file created in Ready from now on, and, in the background, the files left
+        /// in InProgress by an earlier run and those already waiting in Ready.
+        /// </summary>
         public void Start()
         {
             if (!_started)
             {
                 _logger.WriteInfo($"Starting BITS client service at {DateTime.Now:F}. Using directory {_configuration.BaseBitsMonitoringDirectory}.");
+                _readyWatcher = new FileSystemWatcher(_readyBitsFolder);
+                _readyWatcher.Created += FileCreatedInMonitoredDirectory;
+                _readyWatcher.EnableRaisingEvents = true;
+                Task.Run(() => { CheckForInProgressFilesToResume(); CheckForPreExistingNewFiles(); });
                 _started = true;
             }
         }
@@ -100,6 +109,7 @@ namespace Zendedex.Agent.Bits
             if (_started)
             {
                 _logger.WriteInfo($"Stopping BITS client service at {DateTime.Now:F}.");
+                _readyWatcher.Dispose();
                 // The token cannot be reset, so a stopped service never uploads again in this
                 // process.
                 _cancellationTokenSource.Cancel();
@@ -282,6 +292,9 @@ namespace Zendedex.Agent.Bits
                     }
                     catch (Exception)
                     {
+                        // Gone: another thread (the watcher or a scan of Ready) took it.
+                        if (!File.Exists(fileToProcess))
+                            return;
                         if ((DateTime.Now - start) > timeout)
                             throw;
                     }

@@ -17,6 +17,8 @@ namespace Zendedex.Agent.Database
         public IAgentEnvironment AgentEnvorinment { get; private set; }
 
 
+        private static readonly object CreateLock = new object();
+
         [InjectionConstructor]
         public ClientItemDatabaseFactory(IAgentState agentState, IAgentEnvironment agentEnvironment) 
         {
@@ -35,7 +37,8 @@ namespace Zendedex.Agent.Database
             try { 
                 db = new ClientItemDatabase(AgentState.PlatformId.Value, uri.Host + uri.PathAndQuery, new DirectoryInfo(Path.Combine(AgentEnvorinment.ProgramDataDirectory.FullName, "ClientItems")));
                 if (!db.DatabaseFile.Directory.Exists) db.DatabaseFile.Directory.Create();
-                db.Database.EnsureCreated();
+                // Agents open the database on several threads at once; only one may create it.
+                lock (CreateLock) db.Database.EnsureCreated();
             }
             catch (Exception)
             {

@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Elderen;
+using Microsoft.AspNetCore.Builder;
+using Unity;
+using Zendedex.Agent.Common;
+using Zendedex.Agent.Common.Configuration;
+using Zendedex.Agent.Common.Runtime;
+using Zendedex.Agent.Common.Service;
+
+namespace Zendedex.Agent.Tests
+{
+    /// <summary>
+    /// The agent as the program wires it (installed assemblies, exports, service), on a temporary
+    /// settings folder, optionally pointed at the management-server stand-in on a free loopback
+    /// port with a copy of its sample data.
+    /// </summary>
+    internal sealed class AgentTestHost : IDisposable
+    {
+        private sealed class TemporaryEnvironment : IAgentEnvironment
+        {
+            public DirectoryInfo ProgramDataDirectory { get; } = Directory.CreateTempSubdirectory("zendedex-config-");
+
+            public DirectoryInfo LogFileDirectory => ProgramDataDirectory;
+
+            public void Initialize() { }
+
+            public void Shutdown() { }
+        }
+
+        private readonly TextWriter _console = Console.Out;
+        private IAgentService _service;
+
+        public AgentTestHost(bool withServer = true)
+        {
+            Console.SetOut(Output);
+            AgentEnvironment.Initialize(false, "tests");
+            var environment = new TemporaryEnvironment();
+            ServiceLocation.DefaultUnityContainer.RegisterInstance<IAgentEnvironment>(environment);
+            Configuration = environment.ProgramDataDirectory;
+            if (!withServer)
+                return;
+
+            ServerData = Directory.CreateTempSubdirectory("zendedex-server-");
+            var sample = Path.Combine(RepositoryRoot, "stubs", "ManagementServer", "data");
+            foreach (var file in Directory.GetFiles(sample, "*.xml", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(ServerData.FullName, Path.GetRelativePath(sample, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            Server = Stubs.ManagementServer.Program.Start(ServerData.FullName, "https://127.0.0.1:0/");
+            Settings("agentconfig").SetValue("tmsBaseUrl", Server.Urls.First() + "/");
+            State.AgentCertificates.Certificate = SignatureValidationTests.NewCertificate("CN=" + State.Id);
+        }
+
+        public static string RepositoryRoot
+        {
+            get
+            {
+                var dir = new DirectoryInfo(AppContext.BaseDirectory);
+                while (!Directory.Exists(Path.Combine(dir.FullName, "stubs")))
+                    dir = dir.Parent;
+                return dir.FullName;
+            }
+        }
+
+        public StringWriter Output { get; } = new StringWriter();
+
+        public DirectoryInfo Configuration { get; }
+
+        public DirectoryInfo ServerData { get; }
+
+        public WebApplication Server { get; }
+
+        public IAgentState State => ServiceLocation.Resolve<IAgentState>();
+
+        public IConfiguration Settings(string name) => ServiceLocation.Resolve<ILocalConfigurationManager>().GetConfiguration(name, true);
+
+        public void StartService()
+        {
+            _service = ServiceLocation.Resolve<IAgentService>();
+            _service.Start();
+        }
+
+        public static bool WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                    return false;
+                Thread.Sleep(200);
+            }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            _service?.Stop();
+            Server?.StopAsync().Wait();
+            Console.SetOut(_console);
+        }
+    }
+}

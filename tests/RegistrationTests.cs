@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Linq;
+using Elderen;
+using Xunit;
+using Zendedex.Agent.Common.ClientItems;
+
+namespace Zendedex.Agent.Tests
+{
+    public class RegistrationTests
+    {
+        private const string ScheduledPolicy = "policies/remove-successful-uploads-daily.xml";
+
+        [Fact]
+        public void AgentRegistersWithTheServerAndKeepsItsPlatformIdAndCertificates()
+        {
+            using var host = new AgentTestHost();
+            host.StartService();
+
+            var manager = ServiceLocation.Resolve<IClientItemManager>();
+            Assert.True(AgentTestHost.WaitFor(() => host.State.PlatformId != null && host.State.AgentCertificates.ServerCertificate != null
+                && manager.GetEncryptedClientPassword(host.State.Id) != null), host.Output.ToString());
+            Assert.True(File.Exists(Path.Combine(host.ServerData.FullName, "registrations", host.State.Id + ".xml")));
+            Assert.Equal("CN=Management Server Stand-in", host.State.AgentCertificates.ServerCertificate.Subject);
+        }
+
+        [Fact]
+        public void PolicyRefreshStoresSignedPoliciesAppliesTheMacConfigurationAndRefusesAnAlteredOne()
+        {
+            using var host = new AgentTestHost();
+            host.StartService();
+            var manager = ServiceLocation.Resolve<IClientItemManager>();
+
+            Assert.True(AgentTestHost.WaitFor(() => host.Settings("agentconfig").GetValue<int>("tmsRegistrationTimeMs") == 60000), host.Output.ToString());
+            Assert.Equal(2, manager.ApplicablePolicies.Count);
+            Assert.Single(Directory.GetFiles(Path.Combine(host.Configuration.FullName, "ClientItems"), "*.db"));
+            Assert.Single(host.State.AllowedClientItemSignatureAlgorithmIds);
+
+            var policyFile = Path.Combine(host.ServerData.FullName, ScheduledPolicy);
+            var policyId = manager.ApplicablePolicies.Values.Single(p => p.Xml.Contains("RemoteScheduledClientCommandContract")).ItemId;
+            var text = File.ReadAllText(policyFile);
+            var end = text.LastIndexOf("</", StringComparison.Ordinal);
+            File.WriteAllText(policyFile, text.Insert(end, "<Signature xmlns=\"http://www.w3.org/2000/09/xmldsig#\"/>"));
+
+            var results = manager.UpdateApplicablePolicies();
+            Assert.Equal(ClientItemUpdateResultType.Removed, results[policyId].ResultType);
+            Assert.Contains($"Error validating the signature for item {policyId}", host.Output.ToString());
+            Assert.Null(manager.GetItem(policyId, ItemUpdateMode.CurrentStateOnly));
+        }
+    }
+}
