@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Elderen;
 using Microsoft.AspNetCore.Builder;
@@ -41,6 +43,7 @@ namespace Zendedex.Agent.Tests
             var environment = new TemporaryEnvironment();
             ServiceLocation.DefaultUnityContainer.RegisterInstance<IAgentEnvironment>(environment);
             Configuration = environment.ProgramDataDirectory;
+            Settings("localwebconfig").SetValue("tmsLocalWebPort", FreePort());
             if (!withServer)
                 return;
 
@@ -84,6 +87,15 @@ namespace Zendedex.Agent.Tests
         {
             _service = ServiceLocation.Resolve<IAgentService>();
             _service.Start();
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static bool WaitFor(Func<bool> condition, int seconds = 30)

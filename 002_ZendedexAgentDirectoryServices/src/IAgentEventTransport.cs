@@ -1,4 +1,4 @@
-using Elderen.Agent.Eventing;
+using Zendedex.Agent.Common.Events;
 using Elderen.Data.Contracts.Agent.Events;
 using System;
 

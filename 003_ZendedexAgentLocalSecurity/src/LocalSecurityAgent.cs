@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using Elderen;
 using Elderen.Data.Contracts.Agent.Constants;
@@ -62,7 +63,7 @@ namespace Zendedex.Agent.LocalSecurity
         private void ClientItemManager_ClientItemsChanged(object sender, ClientItemsUpdatedEventArgs e)
         {
             // if any of the updated client items are a MacAgentConfigurationContract, process all applicable policies
-            if (e.Updates.Values.Where(u => u.ResultType == ClientItemUpdateResultType.InsertedOrModified &&
+            if (e.Updates.Values.Where(u => (u.ResultType == ClientItemUpdateResultType.New || u.ResultType == ClientItemUpdateResultType.Updated) &&
                                             u.ClientItem.InnerContract is MacAgentConfigurationContract).Any())
             {
                 Logger.Info(@"Local Security Agent received notification that agent configuration has been updated.");

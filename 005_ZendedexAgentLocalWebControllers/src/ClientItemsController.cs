@@ -6,6 +6,7 @@ using System.Web;
 using Elderen.Data.Contracts.Agent.ClientItems;
 using Zendedex.Agent.Common.ClientItems;
 using Zendedex.Agent.Common.ServiceModel.Models;
+using ClientItemUpdateResult = Zendedex.Agent.Common.ServiceModel.Models.ClientItemUpdateResult;
 
 namespace Zendedex.Agent.LocalWeb.Controllers
 {

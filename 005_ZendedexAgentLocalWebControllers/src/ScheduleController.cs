@@ -7,7 +7,6 @@ using System.Dynamic;
 using System.Web;
 using Zendedex.Agent.Common;
 using Zendedex.Agent.Common.TaskScheduler;
-using Zendedex.Agent.Common.Utility;
 
 namespace Zendedex.Agent.LocalWeb.Controllers
 {

@@ -6,15 +6,15 @@ using Zendedex.Agent.FileInventory.DirectoryHashing;
 
 namespace Zendedex.Agent.FileInventory
 {
-    internal static partial class Utility
+    namespace Utility
     {
-        internal static class ApplicationBundle
+        public static class ApplicationBundle
         {
             /// <summary>
             /// A bundle is an existing directory ending in ".app" or ".xpc", matched
             /// case-sensitively, that contains Contents/Info.plist.
             /// </summary>
-            public static bool IsDirectoryApplicationBundle(string directory)
+            public static bool IsDirectoryApplicationBundle(this string directory)
             {
                 if (Directory.Exists(directory)
                     && (directory.TrimEnd(Path.DirectorySeparatorChar).EndsWith(".app", StringComparison.Ordinal)

@@ -6,7 +6,7 @@ using Elderen.Diagnostics;
 
 namespace Zendedex.Agent.FileInventory
 {
-    internal static partial class Utility
+    namespace Utility
     {
         /// <summary>
         /// Reads fixed-size values from a stream; each Try method returns false instead of throwing
@@ -21,7 +21,7 @@ namespace Zendedex.Agent.FileInventory
             /// </summary>
             private const int MaxWaitForRead = 1000;
 
-            public static bool TryGetNextUInt(FileStream fs, bool reverseBytes, out uint result)
+            public static bool TryGetNextUInt(this FileStream fs, bool reverseBytes, out uint result)
             {
                 result = 0U;
 
@@ -37,7 +37,7 @@ namespace Zendedex.Agent.FileInventory
                 return true;
             }
 
-            public static bool TryGetNextULong(FileStream fs, bool reverseBytes, out ulong result)
+            public static bool TryGetNextULong(this FileStream fs, bool reverseBytes, out ulong result)
             {
                 result = 0U;
 
@@ -51,9 +51,9 @@ namespace Zendedex.Agent.FileInventory
                 return true;
             }
 
-            public static bool TryGetAsciiString(FileStream fs, uint size, out string result) =>
+            public static bool TryGetAsciiString(this FileStream fs, uint size, out string result) =>
                 TryGetString(fs, System.Text.Encoding.ASCII, size, out result);
-            public static bool TryGetUtf8String(FileStream fs, uint size, out string result) =>
+            public static bool TryGetUtf8String(this FileStream fs, uint size, out string result) =>
                 TryGetString(fs, System.Text.Encoding.UTF8, size, out result);
 
             /// <summary>

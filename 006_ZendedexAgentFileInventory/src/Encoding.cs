@@ -2,7 +2,7 @@ using System.Text;
 
 namespace Zendedex.Agent.FileInventory
 {
-    internal static partial class Utility
+    namespace Utility
     {
         public static class Encoding
         {

@@ -5,7 +5,7 @@ using Zendedex.Agent.Common.Events;
 
 namespace Zendedex.Agent.FileInventory
 {
-    internal static partial class Utility
+    namespace Utility
     {
         /// <summary>
         /// Wraps event creation and sending so a transport failure is only logged and never reaches

@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Zendedex.Agent.FileInventory
 {
-    internal static partial class Utility
+    namespace Utility
     {
         public static class FileSystem
         {

@@ -4,7 +4,7 @@ using Zendedex.Agent.Common.Security.Cryptography;
 
 namespace Zendedex.Agent.FileInventory
 {
-    internal static partial class Utility
+    namespace Utility
     {
 
         public static class Hashing

@@ -4,7 +4,7 @@ using Elderen.Diagnostics;
 
 namespace Zendedex.Agent.FileInventory
 {
-    internal static partial class Utility
+    namespace Utility
     {
         internal static class Monitoring
         {

@@ -8,14 +8,14 @@ using Zendedex.Agent.Common.PropertyLists;
 
 namespace Zendedex.Agent.FileInventory
 {
-    internal static partial class Utility
+    namespace Utility
     {
         internal static class PropertyList
         {
             /// <summary>
             /// Reads Contents/Info.plist of a bundle; returns null for a blank or missing path.
             /// </summary>
-            public static Zendedex.Agent.Common.PropertyLists.PropertyList GetPropertyListForApplicationBundlePath(string applicationBundlePath)
+            public static Zendedex.Agent.Common.PropertyLists.PropertyList GetPropertyListForApplicationBundlePath(this string applicationBundlePath)
             {
                 if (string.IsNullOrWhiteSpace(applicationBundlePath))
                 {

@@ -1,6 +1,7 @@
 using Elderen.Data.Contracts.Agent.Constants;
 using Elderen.Diagnostics;
 using System;
+using System.Diagnostics;
 using Zendedex.Agent.Common;
 using Zendedex.Agent.Common.Events;
 

@@ -26,7 +26,7 @@ using Zendedex.Data.Contracts.Agent;
 namespace Zendedex.Agent
 {
     [Export(typeof(IAgentController))]
-    public sealed class AgentController : IAgentController, IHostedObject
+    public sealed partial class AgentController : IAgentController, IHostedObject
     {
         public event EventHandler<RegisteredEventArgs> Registered;
 
@@ -136,6 +136,7 @@ namespace Zendedex.Agent
         public void Start()
         {
             Logger.Info("Starting agent controller.");
+            Current = this;
 
             NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
 
@@ -442,6 +443,7 @@ namespace Zendedex.Agent
 
         public void Stop()
         {
+            Current = null;
             // Ask the worker to stop before the agents are shut down, so no new registration
             // starts mid-shutdown. The bounded Stop(5000) below waits up to 5 seconds for a run in
             // progress to finish.

@@ -111,8 +111,13 @@ namespace Zendedex.Agent.Bits
                 _logger.WriteInfo($"Stopping BITS client service at {DateTime.Now:F}.");
                 _readyWatcher.Dispose();
                 // The token cannot be reset, so a stopped service never uploads again in this
-                // process.
+                // process: the next Create (a hosted agent started again) makes a new one.
                 _cancellationTokenSource.Cancel();
+                lock (_singletonLockObject)
+                {
+                    if (_singleton == this)
+                        _singleton = null;
+                }
             }
         }
 

@@ -90,11 +90,17 @@ namespace Zendedex.Stubs.ManagementServer
             }
         }
 
-        /// <summary>credentials/&lt;credentialId&gt;.xml served as written (PasswordBase64Cms already encrypted to the agent's certificate).</summary>
+        /// <summary>
+        /// credentials/&lt;credentialId&gt;.xml served as written (PasswordBase64Cms already encrypted
+        /// to the agent's certificate), or with credentials/&lt;credentialId&gt;.password (clear text)
+        /// encrypted to it when the file has no PasswordBase64Cms.
+        /// </summary>
         public CredentialContract GetCredential(Guid credentialId, Guid agentId)
         {
             RequireAgent(agentId);
             CredentialContract credential = _data.ReadById<CredentialContract>("credentials", credentialId);
+            if (credential != null && string.IsNullOrEmpty(credential.PasswordBase64Cms))
+                credential.PasswordBase64Cms = LocalSecurityService.EncryptForAgent(_data, agentId, System.IO.Path.Combine("credentials", credentialId + ".password"));
             ManagementData.Log("GetCredential: agent {0}, credential {1}: {2}.", agentId, credentialId, credential == null ? "none" : credential.UserName);
             return credential;
         }

@@ -1,5 +1,5 @@
 // Stand-in for the management server, for local runs and tests: not the real server, only the
-// SOAP endpoints the agent calls, answered from a data folder.
+// SOAP endpoints and the BITS upload endpoint the agent calls, answered from a data folder.
 using System;
 using System.IO;
 using System.Linq;
@@ -57,6 +57,8 @@ namespace Zendedex.Stubs.ManagementServer
 
             var data = new ManagementData(dataDirectory);
             X509Certificate2 serverCertificate = data.ServerCertificate;
+            // For clients that check the server certificate against a trust file (SSL_CERT_FILE).
+            File.WriteAllText(Path.Combine(data.Directory, "server.pem"), serverCertificate.ExportCertificatePem() + "\n");
 
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = Array.Empty<string>() });
             builder.Logging.ClearProviders();
@@ -69,8 +71,9 @@ namespace Zendedex.Stubs.ManagementServer
                 kestrel.Listen(address, uri.Port, listen => listen.UseHttps(new HttpsConnectionAdapterOptions
                 {
                     ServerCertificate = serverCertificate,
-                    // Mutual TLS: the agent's self-signed certificate is its client certificate.
-                    ClientCertificateMode = ClientCertificateMode.RequireCertificate,
+                    // The agent's self-signed certificate is its client certificate; the standalone
+                    // BITS uploader sends none.
+                    ClientCertificateMode = ClientCertificateMode.AllowCertificate,
                     ClientCertificateValidation = (certificate, chain, errors) => true,
                     CheckCertificateRevocation = false
                 }));
@@ -81,12 +84,15 @@ namespace Zendedex.Stubs.ManagementServer
             builder.Services.AddSoapCore();
             builder.Services.AddSingleton<AgentRegistrationService>();
             builder.Services.AddSingleton<ClientItemsService>();
+            builder.Services.AddSingleton<LocalSecurityService>();
 
             WebApplication app = builder.Build();
             string prefix = uri.AbsolutePath.TrimEnd('/');
             IApplicationBuilder pipeline = app;
             pipeline.UseSoapEndpoint<AgentRegistrationService>(o => Configure(o, prefix + "/Agent/AgentRegistration4.svc"));
             pipeline.UseSoapEndpoint<ClientItemsService>(o => Configure(o, prefix + "/Agent/ClientItems2.svc"));
+            pipeline.UseSoapEndpoint<LocalSecurityService>(o => Configure(o, prefix + "/Agent/LocalSecurity2.svc"));
+            BitsUploads.Map(app, prefix + "/Agent/Uploads/{name}", data);
 
             app.StartAsync().GetAwaiter().GetResult();
             return app;

@@ -8,6 +8,8 @@ for tool in "$bin"/*; do
   case "$name" in
     system_profiler) target=/usr/sbin/$name ;;
     dscl) target=/usr/bin/$name ;;
+    # Only where this machine has no sudo of its own.
+    sudo) [ -e /usr/bin/sudo ] && continue; target=/usr/local/bin/$name ;;
     *) target=/usr/local/bin/$name ;;
   esac
   ln -sf "$tool" "$target"

@@ -1,4 +1,5 @@
 using Elderen.Agent;
+using ApplicablePolicy = Zendedex.Agent.Common.Agents.ApplicablePolicy;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -149,7 +150,7 @@ namespace Zendedex.Agent.DirectoryServices.Automation
         /// </summary>
         sealed class LocalAgentController : IAgentController
         {
-            private readonly Elderen.Agent.Services.ILocalControl _local;
+            private readonly Zendedex.Agent.Common.Agents.ILocalControl _local;
             private readonly Zendedex.Serialization.IDataContractSerializer _serializer;
             private readonly Zendedex.Logging.IApplicationLog _log;
 
@@ -165,7 +166,7 @@ namespace Zendedex.Agent.DirectoryServices.Automation
                         // getter is called.
                         return Deserialize().ToImmutableList();
                     }
-                    catch (System.Runtime.Remoting.RemotingException rex)
+                    catch (Exception rex)
                     {
                         _log.Exception(rex, "Remoting exception getting applicable policies, the Zendedex Agent service is likely not running.");
                         // Logged with a hint that the agent service may be down, then rethrown so

@@ -12,7 +12,7 @@ namespace Zendedex.Agent.DirectoryServices.Core
     /// Provides a task scheduler that ensures a maximum concurrency level while 
     /// running on dedicated background worker threads.
     /// </summary>
-    public sealed class CustomTaskScheduler : TaskScheduler, IDisposable
+    public sealed class CustomTaskScheduler : System.Threading.Tasks.TaskScheduler, IDisposable
     {
         /// <summary>The list of tasks to be executed.</summary>
         private readonly ConcurrentDictionary<Guid, Task> _queueLookup = new ConcurrentDictionary<Guid, Task>();

@@ -155,7 +155,7 @@ namespace Zendedex.Agent.DirectoryServices.Importers
                       {
                           var assocdn = adn;
                           Task<IDirectoryEntry> task = maketask(assocdn);
-                          return (assocdn, () => task.Result);
+                          return (assocdn, (Func<IDirectoryEntry>)(() => task.Result));
                       }), context.LookAheadSettings.MaxMemberLookAhead, context.Cancel);
                 else
                     enumerable = assocDistinguishedNames

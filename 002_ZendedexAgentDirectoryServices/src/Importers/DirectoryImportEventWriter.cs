@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Xml.Linq;
-using Elderen.Agent.Eventing;
+using Zendedex.Agent.Common.Events;
 using Elderen.Utils;
 using Zendedex.Data.Contracts.Agent.DirectoryServices;
 using Zendedex.DirectoryServices.Clients;

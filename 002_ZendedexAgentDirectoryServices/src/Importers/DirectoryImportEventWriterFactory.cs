@@ -1,6 +1,6 @@
 using System;
 using System.ComponentModel.Composition;
-using Elderen.Agent.Eventing;
+using Zendedex.Agent.Common.Events;
 using Zendedex.Logging;
 
 namespace Zendedex.Agent.DirectoryServices.Importers

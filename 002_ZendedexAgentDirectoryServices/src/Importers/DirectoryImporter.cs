@@ -116,7 +116,7 @@ namespace Zendedex.Agent.DirectoryServices.Importers
 
             public ImporterLookAheadSettings LookAheadSettings { get; set; }
 
-            public TaskScheduler TaskScheduler { get; set; }
+            public System.Threading.Tasks.TaskScheduler TaskScheduler { get; set; }
 
             public Task<T> StartTask<T>(Func<T> taskFunc)
             {
@@ -183,7 +183,7 @@ namespace Zendedex.Agent.DirectoryServices.Importers
                         });
                         // Up to MaxRootLookAhead search results have their entries loaded ahead;
                         // del.Result blocks until that entry is ready.
-                        return (path, scn, () => del.Result);
+                        return (path, scn, (Func<IDirectoryEntry>)(() => del.Result));
                     }), ictx.LookAheadSettings.MaxRootLookAhead, ictx.Cancel);
             else
                 enumerable = searcher.FindAll()

@@ -1,5 +1,5 @@
 using System;
-using Elderen.Agent.Eventing;
+using Zendedex.Agent.Common.Events;
 
 namespace Zendedex.Agent.DirectoryServices.Importers
 {

@@ -18,7 +18,7 @@ namespace Zendedex.Agent.DirectoryServices.Importers
         int? EnsureRelatedEntry(IDirectoryEntry entry);
         CancellationToken Cancel { get; }
         ImporterLookAheadSettings LookAheadSettings { get; }
-        TaskScheduler TaskScheduler { get; }
+        System.Threading.Tasks.TaskScheduler TaskScheduler { get; }
         /// <summary>
         /// Starts work on this context's task scheduler.
         /// </summary>

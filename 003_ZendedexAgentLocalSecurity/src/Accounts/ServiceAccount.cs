@@ -9,7 +9,6 @@ using Elderen.Security.Cryptography;
 using Common;
 using Common.ClientItems;
 using Common.Runtime;
-using Zendedex.Extensions;
 using Unity;
 using RSA = Elderen.Security.Cryptography.RSA;
 

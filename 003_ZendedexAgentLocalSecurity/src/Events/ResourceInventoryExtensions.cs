@@ -2,7 +2,6 @@ using System;
 using System.Xml.Linq;
 using Elderen.Data.Contracts.Agent.Constants;
 using Zendedex.Agent.Common.Events;
-using Zendedex.Agent.Common.Extensions;
 using Zendedex.Agent.LocalSecurity.Accounts;
 
 namespace Zendedex.Agent.LocalSecurity.Events

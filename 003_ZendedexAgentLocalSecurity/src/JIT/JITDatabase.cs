@@ -54,10 +54,10 @@ namespace Zendedex.Agent.LocalSecurity.JIT
         /// </summary>
         public bool ManagedPidExists(string group, string user)
         {
-            // The string comparisons use StringComparison, which EF Core may not translate to SQL
-            // and may evaluate on the client. The User navigation isn't explicitly included here.
-            return ManagedPids.Where(mp => mp.User.Name.Equals(user, StringComparison.CurrentCultureIgnoreCase) &&
-                                                            mp.ManagedGroup.Equals(group, StringComparison.CurrentCultureIgnoreCase)).Count() > 0;
+            // Both names are compared case-insensitively (lower() in SQL). The User navigation
+            // isn't explicitly included here; the join is made in SQL.
+            return ManagedPids.Where(mp => mp.User.Name.ToLower() == user.ToLower() &&
+                                                            mp.ManagedGroup.ToLower() == group.ToLower()).Count() > 0;
         }
         #endregion
 

@@ -87,7 +87,7 @@ namespace Zendedex.Agent.LocalSecurity.Mac
                 return GetUserAccounts(cancellationToken).FirstOrDefault(u => u.RelativeId == rid);
             }
             var name = _scriptRunner.FetchUserNameById(cancellationToken, uid.Value);
-            return GetLocalUserAccount(cancellationToken, name);
+            return GetLocalUserAccount(cancellationToken, name.Trim());
         }
 
         public ILocalGroupAccount GetLocalGroupAccount(CancellationToken cancellationToken, string accountName)

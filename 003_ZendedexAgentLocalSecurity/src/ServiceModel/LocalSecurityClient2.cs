@@ -39,18 +39,18 @@ namespace Zendedex.Agent.LocalSecurity.ServiceModel
                                                         X509CertificateValidator serverCertValidator,
                                                         long maxReceivedMessageSize)
         {
-            // Transport security carries the channel over HTTPS while the message layer signs with
-            // the client certificate, so the base URI is expected to be https.
-            var binding = new WSHttpBinding(SecurityMode.TransportWithMessageCredential)
+            // Transport security carries the channel over HTTPS, so the base URI is expected to be
+            // https.
+            var binding = new WSHttpBinding(SecurityMode.Transport)
             {
                 Name = "AR_LSHttpBinding",
                 AllowCookies = false,
                 MaxReceivedMessageSize = maxReceivedMessageSize
             };
-            // The agent proves its identity with the message-level certificate, which is why the
-            // transport layer asks for no client credential.
             binding.Security.Message.ClientCredentialType = MessageCredentialType.Certificate;
-            binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
+            // Message security is not available on .NET, so the agent certificate is the TLS
+            // client certificate; the message settings are kept but not used by Transport mode.
+            binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
             // With no security context each call is authenticated on its own, so no session token
             // has to outlive a call or be renewed.
             binding.Security.Message.EstablishSecurityContext = false;

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Xml.Linq;
 using Elderen;
 using Elderen.Data.Contracts.Agent;
+using Constants = Elderen.Data.Contracts.Agent.Constants;
 using Elderen.Data.Contracts.Agent.ResourceDiscovery;
 using Elderen.Diagnostics;
 using Elderen.Parameters;

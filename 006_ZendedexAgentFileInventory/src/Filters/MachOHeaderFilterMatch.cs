@@ -8,6 +8,7 @@ using System.IO;
 using Zendedex.Agent.Common.Runtime;
 using Zendedex.Agent.FileInventory.MachO;
 using Unity;
+using Unity.Resolution;
 
 namespace Zendedex.Agent.FileInventory.Filters
 {

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Elderen.Diagnostics;
-using Zendedex.Agent.Common.Utility;
+using Zendedex.Agent.FileInventory.Utility;
 
 namespace Zendedex.Agent.FileInventory.MachO
 {

@@ -1,5 +1,5 @@
 using System.IO;
-using Zendedex.Agent.Common.Utility;
+using Zendedex.Agent.FileInventory.Utility;
 
 namespace Zendedex.Agent.FileInventory.MachO
 {

@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using Elderen.Diagnostics;
-using Zendedex.Agent.Common.Utility;
+using Zendedex.Agent.FileInventory.Utility;
 
 namespace Zendedex.Agent.FileInventory.MachO
 {
@@ -105,9 +105,9 @@ namespace Zendedex.Agent.FileInventory.MachO
                 if (!fs.TryGetNextUInt(reverseBytes, out var noCmds)) return null;
                 if (!fs.TryGetNextUInt(reverseBytes, out var sizeOfCmds)) return null;
                 if (!fs.TryGetNextUInt(reverseBytes, out var flags)) return null;
-                // The reserved field is read for 32-bit headers too, so for them the stream ends
-                // four bytes past the header.
-                if (!fs.TryGetNextUInt(reverseBytes, out var reserved)) return null;
+                // Only 64-bit headers have the reserved field; load commands follow right after.
+                uint reserved = 0;
+                if ((magic == HeaderMagic64Bit || magic == HeaderCigam64Bit) && !fs.TryGetNextUInt(reverseBytes, out reserved)) return null;
 
                 return new MachHeader
                 {

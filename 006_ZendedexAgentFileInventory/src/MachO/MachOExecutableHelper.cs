@@ -4,7 +4,7 @@ using Elderen.Diagnostics;
 using Zendedex.Agent.Common;
 using Zendedex.Agent.Common.PropertyLists;
 using Zendedex.Agent.Common.Runtime;
-using Zendedex.Agent.Common.Utility;
+using static Zendedex.Agent.FileInventory.Utility.Deserialization;
 
 namespace Zendedex.Agent.FileInventory.MachO
 {
@@ -102,6 +102,7 @@ namespace Zendedex.Agent.FileInventory.MachO
                         {
                             // Only this blob type is kept; other blobs are skipped, and a later
                             // matching blob would replace an earlier one.
+                            case 0xFADE0B01: // CMS signature blob (blob wrapper) of an embedded signature
                             case 0xFADE0CC1: // Magic signature blob
                                 if (!fs.TryGetNextUInt(true, out var length))
                                 {
@@ -110,9 +111,8 @@ namespace Zendedex.Agent.FileInventory.MachO
                                     return null;
                                 }
 
-                                // The read length must fit an int and the remaining file; the
-                                // value read already includes the eight-byte blob header, so this
-                                // only bounds the read.
+                                // The length includes the eight-byte blob header already read.
+                                length -= 8;
                                 if (length > int.MaxValue || length > fs.Length - fs.Position)
                                 {
                                     Logger.Warning(

@@ -6,7 +6,7 @@ using Zendedex.Agent.Common.Runtime;
 using Zendedex.Agent.FileInventory.Events;
 using Zendedex.Agent.FileInventory.MachO;
 using Unity;
-using Utility = Zendedex.Agent.Common.Utility;
+using Utility = Zendedex.Agent.FileInventory.Utility;
 
 namespace Zendedex.Agent.FileInventory.ResourceDiscovery
 {

@@ -103,7 +103,7 @@ namespace Zendedex.Agent.FileInventory.ResourceDiscovery
                     {
                         var fileDirectory = _fileHashDatabase.GetDirectoryById(fileItem.FileDirectoryId);
                         var fullFilePath = Path.Combine(fileDirectory.Path, fileItem.Name);
-                        var isAppBundle = Common.Utility.ApplicationBundle.IsDirectoryApplicationBundle(fullFilePath);
+                        var isAppBundle = Utility.ApplicationBundle.IsDirectoryApplicationBundle(fullFilePath);
 
                         // App bundles are directories, so existence is checked against the
                         // matching file system type; a path that is gone is removed from the
@@ -116,14 +116,14 @@ namespace Zendedex.Agent.FileInventory.ResourceDiscovery
                         }
                         
                         // Check if need to update hash
-                        var lastMod = (isAppBundle) ? Common.Utility.ApplicationBundle.GetLastWriteTime(fullFilePath) : File.GetLastWriteTime(fullFilePath);
+                        var lastMod = (isAppBundle) ? Utility.ApplicationBundle.GetLastWriteTime(fullFilePath) : File.GetLastWriteTime(fullFilePath);
                         // A file changed since it was hashed is rehashed and saved but not
                         // reported this run, because its cached hash may no longer match the
                         // requested one.
                         if (fileItem.LastModified < lastMod)
                         {
                             Logger.Info($"File {fileItem.Name} is out of date, re-calculating hashes for resource discovery");
-                            Common.Utility.Hashing.GenerateHashes(fullFilePath, isAppBundle, fileItem, _hashAlgorithmProvider);
+                            Utility.Hashing.GenerateHashes(fullFilePath, isAppBundle, fileItem, _hashAlgorithmProvider);
                             _fileHashDatabase.UpdateFileItem(fileItem);
                             continue;
                         }

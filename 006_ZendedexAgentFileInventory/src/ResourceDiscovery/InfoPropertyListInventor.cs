@@ -51,7 +51,7 @@ namespace Zendedex.Agent.FileInventory.ResourceDiscovery
             // ReSharper disable once UseNameofExpression
             if (fileResource == null) throw new ArgumentNullException("fileResource");
 
-            var isAppBundle = Common.Utility.ApplicationBundle.IsDirectoryApplicationBundle(filePath);
+            var isAppBundle = Utility.ApplicationBundle.IsDirectoryApplicationBundle(filePath);
 
             // Check for when file is not an app bundle (directory) or regular file (only supported file types for detections)
             var fileInUse = (isAppBundle) ? Directory.Exists(filePath) : File.Exists(filePath);
@@ -106,7 +106,7 @@ namespace Zendedex.Agent.FileInventory.ResourceDiscovery
                 // Didn't find directory
                 if (pos <= 4) return null;
 
-                return Common.Utility.PropertyList.GetPropertyListForApplicationBundlePath(filePath.Substring(0, pos));
+                return Utility.PropertyList.GetPropertyListForApplicationBundlePath(filePath.Substring(0, pos));
             }
             catch (Exception ex)
             {

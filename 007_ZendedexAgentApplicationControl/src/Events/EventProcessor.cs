@@ -68,9 +68,9 @@ namespace Zendedex.Agent.ApplicationControl.Events
                     // column is left out.
                     if (userRef != 0)
                         row.AddResourceRef("c4", userRef);
-                    // Builds from the DateTime's Kind; a Utc value gives a +00:00 offset in the
-                    // round-trip "o" string.
-                    var appliedDate = new DateTimeOffset(action.ActionsAppliedUTC);
+                    // The stored time is UTC but is read back with no Kind; marked Utc, the
+                    // round-trip "o" string gets a +00:00 offset.
+                    var appliedDate = new DateTimeOffset(DateTime.SpecifyKind(action.ActionsAppliedUTC, DateTimeKind.Utc));
                     row.Element.SetAttributeValue("c1", action.PolicyIdStr);
                     row.Element.SetAttributeValue("c3", appliedDate.ToString("o"));
                     // Text values go in CDATA child elements so paths and command lines need no
@@ -135,7 +135,7 @@ namespace Zendedex.Agent.ApplicationControl.Events
                     row.AddResourceRef("c2", fileRef);
                     if (userRef != 0)
                         row.AddResourceRef("c3", userRef);
-                    var appliedDate = new DateTimeOffset(justification.ActionsAppliedUTC);
+                    var appliedDate = new DateTimeOffset(DateTime.SpecifyKind(justification.ActionsAppliedUTC, DateTimeKind.Utc));
                     var reason = justification.Justification;
                     row.Element.SetAttributeValue("c1", justification.PolicyIdStr);
                     row.Element.SetAttributeValue("c4", appliedDate.ToString("o"));

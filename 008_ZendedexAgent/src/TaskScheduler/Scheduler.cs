@@ -60,7 +60,8 @@ namespace Zendedex.Agent.TaskScheduler
             TimeSpan timeDiff = when - DateTime.Now;
             if (timeDiff < TimeSpan.Zero)
             {
-                timeDiff = DateTime.Now.TimeOfDay;
+                // A run that fell due while nothing was scheduled (e.g. the service was off) runs at once.
+                timeDiff = TimeSpan.Zero;
             }
             DateTime nextRun = DateTime.MinValue;
             if (period.TotalMilliseconds > 0)

@@ -31,6 +31,10 @@ namespace Zendedex.Agent.TaskScheduler
         /// survive a service restart.
         /// </summary>
         private static readonly string ScheduleRunsPList = Path.Combine(AgentEnvironment.InstallPath.FullName, "schedules.plist");
+        /// <summary>
+        /// Runs and updates of several jobs read and rewrite that one file from different threads.
+        /// </summary>
+        private static readonly object ScheduleRunsLock = new object();
 	    private CancellationTokenSource _tokenSource = new CancellationTokenSource();
         /// <summary>
         /// Keyed by a fresh id per run rather than by item id, so two runs of the same job can be
@@ -44,6 +48,7 @@ namespace Zendedex.Agent.TaskScheduler
         /// </summary>
         public void UpdateSchedules(RemoteScheduledClientCommandContract contract)
         {
+            lock (ScheduleRunsLock)
             using (var plist = PropertyList.Open(ScheduleRunsPList, true))
             {
                 // A missing key comes back as MinValue, which is then treated as "never run".
@@ -253,6 +258,7 @@ namespace Zendedex.Agent.TaskScheduler
         public void RecordRun(RemoteScheduledClientCommandContract contract, DateTimeOffset runTime)
         {
             // Opened and saved per write, so each stamp reaches disk on its own.
+            lock (ScheduleRunsLock)
             using (var plist = PropertyList.Open(ScheduleRunsPList, true))
             {
                 plist.Set(contract.ItemId.ToString(), runTime);
@@ -268,6 +274,7 @@ namespace Zendedex.Agent.TaskScheduler
             ResetSchedules(contract);
 
             // let the plist file know this task is done for keeps
+            lock (ScheduleRunsLock)
             using (var plist = PropertyList.Open(ScheduleRunsPList, true))
             {
                 // Clearing the key means a later re-add counts as never run and gets the

@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using Elderen.Data.Contracts.Agent;
+using Elderen.Data.Contracts.Agent.ResourceDiscovery;
+
 namespace Zendedex.Agent.Common.Agents
 {
     /// <summary>What the local web API asks of the running agent.</summary>
@@ -6,5 +11,18 @@ namespace Zendedex.Agent.Common.Agents
         bool IsRegistered();
 
         string GetRegistrationUrl();
+
+        void Register();
+
+        bool CheckEvents();
+
+        IEnumerable<ApplicablePolicy> GetApplicablePolicies();
+
+        IEnumerable<DiscoverableResources> GetDiscoverableResources();
+
+        Guid? ResolveResource(Guid resourceTypeId, Guid resourceTypeKeyId, string[] keyValues, bool matchDerivedTypes,
+            bool createResource, string newResourceName, string newResourceDescription);
+
+        IEnumerable<TaskExecutionInstanceStatus> GetTaskInstances();
     }
 }

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zendedex.Agent.Common.ClientItems;
-using Zendedex.Agent.Common.Extensions;
 using Zendedex.Agent.Common.Runtime;
 using ClientItemUpdateResultModel = Zendedex.Agent.Common.ServiceModel.Models.ClientItemUpdateResult;
 

@@ -45,7 +45,7 @@ namespace Zendedex.DirectoryServices.Clients
 				// Only a byte[] first value gives a SID; anything else returns null.
 				if (isFound && propValue != null && propValue.Count > 0) 
 				{
-					if (propValue[0] is byte[] bytes)
+					if (propValue[0] is byte[] bytes && OperatingSystem.IsWindows()) // SecurityIdentifier is Windows-only
 					{
 						return new SecurityIdentifier(bytes, 0);
 					}

@@ -14,7 +14,7 @@ namespace Zendedex.DirectoryServices.Converters
 		public override (bool IsConverted, object Value) TryConvert(object value)
 		{
 			(bool, SecurityIdentifier) converted = value is byte[] bytes
-				? (true, new SecurityIdentifier(bytes, 0))
+				? (true, OperatingSystem.IsWindows() ? new SecurityIdentifier(bytes, 0) : null) // SecurityIdentifier is Windows-only
 				: (false, null);
 
 			return (converted.Item1, converted.Item2);

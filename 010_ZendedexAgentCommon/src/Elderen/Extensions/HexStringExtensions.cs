@@ -16,5 +16,11 @@ namespace Elderen.Extensions
             }
             return Convert.FromHexString(hex);
         }
+
+        /// <summary>Upper-case hex of the bytes, e.g. "2C0A".</summary>
+        public static string ToHex(this byte[] bytes)
+        {
+            return Convert.ToHexString(bytes);
+        }
     }
 }

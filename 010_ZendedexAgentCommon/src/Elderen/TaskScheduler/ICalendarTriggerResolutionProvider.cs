@@ -9,7 +9,8 @@ namespace Elderen.TaskScheduler
     {
         /// <summary>
         /// The first run after lastRun (or at/after StartBoundary when it never ran), computed in
-        /// the given time zone; null when there is none before EndBoundary.
+        /// the given time zone; null when there is none before EndBoundary. It may lie in the past
+        /// (a missed run), which the agent then runs at once.
         /// </summary>
         DateTimeOffset? ResolveNext(T trigger, DateTimeOffset? lastRun, TimeZoneInfo tz);
     }

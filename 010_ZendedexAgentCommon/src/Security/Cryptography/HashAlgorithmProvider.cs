@@ -73,15 +73,26 @@ namespace Zendedex.Agent.Common.Security.Cryptography
         {
             var allHashesForFile = new Dictionary<Guid, string>();
 
-            var allConfiguredAlgorithms = GetAllAlgorithmsForPurpose(HashAlgorithmPurposes.InventoryHash);
-            foreach (var algorithm in allConfiguredAlgorithms)
+            var allConfiguredAlgorithms = GetAllAlgorithmsForPurpose(HashAlgorithmPurposes.InventoryHash).ToList();
+            //DONT DISPOSE, FACTORY TAKES CARE OF THAT
+            var instances = allConfiguredAlgorithms.Select(algorithm => algorithm.CreateFunc()).ToList();
+            // Clears what a run that failed part way left in the (per-thread, reused) instances.
+            instances.ForEach(instance => instance.Initialize());
+
+            // The stream is read once and fed to every algorithm, so each one hashes all of it
+            // (the stream may not be seekable).
+            var buffer = new byte[81920];
+            int read;
+            while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
             {
-                //DONT DISPOSE, FACTORY TAKES CARE OF THAT
-                var instance = algorithm.CreateFunc();
+                foreach (var instance in instances)
+                    instance.TransformBlock(buffer, 0, read, null, 0);
+            }
 
-                var hashBytes = instance.ComputeHash(stream);
-
-                allHashesForFile.Add(algorithm.Id, Convert.ToBase64String(hashBytes));
+            for (int i = 0; i < instances.Count; i++)
+            {
+                instances[i].TransformFinalBlock(Array.Empty<byte>(), 0, 0);
+                allHashesForFile.Add(allConfiguredAlgorithms[i].Id, Convert.ToBase64String(instances[i].Hash));
             }
 
             return allHashesForFile;

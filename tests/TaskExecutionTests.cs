@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Elderen.Data.Contracts.Agent;
+using Elderen.Data.Contracts.Agent.ClientItems;
+using Elderen.Parameters;
+using Xunit;
+using Zendedex.Agent.Common.ClientItems;
+using Zendedex.Agent.Common.Commands;
+using Zendedex.Stubs.ManagementServer;
+
+namespace Zendedex.Agent.Tests
+{
+    public class TaskExecutionTests
+    {
+        [Fact]
+        public void PendingTasksRunAndAreReportedScheduledThenCompletedOrCanceledWithTheError()
+        {
+            using var host = new AgentTestHost();
+            var known = AddTask(host, ScheduleTests.RemoveSuccessfulUploadsId);
+            var unknownCommandId = Guid.NewGuid();
+            var unknown = AddTask(host, unknownCommandId);
+            host.StartService();
+
+            Assert.True(AgentTestHost.WaitFor(() => States(host, known).Count == 2 && States(host, unknown).Count == 2, 60), host.Output.ToString());
+            Assert.Equal(new[] { RemoteTaskInstanceState.Scheduled, RemoteTaskInstanceState.Completed }, States(host, known).Select(s => s.InstanceState));
+            Assert.Equal(new[] { RemoteTaskInstanceState.Scheduled, RemoteTaskInstanceState.Canceled }, States(host, unknown).Select(s => s.InstanceState));
+            Assert.Contains($"The client command {unknownCommandId} is not known.", States(host, unknown)[1].ExceptionMessage);
+            Assert.Null(States(host, known)[1].ExceptionMessage);
+            Assert.Contains($"Running client command \"Remove-SuccessfulBitsUploads\" ({ScheduleTests.RemoveSuccessfulUploadsId})", host.Output.ToString());
+            Assert.Contains($"The client command {unknownCommandId} is not known.", host.Output.ToString());
+        }
+
+        [Fact]
+        public void CommandRunnerFindsTheInstalledCommandByVerbAndNounAndRefusesUnknownIds()
+        {
+            using var host = new AgentTestHost(withServer: false);
+            var echo = Guid.NewGuid();
+            var unnamed = Guid.NewGuid();
+            var policy = Guid.NewGuid();
+            var items = new Dictionary<Guid, IClientItemContract>
+            {
+                [echo] = new ClientCommandContract { ItemId = echo, VerbName = "get", NounName = "RUNNERTESTECHO" },
+                [unnamed] = new ClientCommandContract { ItemId = unnamed, VerbName = "Get", NounName = "NoSuchCommand" },
+                [policy] = new RemoteScheduledClientCommandContract { ItemId = policy, Name = "not a command" }
+            };
+            var runner = new InstalledClientCommandRunner(FakeItemManager.Create(items));
+
+            var output = runner.Run(echo, new ParameterValueCollection { new ParameterValue("Text", "hello") }, CancellationToken.None);
+            Assert.True(output.TryGetParameterValue("Echo", out string text));
+            Assert.Equal("hello", text);
+
+            Assert.Contains("is not known", Assert.Throws<InvalidOperationException>(() => runner.Run(Guid.NewGuid(), null, CancellationToken.None)).Message);
+            Assert.Contains("\"Get-NoSuchCommand\"", Assert.Throws<InvalidOperationException>(() => runner.Run(unnamed, null, CancellationToken.None)).Message);
+            Assert.Contains("is not a client command", Assert.Throws<InvalidOperationException>(() => runner.Run(policy, null, CancellationToken.None)).Message);
+        }
+
+        private static PendingTaskExecutionInstance AddTask(AgentTestHost host, Guid commandId)
+        {
+            var task = new PendingTaskExecutionInstance { InstanceId = Guid.NewGuid(), CommandId = commandId, Input = new ParameterValueCollection() };
+            ManagementData.WriteFile(Path.Combine(host.ServerData.FullName, "tasks", task.InstanceId + ".xml"), task);
+            return task;
+        }
+
+        private static List<TaskExecutionInstanceStatus> States(AgentTestHost host, PendingTaskExecutionInstance task)
+        {
+            var path = Path.Combine(host.ServerData.FullName, "task-status", host.State.Id.ToString(), task.InstanceId + ".xml");
+            try
+            {
+                return ManagementData.ReadFile<List<TaskStatusEntry>>(path).Select(e => e.Status).ToList();
+            }
+            catch (Exception)
+            {
+                // Not there yet, or being written by the stand-in right now.
+                return new List<TaskExecutionInstanceStatus>();
+            }
+        }
+    }
+
+    /// <summary>An installed client command for the runner test: returns its Text input as Echo.</summary>
+    [ClientCommand("Get", "RunnerTestEcho")]
+    public sealed class RunnerTestEchoCommand : IClientCommand
+    {
+        public ParameterValueCollection Run(ParameterValueCollection inputParameters, CancellationToken cancellationToken)
+        {
+            inputParameters.TryGetParameterValue("Text", out string text);
+            return new ParameterValueCollection { new ParameterValue("Echo", text) };
+        }
+    }
+
+    /// <summary>An item manager that only answers GetItem from a fixed set of contracts.</summary>
+    public class FakeItemManager : DispatchProxy
+    {
+        private Dictionary<Guid, IClientItemContract> _items;
+
+        public static IClientItemManager Create(Dictionary<Guid, IClientItemContract> items)
+        {
+            var manager = DispatchProxy.Create<IClientItemManager, FakeItemManager>();
+            ((FakeItemManager)(object)manager)._items = items;
+            return manager;
+        }
+
+        protected override object Invoke(MethodInfo targetMethod, object[] args)
+        {
+            if (targetMethod.Name != nameof(IClientItemManager.GetItem))
+                throw new NotSupportedException(targetMethod.Name);
+            if (!_items.TryGetValue((Guid)args[0], out var contract))
+                return null;
+            var xml = new StringWriter();
+            using (var writer = System.Xml.XmlWriter.Create(xml))
+                new System.Runtime.Serialization.DataContractSerializer(contract.GetType()).WriteObject(writer, contract);
+            return new ClientItem(contract.ItemId, Guid.Empty, Guid.Empty, Guid.Empty, xml.ToString(), null);
+        }
+    }
+}
