@@ -1,6 +1,7 @@
 using Elderen;
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using Zendedex.Agent.Common.Runtime;
 using Zendedex.Agent.Common.Service;
@@ -52,6 +53,10 @@ namespace Zendedex.Agent.Service
                                     // unloadingEnded is set.
                                     unloadingEnded.Wait();
                                 };
+
+                                // SIGTERM (what launchd stops a daemon with) raises no Unloading on this
+                                // runtime, so it is handled here like Ctrl+C.
+                                using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; unloadingStarted.Set(); });
 
                                 agentService.Start();
 
