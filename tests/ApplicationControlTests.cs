@@ -47,12 +47,16 @@ CREATE TABLE AcFiles(FilePath char(1024) NOT NULL PRIMARY KEY, Bundle int NOT NU
             string events = Path.Combine(host.Configuration.FullName, "Events", "ACEvents11.db");
             Directory.CreateDirectory(Path.GetDirectoryName(events));
             Sql(events, Schema);
-            Sql(events, "INSERT INTO AcAction(FilePath, UserSid, PolicyId, ActionsAppliedUTC, CommandLine) VALUES($p, 'S-1-5-21-1-2-3-501', $id, '2024-05-01 12:00:00', 'tool --run');" +
+            // A local user of the macOS stand-ins' store, resolved back to its name by the agent.
+            using var getsid = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+                Path.Combine(AgentTestHost.RepositoryRoot, "stubs", "macos", "bin", "dsmemberutil"), "getsid -U daemon") { RedirectStandardOutput = true });
+            var userSid = getsid.StandardOutput.ReadToEnd().Trim();
+            Sql(events, "INSERT INTO AcAction(FilePath, UserSid, PolicyId, ActionsAppliedUTC, CommandLine) VALUES($p, $sid, $id, '2024-05-01 12:00:00', 'tool --run');" +
                 "INSERT INTO AcActionFileHash(AcActionId, AlgorithmId, HashBase64) VALUES(last_insert_rowid(), $alg, 'AAEC');" +
-                "INSERT INTO AcJustification(FilePath, UserSid, PolicyId, Justification, ActionsAppliedUTC) VALUES($p, 'S-1-5-21-1-2-3-501', $id, 'needed for work', '2024-05-02 08:30:00');" +
+                "INSERT INTO AcJustification(FilePath, UserSid, PolicyId, Justification, ActionsAppliedUTC) VALUES($p, $sid, $id, 'needed for work', '2024-05-02 08:30:00');" +
                 "INSERT INTO AcJustificationFileHash(AcJustificationId, AlgorithmId, HashBase64) VALUES(last_insert_rowid(), $alg, 'AAEC');" +
                 "INSERT INTO AcFiles(FilePath, Bundle, Processed) VALUES($seen, 0, 0);",
-                ("$p", tool), ("$id", policy.ItemId.ToString("B")), ("$alg", Sha1.ToString()), ("$seen", seen));
+                ("$p", tool), ("$id", policy.ItemId.ToString("B")), ("$alg", Sha1.ToString()), ("$seen", seen), ("$sid", userSid));
 
             host.StartService();
 
@@ -78,6 +82,7 @@ CREATE TABLE AcFiles(FilePath char(1024) NOT NULL PRIMARY KEY, Bundle int NOT NU
             Assert.Contains("<c8><![CDATA[tool --run]]></c8>", evt);
             Assert.Contains($"<c6><![CDATA[{tool}]]></c6>", evt);
             Assert.Contains("Hash=\"AAEC\"", evt);
+            Assert.Contains($"{Environment.MachineName}\\daemon", evt);
             Assert.True(AgentTestHost.WaitFor(() => Count(events, "AcAction") == 0 && Count(events, "AcJustification") == 0), host.Output.ToString());
             Assert.Equal(0, Count(events, "AcActionFileHash"));
             Assert.Equal(1L, Scalar(events, "SELECT Processed FROM AcFiles"));
