@@ -16,6 +16,7 @@ namespace Zendedex.Agent.Common
         private const string StateName = "agentstate";
         private readonly ILocalConfigurationManager _configuration;
         private readonly object _sync = new object();
+        private Guid? _id;
 
         public LocalAgentState(ILocalConfigurationManager configuration)
         {
@@ -28,12 +29,15 @@ namespace Zendedex.Agent.Common
             {
                 lock (_sync)
                 {
+                    if (_id != null)
+                        return _id.Value;
                     var state = _configuration.GetConfiguration(StateName, true);
                     if (!state.TryGetValue("agentId", out string id) || !Guid.TryParse(id, out Guid result))
                     {
                         result = Guid.NewGuid();
                         state.SetValue("agentId", result.ToString());
                     }
+                    _id = result;
                     return result;
                 }
             }
