@@ -4,7 +4,7 @@ using Zendedex.DirectoryServices;
 using Zendedex.DirectoryServices.Clients;
 using Zendedex.Data.Contracts.Agent.Security;
 using Zendedex.Agent.DirectoryServices.Importers;
-using Elderen.Extensions;
+using Zendedex.Extensions;
 
 namespace Zendedex.Agent.DirectoryServices.Automation
 {

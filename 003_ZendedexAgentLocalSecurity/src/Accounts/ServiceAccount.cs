@@ -6,6 +6,7 @@ using System.Text;
 using Elderen;
 using Elderen.Extensions;
 using Elderen.Security.Cryptography;
+using Zendedex.Extensions;
 using Common;
 using Common.ClientItems;
 using Common.Runtime;
