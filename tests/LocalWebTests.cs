@@ -4,9 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
+using System.Text;
 using Elderen;
+using Elderen.Data.Contracts.Agent.Constants;
 using Xunit;
+using Zendedex.Agent.Common.Agents;
 using Zendedex.Agent.Common.ClientItems;
+using Zendedex.Agent.Common.Configuration;
 
 namespace Zendedex.Agent.Tests
 {
@@ -33,7 +38,25 @@ namespace Zendedex.Agent.Tests
             Assert.Equal("true", http.GetStringAsync("registrations/IsRegistered").Result);
             Assert.Contains(scheduleId.ToString(), http.GetStringAsync("policies").Result);
             Assert.Equal("[]", http.GetStringAsync("tasks").Result);
-            Assert.Equal(HttpStatusCode.NotFound, http.GetAsync("agent/IsRegistered").Result.StatusCode);
+
+            // 011's AgentController, as AgentUtil's environment makes it (011 is never loaded beside the service).
+            host.Settings("localwebconfig").SetValue("tmsLocalWebShared", "test");
+            var external = Assembly.LoadFrom(Path.Combine(AgentTestHost.RepositoryRoot, "AgentUtil", "bin", "Debug", "net10.0", "Zendedex.Agent.External.dll"));
+            var factory = Activator.CreateInstance(external.GetType("Zendedex.Agent.External.ServiceModel.AgentControllerClientFactory"), ServiceLocation.Resolve<ILocalConfigurationManager>());
+            var controller = (IAgentController)Activator.CreateInstance(external.GetType("Zendedex.Agent.External.AgentController"), factory);
+            Assert.True(controller.IsRegistered);
+            controller.Register();
+            Assert.Contains("Signaling the registration process to start.", host.Output.ToString());
+
+            HttpResponseMessage Resolve(string key, bool create) => http.SendAsync(new HttpRequestMessage(HttpMethod.Get, "resources/Resolve")
+            {
+                Content = new StringContent($"{{\"resourceTypeId\":\"{ResourceTypes.File}\",\"resourceTypeKeyId\":\"{ResourceTypeKeys.Hash}\"," +
+                    $"\"keyValues\":[\"{key}\"],\"createResource\":{(create ? "true" : "false")},\"newResourceName\":\"tool\"}}", Encoding.UTF8, "application/json")
+            }).Result;
+            var created = Resolve("a1", true);
+            Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+            Assert.Equal(created.Content.ReadAsStringAsync().Result, Resolve("a1", false).Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.NotFound, Resolve("b2", false).StatusCode);
 
             Assert.True(http.PostAsync($"scheduleprocessor?scheduleId={scheduleId}&recordRun=true", null).Result.IsSuccessStatusCode);
             Assert.True(AgentTestHost.WaitFor(() => host.Output.ToString().Contains("Running client command \"Remove-SuccessfulBitsUploads\"")), host.Output.ToString());

@@ -32,12 +32,12 @@ namespace Zendedex.Agent
                 return ar.GetDiscoverableResources(_agentId);
         }
 
-        /// <summary>The management server offers no resource lookup to agents, so no resource is found.</summary>
+        /// <summary>The server finds the resource by its type key values, or creates it when asked to; null when it has none.</summary>
         public Guid? ResolveResource(Guid resourceTypeId, Guid resourceTypeKeyId, string[] keyValues, bool matchDerivedTypes,
             bool createResource, string newResourceName, string newResourceDescription)
         {
-            Logger.Warning("Resource {0} of type {1} cannot be resolved: the management server offers no resource lookup.", resourceTypeKeyId, resourceTypeId);
-            return null;
+            using (var ar = _agentRegistrationFactory.Create())
+                return ar.ResolveResource(_agentId, resourceTypeId, resourceTypeKeyId, keyValues, matchDerivedTypes, createResource, newResourceName, newResourceDescription);
         }
 
         /// <summary>The task instances the server has queued for this agent, as scheduled.</summary>

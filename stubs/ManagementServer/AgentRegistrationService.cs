@@ -105,6 +105,21 @@ namespace Zendedex.Stubs.ManagementServer
             return credential;
         }
 
+        /// <summary>
+        /// The resource in resources/ with that type, key type and key values, or a new one kept there
+        /// when createResource is set and none matches. The stand-in knows no type hierarchy:
+        /// matchDerivedTypes is ignored and only the given type matches.
+        /// </summary>
+        public Guid? ResolveResource(Guid agentId, Guid resourceTypeId, Guid resourceTypeKeyId, string[] keyValues, bool matchDerivedTypes,
+            bool createResource, string newResourceName, string newResourceDescription)
+        {
+            RequireAgent(agentId);
+            Guid? resourceId = _data.ResolveResource(resourceTypeId, resourceTypeKeyId, keyValues ?? Array.Empty<string>(), createResource, newResourceName, newResourceDescription);
+            ManagementData.Log("ResolveResource: agent {0}, type {1}, key {2} \"{3}\", create: {4}: {5}.", agentId, resourceTypeId, resourceTypeKeyId,
+                string.Join("\", \"", keyValues ?? Array.Empty<string>()), createResource, resourceId?.ToString() ?? "none");
+            return resourceId;
+        }
+
         public ApprovalRequest RequestApproval(Guid agentId, string userSid, Guid approvalTypeId, MetadataValueCollection metadata) =>
             throw NotSupported(nameof(RequestApproval));
 

@@ -22,7 +22,8 @@ namespace Zendedex.Stubs.ManagementServer
     /// server.pfx (made on first start), policies/*.xml and items/*.xml (client item contracts),
     /// tasks/*.xml and tasks/&lt;agentId&gt;/*.xml (PendingTaskExecutionInstance),
     /// discoverable-resources/*.xml (DiscoverableResources), credentials/&lt;credentialId&gt;.xml
-    /// (CredentialContract), and what agents send: registrations/&lt;agentId&gt;.xml and
+    /// (CredentialContract), resources/&lt;resourceId&gt;.xml (ResourceRecord, also made by
+    /// ResolveResource), and what agents send: registrations/&lt;agentId&gt;.xml and
     /// task-status/&lt;agentId&gt;/&lt;instanceId&gt;.xml. Files are read at every call.
     /// </summary>
     public sealed class ManagementData
@@ -249,6 +250,36 @@ namespace Zendedex.Stubs.ManagementServer
         private string TaskStatusPath(Guid agentId, Guid instanceId) =>
             Path.Combine(Directory, "task-status", agentId.ToString(), instanceId + ".xml");
 
+        // ---- resources ----
+
+        /// <summary>
+        /// The id of the resource in resources/ of that type and key type whose key values are these
+        /// (in order, case-sensitive); with none, a new one kept there when <paramref name="create"/>
+        /// is set, else null.
+        /// </summary>
+        public Guid? ResolveResource(Guid typeId, Guid typeKeyId, string[] keyValues, bool create, string name, string description)
+        {
+            lock (_lock)
+            {
+                ResourceRecord found = ReadAll<ResourceRecord>("resources").FirstOrDefault(r =>
+                    r.ResourceTypeId == typeId && r.ResourceTypeKeyId == typeKeyId && (r.KeyValues ?? Array.Empty<string>()).SequenceEqual(keyValues));
+                if (found != null || !create)
+                    return found?.ResourceId;
+
+                var record = new ResourceRecord
+                {
+                    ResourceId = Guid.NewGuid(),
+                    ResourceTypeId = typeId,
+                    ResourceTypeKeyId = typeKeyId,
+                    KeyValues = keyValues,
+                    Name = name,
+                    Description = description
+                };
+                WriteFile(Path.Combine(Directory, "resources", record.ResourceId + ".xml"), record);
+                return record.ResourceId;
+            }
+        }
+
         // ---- other data files ----
 
         public List<T> ReadAll<T>(string folder)
@@ -352,6 +383,29 @@ namespace Zendedex.Stubs.ManagementServer
 
         [DataMember(Order = 6)]
         public AgentRegistration Registration { get; set; }
+    }
+
+    /// <summary>A resource the stand-in holds: resources/&lt;resourceId&gt;.xml.</summary>
+    [DataContract(Namespace = ManagementData.RecordNamespace)]
+    public sealed class ResourceRecord
+    {
+        [DataMember(Order = 0)]
+        public Guid ResourceId { get; set; }
+
+        [DataMember(Order = 1)]
+        public Guid ResourceTypeId { get; set; }
+
+        [DataMember(Order = 2)]
+        public Guid ResourceTypeKeyId { get; set; }
+
+        [DataMember(Order = 3)]
+        public string[] KeyValues { get; set; }
+
+        [DataMember(Order = 4)]
+        public string Name { get; set; }
+
+        [DataMember(Order = 5)]
+        public string Description { get; set; }
     }
 
     /// <summary>One reported task status: task-status/&lt;agentId&gt;/&lt;instanceId&gt;.xml holds a list of these.</summary>

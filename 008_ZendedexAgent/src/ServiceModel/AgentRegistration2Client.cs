@@ -102,6 +102,12 @@ namespace Zendedex.Agent.ServiceModel
         {
             return Channel.GetCredential(credentialId, agentId);
         }
+        public Guid? ResolveResource(Guid agentId, Guid resourceTypeId, Guid resourceTypeKeyId, string[] keyValues, bool matchDerivedTypes,
+            bool createResource, string newResourceName, string newResourceDescription)
+        {
+            Logger.Verbose("AgentRegistration2Client.ResolveResource: {0}, {1}, {2}, {3}", agentId, resourceTypeId, resourceTypeKeyId, createResource);
+            return Channel.ResolveResource(agentId, resourceTypeId, resourceTypeKeyId, keyValues, matchDerivedTypes, createResource, newResourceName, newResourceDescription);
+        }
         public void ConsumeApproval(Guid approvalRequestId, Guid agentId, string userSid, DateTimeOffset eventTime, MetadataValueCollection metadata)
         {
             Logger.Verbose($"AgentRegistration2Client.ConsumeApproval: {approvalRequestId}, {agentId}, {userSid}, {eventTime}, {metadata}");

@@ -23,7 +23,7 @@ namespace Zendedex.Agent.External.ServiceModel
 
 		public event EventHandler<RegisteredEventArgs> Registered;
 
-		public void Register() => InvokePostNR("Register", string.Empty);
+		public void Register() => InvokeGet<object>("Register");
 		
 		#endregion
 	}

@@ -23,7 +23,7 @@ namespace Zendedex.Agent.External.ServiceModel
 
 		#region IAgentServiceClientFactory<IAgentController> members
 
-		IAgentController IAgentServiceClientFactory<IAgentController>.CreateClient() => new AgentControllerClient(new Uri(this.BaseServiceUri, "agent/"), this.SharedSecret);
+		IAgentController IAgentServiceClientFactory<IAgentController>.CreateClient() => new AgentControllerClient(new Uri(this.BaseServiceUri, "registrations/"), this.SharedSecret);
 		
 		#endregion
 	}

@@ -34,6 +34,10 @@ namespace Elderen.Data.Contracts.Agent.Services
         CredentialContract GetCredential(Guid credentialId, Guid agentId);
 
         [OperationContract]
+        Guid? ResolveResource(Guid agentId, Guid resourceTypeId, Guid resourceTypeKeyId, string[] keyValues, bool matchDerivedTypes,
+            bool createResource, string newResourceName, string newResourceDescription);
+
+        [OperationContract]
         ApprovalRequest RequestApproval(Guid agentId, string userSid, Guid approvalTypeId, MetadataValueCollection metadata);
 
         [OperationContract]
