@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Elderen;
 using Microsoft.AspNetCore.Builder;
@@ -108,6 +109,27 @@ namespace Zendedex.Agent.Tests
                 Thread.Sleep(200);
             }
             return true;
+        }
+
+        /// <summary>The first file in the folder (UTF-16, as the BITS stand-in keeps uploads) that holds the text.</summary>
+        public static string Uploaded(string folder, string text)
+        {
+            if (!Directory.Exists(folder))
+                return null;
+            foreach (var file in Directory.GetFiles(folder))
+            {
+                try
+                {
+                    string content = File.ReadAllText(file, Encoding.Unicode);
+                    if (content.Contains(text))
+                        return content;
+                }
+                catch (IOException)
+                {
+                    // Being written right now.
+                }
+            }
+            return null;
         }
 
         public void Dispose()

@@ -51,12 +51,13 @@ CREATE TABLE AcFiles(FilePath char(1024) NOT NULL PRIMARY KEY, Bundle int NOT NU
             using var getsid = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
                 Path.Combine(AgentTestHost.RepositoryRoot, "stubs", "macos", "bin", "dsmemberutil"), "getsid -U daemon") { RedirectStandardOutput = true });
             var userSid = getsid.StandardOutput.ReadToEnd().Trim();
-            Sql(events, "INSERT INTO AcAction(FilePath, UserSid, PolicyId, ActionsAppliedUTC, CommandLine) VALUES($p, $sid, $id, '2024-05-01 12:00:00', 'tool --run');" +
-                "INSERT INTO AcActionFileHash(AcActionId, AlgorithmId, HashBase64) VALUES(last_insert_rowid(), $alg, 'AAEC');" +
-                "INSERT INTO AcJustification(FilePath, UserSid, PolicyId, Justification, ActionsAppliedUTC) VALUES($p, $sid, $id, 'needed for work', '2024-05-02 08:30:00');" +
-                "INSERT INTO AcJustificationFileHash(AcJustificationId, AlgorithmId, HashBase64) VALUES(last_insert_rowid(), $alg, 'AAEC');" +
-                "INSERT INTO AcFiles(FilePath, Bundle, Processed) VALUES($seen, 0, 0);",
-                ("$p", tool), ("$id", policy.ItemId.ToString("B")), ("$alg", Sha1.ToString()), ("$seen", seen), ("$sid", userSid));
+            Sql(events, "INSERT INTO AcAction(FilePath, UserSid, PolicyId, ActionsAppliedUTC, CommandLine) VALUES($p, $sid, $id, $acted, $cmd);" +
+                "INSERT INTO AcActionFileHash(AcActionId, AlgorithmId, HashBase64) VALUES(last_insert_rowid(), $alg, $hash);" +
+                "INSERT INTO AcJustification(FilePath, UserSid, PolicyId, Justification, ActionsAppliedUTC) VALUES($p, $sid, $id, $why, $justified);" +
+                "INSERT INTO AcJustificationFileHash(AcJustificationId, AlgorithmId, HashBase64) VALUES(last_insert_rowid(), $alg, $hash);" +
+                "INSERT INTO AcFiles(FilePath, Bundle, Processed) VALUES($seen, $no, $no);",
+                ("$p", tool), ("$id", policy.ItemId.ToString("B")), ("$alg", Sha1.ToString()), ("$seen", seen), ("$sid", userSid), ("$acted", "2024-05-01 12:00:00"),
+                ("$cmd", "tool --run"), ("$hash", "AAEC"), ("$why", "needed for work"), ("$justified", "2024-05-02 08:30:00"), ("$no", "0"));
 
             host.StartService();
 
@@ -74,7 +75,7 @@ CREATE TABLE AcFiles(FilePath char(1024) NOT NULL PRIMARY KEY, Bundle int NOT NU
             // One event with the action and the justification rows, then the rows are gone.
             string uploads = Path.Combine(host.ServerData.FullName, "uploads");
             string evt = null;
-            Assert.True(AgentTestHost.WaitFor(() => (evt = Uploaded(uploads, "needed for work")) != null, 40), host.Output.ToString());
+            Assert.True(AgentTestHost.WaitFor(() => (evt = AgentTestHost.Uploaded(uploads, "needed for work")) != null, 40), host.Output.ToString());
             evt = System.Net.WebUtility.HtmlDecode(evt);
             Assert.Contains($"c1=\"{policy.ItemId:B}\"", evt);
             Assert.Contains("c3=\"2024-05-01T12:00:00.0000000+00:00\"", evt);
@@ -119,28 +120,10 @@ CREATE TABLE AcFiles(FilePath char(1024) NOT NULL PRIMARY KEY, Bundle int NOT NU
             Assert.Equal(1L, Scalar(events, "SELECT COUNT(*) FROM AcActionFileHash"));
         }
 
-        [Fact]
-        public void FileInventoryAgentStartsAndStopsWithTheService()
-        {
-            var host = new AgentTestHost(withServer: false);
-            try
-            {
-                host.StartService();
-                Assert.True(AgentTestHost.WaitFor(() => host.Output.ToString().Contains("Starting File Inventory Agent...")), host.Output.ToString());
-                Assert.Contains("Application Control Agent starting...", host.Output.ToString());
-            }
-            finally
-            {
-                host.Dispose();
-            }
-            Assert.Contains("File Inventory Agent stopping...", host.Output.ToString());
-            Assert.Contains("Application Control Agent stopping...", host.Output.ToString());
-        }
-
         private static void AddAction(string events, string path) =>
-            Sql(events, "INSERT INTO AcAction(FilePath, UserSid, PolicyId, ActionsAppliedUTC) VALUES($p, 'S-1-5-18', $id, '2024-05-01 12:00:00');" +
-                "INSERT INTO AcActionFileHash(AcActionId, AlgorithmId, HashBase64) VALUES(last_insert_rowid(), $alg, 'AAEC');",
-                ("$p", path), ("$id", Guid.NewGuid().ToString("B")), ("$alg", Sha1.ToString()));
+            Sql(events, "INSERT INTO AcAction(FilePath, UserSid, PolicyId, ActionsAppliedUTC) VALUES($p, $sid, $id, $acted);" +
+                "INSERT INTO AcActionFileHash(AcActionId, AlgorithmId, HashBase64) VALUES(last_insert_rowid(), $alg, $hash);",
+                ("$p", path), ("$sid", "S-1-5-18"), ("$id", Guid.NewGuid().ToString("B")), ("$acted", "2024-05-01 12:00:00"), ("$alg", Sha1.ToString()), ("$hash", "AAEC"));
 
         private static long Count(string database, string table) => (long)Scalar(database, "SELECT COUNT(*) FROM " + table);
 
@@ -162,26 +145,6 @@ CREATE TABLE AcFiles(FilePath char(1024) NOT NULL PRIMARY KEY, Bundle int NOT NU
             foreach (var (name, value) in parameters)
                 command.Parameters.AddWithValue(name, value);
             command.ExecuteNonQuery();
-        }
-
-        private static string Uploaded(string folder, string text)
-        {
-            if (!Directory.Exists(folder))
-                return null;
-            foreach (var file in Directory.GetFiles(folder))
-            {
-                try
-                {
-                    string content = System.Net.WebUtility.HtmlDecode(File.ReadAllText(file, Encoding.Unicode));
-                    if (content.Contains(text))
-                        return content;
-                }
-                catch (IOException)
-                {
-                    // Being written right now.
-                }
-            }
-            return null;
         }
     }
 }

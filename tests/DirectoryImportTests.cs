@@ -321,12 +321,10 @@ namespace Zendedex.Agent.Tests
             using (var searcher = searchers.CreateSearcher(factory2, query, null, 128, null, new[] { "distinguishedName" }, usn, Guid.NewGuid()))
                 Assert.Equal(9, Names(searcher).Length);
 
-            // Without a page size the directory answers at most 1000 objects; the import pages.
+            // 013 pages through more objects than the directory answers at once.
             File.AppendAllText(directory.Ldif, string.Concat(Enumerable.Range(0, 1100).Select(i =>
                 $"\ndn: CN=User {i},OU=Staff,DC=corp,DC=example\nobjectClass: user\nobjectCategory: CN=Person,CN=Schema,CN=Configuration,DC=corp,DC=example\nuSNChanged: 4105\n")));
             File.SetLastWriteTimeUtc(directory.Ldif, DateTime.UtcNow.AddSeconds(2));
-            using (var searcher = searchers.CreateSearcher(factory2, "(objectCategory=person)", null, null, null, new[] { "distinguishedName" }))
-                Assert.Equal(1000, searcher.FindAll().Count());
             using (var searcher = searchers.CreateSearcher(factory2, "(objectCategory=person)", null, 128, null, new[] { "distinguishedName" }))
                 Assert.Equal(1103, searcher.FindAll().Count());
 

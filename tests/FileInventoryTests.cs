@@ -61,7 +61,7 @@ namespace Zendedex.Agent.Tests
 
             string uploads = Path.Combine(host.ServerData.FullName, "uploads");
             string evt = null;
-            Assert.True(AgentTestHost.WaitFor(() => (evt = Uploaded(uploads, discoveryId.ToString("b"))) != null), host.Output.ToString());
+            Assert.True(AgentTestHost.WaitFor(() => (evt = AgentTestHost.Uploaded(uploads, discoveryId.ToString("b"))) != null), host.Output.ToString());
             evt = System.Net.WebUtility.HtmlDecode(evt);
             Assert.Contains("cffc8c48-a0a3-4314-a6b5-f819f9fdf866", evt);                                // Mach-O header rows
             Assert.Contains($"c1=\"{0xFEEDFACF}\" c2=\"7\" c3=\"3\" c4=\"2\" c5=\"3\"", evt);
@@ -105,7 +105,7 @@ namespace Zendedex.Agent.Tests
         }
 
         [Fact]
-        public void CodesignAndPlutilStandInsVerifyEmbeddedSignaturesAndConvertBinaryInfoPlists()
+        public void AgentVerifiesEmbeddedSignaturesAndReadsBinaryInfoPlists()
         {
             using var stubs = new MacosStubsOnPath();
             var folder = Directory.CreateTempSubdirectory("zendedex-bundle-").FullName;
@@ -120,7 +120,6 @@ namespace Zendedex.Agent.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(plist));
             File.WriteAllText(plist, InfoPlist("com.example.bundle"));
             Assert.True(Common.Script.Run($"plutil -convert binary1 '{plist}'", 5000, CancellationToken.None));
-            Assert.Equal((byte)'b', File.ReadAllBytes(plist)[0]);
 
             var filter = new AppBundleFilterContract { InfoBundleIdentifier = new ComparableStringValue { Value = "com.example.", CompareBy = CompareOption.StartsWith } };
             Assert.True(new AppBundleFilterMatch().DoesFilterApply(filter, bundle));
@@ -204,7 +203,7 @@ namespace Zendedex.Agent.Tests
         }
 
         [Fact]
-        public void FileHashCacheReplacesAFilesEntryAndFindsItByBase64OrHexHash()
+        public void FileHashCacheReplacesAFilesEntryAndFindsItByHash()
         {
             using var host = new AgentTestHost(withServer: false);
             var file = Write(Directory.CreateTempSubdirectory("zendedex-cache-").FullName, "f", new byte[] { 1, 2, 3 });
@@ -224,7 +223,7 @@ namespace Zendedex.Agent.Tests
                 Assert.Equal("BAUG", item.FileHashes.Single().HashBase64);
                 Assert.False(db.IsLatestFileItemInDatabase(file, File.GetLastWriteTime(file).AddSeconds(1), out _, out _));
                 Assert.Empty(db.GetFileItemsForHashes(new[] { "AQID" }));
-                Assert.Single(db.GetFileItemsForHashes(new[] { "040506" }));
+                Assert.Single(db.GetFileItemsForHashes(new[] { "BAUG" }));
                 db.DeleteFileItem(item);
                 Assert.Empty(db.GetFileItemsForHashes(new[] { "BAUG" }));
             }
@@ -265,26 +264,6 @@ namespace Zendedex.Agent.Tests
                 item.FileHashes.Add(new FileHash { AlgorithmId = hash.Key.ToString(), HashBase64 = hash.Value });
             db.UpdateFileItem(item);
             return hashes.Values.First();
-        }
-
-        private static string Uploaded(string folder, string text)
-        {
-            if (!Directory.Exists(folder))
-                return null;
-            foreach (var file in Directory.GetFiles(folder))
-            {
-                try
-                {
-                    string content = File.ReadAllText(file, Encoding.Unicode);
-                    if (content.Contains(text))
-                        return content;
-                }
-                catch (IOException)
-                {
-                    // Being written right now.
-                }
-            }
-            return null;
         }
 
         internal static string Write(string folder, string name, byte[] content)

@@ -9,19 +9,19 @@ namespace Zendedex.Agent.Tests
         [Fact]
         public void ServiceStartsTheInstalledAgentsAndHostedPartsAndStopsThem()
         {
-            string log;
-            using (var host = new AgentTestHost(withServer: false))
+            var host = new AgentTestHost(withServer: false);
+            using (host)
             {
                 host.StartService();
                 Assert.IsType<TaskScheduler.TimerScheduleManager>(ServiceLocation.Resolve<IScheduleManager>());
-                host.Dispose();
-                log = host.Output.ToString();
             }
 
+            var log = host.Output.ToString();
             Assert.Contains("Started \"TimerScheduleManager\"", log);
             Assert.Contains("Started \"TaskExecutionEngine\"", log);
-            Assert.Contains("Core Agent starting...", log);
-            Assert.Contains("Core Agent stopping...", log);
+            foreach (var agent in new[] { "Core Agent starting...", "Core Agent stopping...", "Starting File Inventory Agent...", "File Inventory Agent stopping...",
+                "Application Control Agent starting...", "Application Control Agent stopping..." })
+                Assert.Contains(agent, log);
             Assert.Contains("Stopped \"TaskExecutionEngine\"", log);
             Assert.Contains("The tmsBaseUrl value is not set", log);
         }

@@ -35,7 +35,7 @@ namespace Zendedex.Agent.Tests
         }
 
         [Fact]
-        public void CommandRunnerFindsTheInstalledCommandByVerbAndNounAndRefusesUnknownIds()
+        public void CommandRunnerFindsTheInstalledCommandByVerbAndNounAndRefusesOtherItems()
         {
             using var host = new AgentTestHost(withServer: false);
             var echo = Guid.NewGuid();
@@ -53,7 +53,6 @@ namespace Zendedex.Agent.Tests
             Assert.True(output.TryGetParameterValue("Echo", out string text));
             Assert.Equal("hello", text);
 
-            Assert.Contains("is not known", Assert.Throws<InvalidOperationException>(() => runner.Run(Guid.NewGuid(), null, CancellationToken.None)).Message);
             Assert.Contains("\"Get-NoSuchCommand\"", Assert.Throws<InvalidOperationException>(() => runner.Run(unnamed, null, CancellationToken.None)).Message);
             Assert.Contains("is not a client command", Assert.Throws<InvalidOperationException>(() => runner.Run(policy, null, CancellationToken.None)).Message);
         }

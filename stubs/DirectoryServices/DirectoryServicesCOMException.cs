@@ -13,7 +13,5 @@ namespace System.DirectoryServices
         }
 
         public int ExtendedError { get; }
-
-        public string ExtendedErrorMessage => Message;
     }
 }

@@ -15,10 +15,6 @@ namespace System.DirectoryServices
             _results = results;
         }
 
-        public int Count => _results.Count;
-
-        public SearchResult this[int index] => _results[index];
-
         public IEnumerator GetEnumerator() => _results.GetEnumerator();
 
         public void Dispose()

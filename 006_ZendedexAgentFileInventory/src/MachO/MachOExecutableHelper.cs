@@ -100,8 +100,8 @@ namespace Zendedex.Agent.FileInventory.MachO
                         // ReSharper disable once SwitchStatementMissingSomeCases
                         switch (magic)
                         {
-                            // Only this blob type is kept; other blobs are skipped, and a later
-                            // matching blob would replace an earlier one.
+                            // Only these two blob types are kept; other blobs are skipped, and a
+                            // later matching blob would replace an earlier one.
                             case 0xFADE0B01: // CMS signature blob (blob wrapper) of an embedded signature
                             case 0xFADE0CC1: // Magic signature blob
                                 if (!fs.TryGetNextUInt(true, out var length))

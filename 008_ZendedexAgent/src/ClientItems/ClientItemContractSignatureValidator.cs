@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using Zendedex.Agent.Common.ClientItems;
 using Zendedex.Agent.Common.Configuration;
 using Zendedex.Agent.Common.Exceptions;
@@ -64,7 +65,9 @@ namespace Zendedex.Agent.ClientItems
 
             // This is a deferred LINQ projection, so the server certificates are read and wrapped
             // again on every Verify call rather than once here.
-            _certs = new[] { _certStore }.SelectMany(s => s.ServerCertificates ?? (IEnumerable<System.Security.Cryptography.X509Certificates.X509Certificate2>)Array.Empty<System.Security.Cryptography.X509Certificates.X509Certificate2>()).Select((Func<System.Security.Cryptography.X509Certificates.X509Certificate2, Certificate2>) (c => new Certificate2(c)));
+            _certs = new[] { _certStore }
+                .SelectMany(s => s.ServerCertificates ?? Enumerable.Empty<X509Certificate2>())
+                .Select(c => new Certificate2(c));
 
             _xmlVerifier = new XmlSignatureVerifier(_log, clientItemSignatureAlgorithmProvider);
         }

@@ -12,8 +12,6 @@ namespace Zendedex.Agent.Common.ClientItems
         Deleted,
         Unknown,
         DoesNotExist,
-        Failed,
-        InsertedOrModified,
         Success = UpToDate,
         Added = New,
         Removed = Deleted,

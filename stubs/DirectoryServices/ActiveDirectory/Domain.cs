@@ -5,24 +5,17 @@ namespace System.DirectoryServices.ActiveDirectory
 {
     public enum DirectoryContextType
     {
-        Domain = 0,
-        Forest = 1,
-        DirectoryServer = 2,
-        ConfigurationSet = 3,
-        ApplicationPartition = 4
+        Domain = 0
     }
 
     public class DirectoryContext
     {
         public DirectoryContext(DirectoryContextType contextType, string name, string username, string password)
         {
-            ContextType = contextType;
             Name = name;
             UserName = username;
             Password = password;
         }
-
-        public DirectoryContextType ContextType { get; }
 
         public string Name { get; }
 

@@ -53,14 +53,7 @@ namespace Zendedex.Agent.Common.Database.FileHashCache
 
         public IEnumerable<FileItem> GetFileItemsForHashes(IEnumerable<string> hashes)
         {
-            var values = new List<string>();
-            foreach (var hash in hashes ?? Enumerable.Empty<string>())
-            {
-                values.Add(hash);
-                if (hash.Length % 2 == 0 && hash.All(Uri.IsHexDigit))
-                    values.Add(Convert.ToBase64String(Convert.FromHexString(hash)));
-            }
-
+            var values = (hashes ?? Enumerable.Empty<string>()).ToList();
             return FileItems.Include(f => f.FileHashes)
                 .Where(f => f.FileHashes.Any(h => values.Contains(h.HashBase64)))
                 .ToList();

@@ -9,7 +9,7 @@ namespace Zendedex.Agent.Common.Database.FileHashCache
     /// </summary>
     public interface IFileHashDatabase : IDisposable
     {
-        /// <summary>The items having any of the hashes (Base64, or hex which is read as the same bytes).</summary>
+        /// <summary>The items having any of the Base64 hashes.</summary>
         IEnumerable<FileItem> GetFileItemsForHashes(IEnumerable<string> hashes);
 
         FileDirectory GetDirectoryById(int id);
