@@ -96,7 +96,9 @@ namespace Zendedex.Agent.Tests
         public void LssServiceInventoryTaskUploadsTheLaunchdJobsWithTheirProgramFiles()
         {
             using var macos = new MacStandIns();
-            macos.AddDaemon("com.example.backup", "/bin/sh", pid: null);
+            // The backup job runs as this test process, whose user (root) is a user of the store.
+            macos.AddDaemon("com.example.backup", "/bin/sh", pid: Environment.ProcessId);
+            macos.AddDaemon("com.example.helper", "/bin/sh", pid: null, processType: "Interactive");
             using var host = new AgentTestHost();
             AddTask(host, "Invoke", "ServiceInventory");
             host.StartService();
@@ -106,9 +108,11 @@ namespace Zendedex.Agent.Tests
             Assert.Equal("{f1eec33e-f90c-44da-941a-c739dce54930}", (string)daemon.Element("resource").Attribute("resourceTypeGuid"));
             var file = inventory.Elements("resourceInventory").Single(r => (string)r.Attribute("key") == "/bin/sh");
             Assert.NotEmpty(file.Descendants("resourceTypeKey").Where(k => k.Attribute("Hash") != null));
-            var settings = inventory.Element("thisResource").Descendants("row").Single();
-            Assert.Equal("daemon", (string)settings.Attribute("c4"));
-            Assert.Equal(new[] { (string)daemon.Attribute("ref"), (string)file.Attribute("ref") }, settings.Elements("resourceRef").Select(r => (string)r.Attribute("ref")));
+            var root = inventory.Elements("resourceInventory").Single(r => ((string)r.Attribute("name")).EndsWith("\\root"));
+            var helper = inventory.Elements("resourceInventory").Single(r => (string)r.Attribute("key") == "com.example.helper");
+            var settings = inventory.Element("thisResource").Descendants("row").ToDictionary(r => (string)r.Element("resourceRef").Attribute("ref"));
+            Assert.Equal(("daemon", "interactive"), ((string)settings[(string)daemon.Attribute("ref")].Attribute("c4"), (string)settings[(string)helper.Attribute("ref")].Attribute("c4")));
+            Assert.Equal(new[] { daemon, file, root }.Select(r => (string)r.Attribute("ref")), settings[(string)daemon.Attribute("ref")].Elements("resourceRef").Select(r => (string)r.Attribute("ref")));
         }
 
         [Fact]
@@ -218,7 +222,7 @@ namespace Zendedex.Agent.Tests
             Assert.Equal((12, 3, 300, 3600, 4), (policy.MinPasswordLength, policy.LockoutThreshold, policy.LockoutDuration, policy.MaxPasswordAge, policy.PasswordHistory));
 
             var service = ServiceLocation.Resolve<IServiceDetailProvider>().GetServices(token).Single();
-            Assert.Equal(("com.example.running", (uint)Environment.ProcessId, "/bin/sh", "daemon"), (service.Name, service.Pid, service.Program, service.SpawnType));
+            Assert.Equal(("com.example.running", (uint)Environment.ProcessId, "/bin/sh", "daemon", "root"), (service.Name, service.Pid, service.Program, service.SpawnType, service.ServiceUser?.AccountName));
         }
 
         [Fact]
@@ -433,11 +437,12 @@ namespace Zendedex.Agent.Tests
                 Run($"sysadminctl -addUser {name} 2>/dev/null && dscl . -passwd /Users/{name} '{password}'" + (admin ? $" && dseditgroup -o edit -a {name} -t user admin" : ""));
             }
 
-            public void AddDaemon(string label, string program, int? pid)
+            public void AddDaemon(string label, string program, int? pid, string processType = null)
             {
                 Run("launchctl list > /dev/null");
                 File.WriteAllText(Path("launchd", label + ".plist"),
-                    $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\">\n<dict>\n\t<key>Label</key>\n\t<string>{label}</string>\n\t<key>ProgramArguments</key>\n\t<array>\n\t\t<string>{program}</string>\n\t</array>\n</dict>\n</plist>\n");
+                    $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\">\n<dict>\n\t<key>Label</key>\n\t<string>{label}</string>\n\t<key>ProgramArguments</key>\n\t<array>\n\t\t<string>{program}</string>\n\t</array>\n" +
+                    (processType == null ? "" : $"\t<key>ProcessType</key>\n\t<string>{processType}</string>\n") + "</dict>\n</plist>\n");
                 if (pid.HasValue)
                     File.WriteAllText(Path("launchd", label + ".pid"), pid.ToString());
             }
