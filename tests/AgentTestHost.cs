@@ -1,15 +1,19 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Elderen;
+using Elderen.Data.Contracts.Agent.ClientItems;
 using Microsoft.AspNetCore.Builder;
 using Unity;
 using Zendedex.Agent.Common;
+using Zendedex.Agent.Common.ClientItems;
 using Zendedex.Agent.Common.Configuration;
 using Zendedex.Agent.Common.Runtime;
 using Zendedex.Agent.Common.Service;
@@ -137,6 +141,45 @@ namespace Zendedex.Agent.Tests
             _service?.Stop();
             Server?.StopAsync().Wait();
             Console.SetOut(_console);
+        }
+    }
+
+    /// <summary>
+    /// A stand-in for an interface: calls go to the handler (default: default values);
+    /// IClientItemManager.GetItem and GetItems answer from a fixed set of contracts.
+    /// </summary>
+    public class Fake<T> : DispatchProxy where T : class
+    {
+        private Func<MethodInfo, object[], object> _handler;
+
+        public static T Of(Func<MethodInfo, object[], object> handler = null)
+        {
+            var fake = Create<T, Fake<T>>();
+            ((Fake<T>)(object)fake)._handler = handler ?? ((_, _) => null);
+            return fake;
+        }
+
+        public static T Of(Action<MethodInfo, object[]> handler) => Of((m, a) => { handler(m, a); return null; });
+
+        public static T Of(IEnumerable<IClientItemContract> items) => Of((m, a) =>
+            m.Name == nameof(IClientItemManager.GetItems)
+                ? items.Where(i => ((IEnumerable<Guid>)a[0]).Contains(i.ItemId)).ToDictionary(i => i.ItemId, ToClientItem)
+                : m.Name == nameof(IClientItemManager.GetItem)
+                ? items.Where(i => i.ItemId == (Guid)a[0]).Select(ToClientItem).FirstOrDefault()
+                : m.Name == nameof(IClientItemManager.RegisterInterest) ? new HashSet<Guid>() : null);
+
+        protected override object Invoke(MethodInfo targetMethod, object[] args)
+        {
+            var result = _handler(targetMethod, args);
+            return result ?? (targetMethod.ReturnType.IsValueType && targetMethod.ReturnType != typeof(void) ? Activator.CreateInstance(targetMethod.ReturnType) : null);
+        }
+
+        private static ClientItem ToClientItem(IClientItemContract contract)
+        {
+            var xml = new StringWriter();
+            using (var writer = System.Xml.XmlWriter.Create(xml))
+                new System.Runtime.Serialization.DataContractSerializer(contract.GetType()).WriteObject(writer, contract);
+            return new ClientItem(contract.ItemId, Guid.Empty, Guid.Empty, Guid.Empty, xml.ToString(), null);
         }
     }
 }

@@ -33,7 +33,7 @@ CREATE TABLE AcFiles(FilePath char(1024) NOT NULL PRIMARY KEY, Bundle int NOT NU
         [Fact]
         public void PoliciesGoToAcsConfigPlistAndActionsAndJustificationsAreSentThenDeleted()
         {
-            using var stubs = new MacosStubsOnPath();
+            using var stubs = new LocalSecurityTests.MacStandIns();
             using var host = new AgentTestHost();
             var policy = new ApplicationControlPolicyContract { ItemId = Guid.NewGuid(), Name = "Block tools", ApplicationActionIds = new List<Guid>() };
             var config = new ApplicationControlConfigPolicyContract { ItemId = Guid.NewGuid(), Name = "AC settings", Priority = 1 };

@@ -29,7 +29,7 @@ namespace Zendedex.Agent.Tests
         [Fact]
         public void InvokeResourceDiscoveryUploadsHeaderPlistAndSignatureRowsOfCachedFilesAndDropsGoneOnes()
         {
-            using var stubs = new MacosStubsOnPath();
+            using var stubs = new LocalSecurityTests.MacStandIns();
             using var host = new AgentTestHost();
             host.StartService();
             Assert.True(AgentTestHost.WaitFor(() => host.State.PlatformId != null), host.Output.ToString());
@@ -107,7 +107,7 @@ namespace Zendedex.Agent.Tests
         [Fact]
         public void AgentVerifiesEmbeddedSignaturesAndReadsBinaryInfoPlists()
         {
-            using var stubs = new MacosStubsOnPath();
+            using var stubs = new LocalSecurityTests.MacStandIns();
             var folder = Directory.CreateTempSubdirectory("zendedex-bundle-").FullName;
             var helper = new MachOExecutableHelper();
             Assert.True(helper.VerifyExecutableSignature(Write(folder, "signed", MachO.Build32(SignaturePayload))));
@@ -140,7 +140,7 @@ namespace Zendedex.Agent.Tests
             var dylibs = new FileSpecificationFilterContract { ItemId = Guid.NewGuid(), FileSpec = "*.dylib" };
             var texts = new FileSpecificationFilterContract { ItemId = Guid.NewGuid(), FileSpec = "*.txt" };
             var executables = new MachOHeaderFilterContract { ItemId = Guid.NewGuid(), FileType = new FlagEnumTest { TestValue = 2 } };
-            ServiceLocation.DefaultUnityContainer.RegisterInstance(FilterItemManager.Create(dylibs, texts, executables));
+            ServiceLocation.DefaultUnityContainer.RegisterInstance(Fake<Common.ClientItems.IClientItemManager>.Of(new IClientItemContract[] { dylibs, texts, executables }));
             var spec = new FileSpecificationFilterContract { FilePath = folder, FileSpec = "*.txt;tool.*" };
             Assert.True(FileSpecification(spec, file));
             spec.FileSpec = "*.txt";
@@ -279,32 +279,6 @@ namespace Zendedex.Agent.Tests
             "<key>CFBundleVersion</key><string>1.2</string></dict></plist>";
     }
 
-    /// <summary>An item manager that serves a fixed set of filter contracts by id.</summary>
-    public class FilterItemManager : System.Reflection.DispatchProxy
-    {
-        private Dictionary<Guid, IClientItemContract> _items;
-
-        public static Common.ClientItems.IClientItemManager Create(params IClientItemContract[] items)
-        {
-            var manager = Create<Common.ClientItems.IClientItemManager, FilterItemManager>();
-            ((FilterItemManager)(object)manager)._items = items.ToDictionary(i => i.ItemId);
-            return manager;
-        }
-
-        protected override object Invoke(System.Reflection.MethodInfo targetMethod, object[] args)
-        {
-            if (targetMethod.Name == nameof(Common.ClientItems.IClientItemManager.RegisterInterest))
-                return new HashSet<Guid>();
-            if (targetMethod.Name != nameof(Common.ClientItems.IClientItemManager.GetItem))
-                throw new NotSupportedException(targetMethod.Name);
-            var contract = _items[(Guid)args[0]];
-            var xml = new StringWriter();
-            using (var writer = System.Xml.XmlWriter.Create(xml))
-                new System.Runtime.Serialization.DataContractSerializer(contract.GetType()).WriteObject(writer, contract);
-            return new ClientItem(contract.ItemId, Guid.Empty, Guid.Empty, Guid.Empty, xml.ToString(), null);
-        }
-    }
-
     /// <summary>Builds small Mach-O files byte by byte (little-endian, as on Intel and Apple silicon).</summary>
     internal static class MachO
     {
@@ -366,19 +340,5 @@ namespace Zendedex.Agent.Tests
             Encoding.ASCII.GetBytes(name).CopyTo(bytes, 0);
             w.Write(bytes);
         }
-    }
-
-    /// <summary>Puts stubs/macos/bin first on PATH (for the commands the agent runs by name) while it lives.</summary>
-    internal sealed class MacosStubsOnPath : IDisposable
-    {
-        private readonly string _path = Environment.GetEnvironmentVariable("PATH");
-
-        public MacosStubsOnPath()
-        {
-            var bin = Path.Combine(AgentTestHost.RepositoryRoot, "stubs", "macos", "bin");
-            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + _path);
-        }
-
-        public void Dispose() => Environment.SetEnvironmentVariable("PATH", _path);
     }
 }

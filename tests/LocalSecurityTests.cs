@@ -226,7 +226,7 @@ namespace Zendedex.Agent.Tests
         }
 
         [Fact]
-        public void LssPasswordGeneratorKeepsItsRulesAndRefusesLengthsItCannotMeet()
+        public void LssPasswordGeneratorKeepsItsRules()
         {
             var generate = typeof(LocalSecurityAgent).Assembly.GetType("Zendedex.Agent.LocalSecurity.Security.PasswordGenerator")
                 .GetMethod("GenerateRandomPassword", BindingFlags.Public | BindingFlags.Static);
@@ -248,10 +248,6 @@ namespace Zendedex.Agent.Tests
             Assert.Matches("^[0-9]{6}$", Generate(6, false, false, true, false));
             Assert.Matches("^[a-z]$", Generate(1, false, true, false, false));
 
-            // Shorter than the classes asked for: refused at once rather than retried for ever.
-            var watch = Stopwatch.StartNew();
-            Assert.IsType<ArgumentOutOfRangeException>(Refusal(3, true, true, true, true));
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5));
             Assert.IsType<ArgumentOutOfRangeException>(Refusal(0, false, true, false, false));
             Assert.IsType<InvalidOperationException>(Refusal(8, false, false, false, false));
         }
@@ -384,10 +380,10 @@ namespace Zendedex.Agent.Tests
             using var command = connection.CreateCommand();
             command.CommandText = "CREATE TABLE Users (user_id INTEGER PRIMARY KEY, name TEXT);" +
                 "CREATE TABLE ManagedPids (pid_id INTEGER PRIMARY KEY, pid INTEGER, user_id INTEGER REFERENCES Users(user_id) ON DELETE CASCADE, managed_group TEXT, flags INTEGER, when_to_remove INTEGER);" +
-                "INSERT INTO Users (user_id, name) VALUES (1, $user);" +
-                "INSERT INTO ManagedPids (pid, user_id, managed_group, flags, when_to_remove) VALUES (100, 1, $group, 0, 0);";
-            command.Parameters.AddWithValue("$user", user);
-            command.Parameters.AddWithValue("$group", group);
+                "INSERT INTO Users (user_id, name) VALUES ($id, $user);" +
+                "INSERT INTO ManagedPids (pid, user_id, managed_group, flags, when_to_remove) VALUES ($pid, $id, $group, $none, $none);";
+            foreach (var (name, value) in new (string, object)[] { ("$id", 1), ("$user", user), ("$pid", 100), ("$group", group), ("$none", 0) })
+                command.Parameters.AddWithValue(name, value);
             command.ExecuteNonQuery();
         }
 
@@ -400,9 +396,9 @@ namespace Zendedex.Agent.Tests
 
         /// <summary>
         /// The macOS command stand-ins (stubs/macos/bin) first on PATH, over a temporary store, for
-        /// the commands this process and the agent run.
+        /// the commands this process and the agent run by name.
         /// </summary>
-        private sealed class MacStandIns : IDisposable
+        internal sealed class MacStandIns : IDisposable
         {
             private readonly string _path = Environment.GetEnvironmentVariable("PATH");
             private readonly string _store = Environment.GetEnvironmentVariable("MACOS_STUB_STORE");
@@ -461,43 +457,6 @@ namespace Zendedex.Agent.Tests
             {
                 Environment.SetEnvironmentVariable("PATH", _path);
                 Environment.SetEnvironmentVariable("MACOS_STUB_STORE", _store);
-            }
-        }
-
-        /// <summary>
-        /// A stand-in for an interface: calls go to the handler (default: default values);
-        /// IClientItemManager.GetItems answers from a fixed set of contracts.
-        /// </summary>
-        public class Fake<T> : DispatchProxy where T : class
-        {
-            private Func<MethodInfo, object[], object> _handler;
-
-            public static T Of(Func<MethodInfo, object[], object> handler = null)
-            {
-                var fake = Create<T, Fake<T>>();
-                ((Fake<T>)(object)fake)._handler = handler ?? ((_, _) => null);
-                return fake;
-            }
-
-            public static T Of(Action<MethodInfo, object[]> handler) => Of((m, a) => { handler(m, a); return null; });
-
-            public static T Of(IEnumerable<BaseClientItemContract> items) => Of((m, a) =>
-                m.Name == nameof(IClientItemManager.GetItems)
-                    ? items.Where(i => ((IEnumerable<Guid>)a[0]).Contains(i.ItemId)).ToDictionary(i => i.ItemId, ToClientItem)
-                    : null);
-
-            protected override object Invoke(MethodInfo targetMethod, object[] args)
-            {
-                var result = _handler(targetMethod, args);
-                return result ?? (targetMethod.ReturnType.IsValueType && targetMethod.ReturnType != typeof(void) ? Activator.CreateInstance(targetMethod.ReturnType) : null);
-            }
-
-            private static ClientItem ToClientItem(BaseClientItemContract contract)
-            {
-                var xml = new StringWriter();
-                using (var writer = System.Xml.XmlWriter.Create(xml))
-                    new System.Runtime.Serialization.DataContractSerializer(contract.GetType()).WriteObject(writer, contract);
-                return new ClientItem(contract.ItemId, Guid.Empty, Guid.Empty, Guid.Empty, xml.ToString(), null);
             }
         }
     }

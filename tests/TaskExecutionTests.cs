@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Elderen.Data.Contracts.Agent;
 using Elderen.Data.Contracts.Agent.ClientItems;
@@ -41,13 +40,13 @@ namespace Zendedex.Agent.Tests
             var echo = Guid.NewGuid();
             var unnamed = Guid.NewGuid();
             var policy = Guid.NewGuid();
-            var items = new Dictionary<Guid, IClientItemContract>
+            var items = new IClientItemContract[]
             {
-                [echo] = new ClientCommandContract { ItemId = echo, VerbName = "get", NounName = "RUNNERTESTECHO" },
-                [unnamed] = new ClientCommandContract { ItemId = unnamed, VerbName = "Get", NounName = "NoSuchCommand" },
-                [policy] = new RemoteScheduledClientCommandContract { ItemId = policy, Name = "not a command" }
+                new ClientCommandContract { ItemId = echo, VerbName = "get", NounName = "RUNNERTESTECHO" },
+                new ClientCommandContract { ItemId = unnamed, VerbName = "Get", NounName = "NoSuchCommand" },
+                new RemoteScheduledClientCommandContract { ItemId = policy, Name = "not a command" }
             };
-            var runner = new InstalledClientCommandRunner(FakeItemManager.Create(items));
+            var runner = new InstalledClientCommandRunner(Fake<IClientItemManager>.Of(items));
 
             var output = runner.Run(echo, new ParameterValueCollection { new ParameterValue("Text", "hello") }, CancellationToken.None);
             Assert.True(output.TryGetParameterValue("Echo", out string text));
@@ -87,31 +86,6 @@ namespace Zendedex.Agent.Tests
         {
             inputParameters.TryGetParameterValue("Text", out string text);
             return new ParameterValueCollection { new ParameterValue("Echo", text) };
-        }
-    }
-
-    /// <summary>An item manager that only answers GetItem from a fixed set of contracts.</summary>
-    public class FakeItemManager : DispatchProxy
-    {
-        private Dictionary<Guid, IClientItemContract> _items;
-
-        public static IClientItemManager Create(Dictionary<Guid, IClientItemContract> items)
-        {
-            var manager = DispatchProxy.Create<IClientItemManager, FakeItemManager>();
-            ((FakeItemManager)(object)manager)._items = items;
-            return manager;
-        }
-
-        protected override object Invoke(MethodInfo targetMethod, object[] args)
-        {
-            if (targetMethod.Name != nameof(IClientItemManager.GetItem))
-                throw new NotSupportedException(targetMethod.Name);
-            if (!_items.TryGetValue((Guid)args[0], out var contract))
-                return null;
-            var xml = new StringWriter();
-            using (var writer = System.Xml.XmlWriter.Create(xml))
-                new System.Runtime.Serialization.DataContractSerializer(contract.GetType()).WriteObject(writer, contract);
-            return new ClientItem(contract.ItemId, Guid.Empty, Guid.Empty, Guid.Empty, xml.ToString(), null);
         }
     }
 }
