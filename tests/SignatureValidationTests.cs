@@ -22,7 +22,6 @@ namespace Zendedex.Agent.Tests
             public X509Certificate2 Certificate { get; set; }
             public X509Certificate2 ServerCertificate { get; set; }
             public IReadOnlyCollection<X509Certificate2> ServerCertificates => ServerCertificate == null ? null : new[] { ServerCertificate };
-            public X509Certificate2 CreateSelfSignedMachineCertificate() => throw new NotSupportedException();
             public void RecordServerCertificate(X509Certificate2 certificate) => ServerCertificate = certificate;
         }
 

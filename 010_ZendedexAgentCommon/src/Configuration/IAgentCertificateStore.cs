@@ -12,8 +12,6 @@ namespace Zendedex.Agent.Common.Configuration
 
         IReadOnlyCollection<X509Certificate2> ServerCertificates { get; }
 
-        X509Certificate2 CreateSelfSignedMachineCertificate();
-
         void RecordServerCertificate(X509Certificate2 certificate);
     }
 }

@@ -7,11 +7,6 @@ namespace Zendedex.Agent.Common.Exceptions
     {
         public AgentServiceException(string message) : base(message) { }
 
-        public AgentServiceException(AgentResponse response) : base($"{response.Code}: {response.Message}")
-        {
-            Response = response;
-        }
-
-        public AgentResponse Response { get; }
+        public AgentServiceException(AgentResponse response) : base($"{response.Code}: {response.Message}") { }
     }
 }

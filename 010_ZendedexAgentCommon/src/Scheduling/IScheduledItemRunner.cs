@@ -1,4 +1,3 @@
-using System;
 using System.Threading;
 using Elderen.Data.Contracts.Agent.ClientItems;
 
@@ -6,8 +5,6 @@ namespace Zendedex.Agent.Common.Scheduling
 {
     public interface IScheduledItemRunner
     {
-        void RunSchedule(Guid itemId, CancellationToken cancellationToken);
-
         void RunSchedule(IClientItemContract contract, CancellationToken cancellationToken);
     }
 }

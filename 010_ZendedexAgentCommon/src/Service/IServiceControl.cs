@@ -2,8 +2,5 @@ namespace Zendedex.Agent.Common.Service
 {
     public interface IServiceControl
     {
-        void Start();
-
-        void Stop();
     }
 }

@@ -6,10 +6,6 @@ namespace Zendedex.Agent.Common.TaskScheduler
     /// <summary>Schedules that the operating system starts (boot, logon) rather than the service's timers.</summary>
     public interface IExternalLaunchScheduleManager
     {
-        void UpdateSchedules(RemoteScheduledClientCommandContract contract);
-
-        void RemoveSchedules(RemoteScheduledClientCommandContract contract);
-
         void ClearSchedules(RemoteScheduledClientCommandContract contract, string pattern = null);
 
         void ScheduleTrigger(RemoteScheduledClientCommandContract contract, Trigger trigger, string id);

@@ -16,7 +16,6 @@ namespace Zendedex.Agent.Common.Database.FileHashCache
 
         public DbSet<FileDirectory> FileDirectories { get; set; }
         public DbSet<FileItem> FileItems { get; set; }
-        public DbSet<FileHash> FileHashes { get; set; }
 
         public FileHashDatabase(FileInfo databaseFile)
         {

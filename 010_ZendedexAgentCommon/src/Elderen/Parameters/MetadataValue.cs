@@ -12,10 +12,6 @@ namespace Elderen.Parameters
     [KnownType(typeof(DateTimeOffset))]
     public class MetadataValue
     {
-        public MetadataValue()
-        {
-        }
-
         public MetadataValue(XName name, object value)
         {
             Name = name;

@@ -17,9 +17,6 @@ namespace Zendedex.Attributes
     {
         public ExportClassFactoryTypeAttribute(ExportClassFactoryType factoryType)
         {
-            FactoryType = factoryType;
         }
-
-        public ExportClassFactoryType FactoryType { get; }
     }
 }
