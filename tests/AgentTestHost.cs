@@ -38,6 +38,22 @@ namespace Zendedex.Agent.Tests
             public void Shutdown() { }
         }
 
+        /// <summary>The console output, read while the service writes it: both under one lock.</summary>
+        private sealed class SharedWriter : StringWriter
+        {
+            public override void Write(char value) { lock (this) base.Write(value); }
+
+            public override void Write(char[] buffer, int index, int count) { lock (this) base.Write(buffer, index, count); }
+
+            public override void Write(ReadOnlySpan<char> buffer) { lock (this) base.Write(buffer); }
+
+            public override void Write(string value) { lock (this) base.Write(value); }
+
+            public override void WriteLine(ReadOnlySpan<char> buffer) { lock (this) base.WriteLine(buffer); }
+
+            public override string ToString() { lock (this) return base.ToString(); }
+        }
+
         private readonly TextWriter _console = Console.Out;
         private IAgentService _service;
 
@@ -76,7 +92,7 @@ namespace Zendedex.Agent.Tests
             }
         }
 
-        public StringWriter Output { get; } = new StringWriter();
+        public StringWriter Output { get; } = new SharedWriter();
 
         public DirectoryInfo Configuration { get; }
 

@@ -201,7 +201,9 @@ namespace Zendedex.Agent.ClientItems
 
             if (null != itemIdsToUpdate && 0 < itemIdsToUpdate.Count())
             {
-                IReadOnlyDictionary<Guid, ClientItemUpdateResult> itemResults = UpdateClientItems(itemIdsToUpdate, true, true);
+                IReadOnlyDictionary<Guid, ClientItemUpdateResult> itemResults;
+                lock (_lockClientItemsUpdate)
+                    itemResults = UpdateClientItems(itemIdsToUpdate, true, true);
 
                 // Listeners are notified only when something was actually added, changed or
                 // removed.
