@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Threading;
 using Elderen;
 using Xunit;
 using Zendedex.Agent.Common.TaskScheduler;
@@ -24,6 +27,21 @@ namespace Zendedex.Agent.Tests
                 Assert.Contains(agent, log);
             Assert.Contains("Stopped \"TaskExecutionEngine\"", log);
             Assert.Contains("The tmsBaseUrl value is not set", log);
+        }
+
+        [Fact]
+        public void AScriptPastItsTimeoutOrCancelledIsKilledWithWhatItStarted()
+        {
+            string pidFile = Path.GetTempFileName();
+            string script = $"sleep 300 & echo $! > '{pidFile}'; wait";
+            bool Gone() => !File.Exists($"/proc/{File.ReadAllText(pidFile).Trim()}/stat") || File.ReadAllText($"/proc/{File.ReadAllText(pidFile).Trim()}/stat").Split(' ')[2] == "Z";
+
+            Assert.False(Common.Script.Run(script, 1000, CancellationToken.None));
+            Assert.True(AgentTestHost.WaitFor(Gone, 5));
+            using (var cancel = new CancellationTokenSource(1000))
+                Assert.Throws<OperationCanceledException>(() => Common.Script.Run(script, 60000, cancel.Token));
+            Assert.True(AgentTestHost.WaitFor(Gone, 5));
+            File.Delete(pidFile);
         }
     }
 }

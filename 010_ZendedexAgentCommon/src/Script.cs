@@ -30,9 +30,11 @@ namespace Zendedex.Agent.Common
                     if (remainingTimeoutMs == 0)
                     {
                         hasExited = false;
+                        process.Kill(true);
                         break;
                     }
 
+                    if (cancellationToken.IsCancellationRequested) process.Kill(true);
                     cancellationToken.ThrowIfCancellationRequested();
                 }
             }

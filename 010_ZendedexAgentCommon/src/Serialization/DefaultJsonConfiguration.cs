@@ -19,7 +19,7 @@ namespace Zendedex.Agent.Common.Serialization
             settings.DateFormatString = "yyyy-MM-ddTHH:mm:ssK";
             settings.DateParseHandling = DateParseHandling.None;
             settings.NullValueHandling = NullValueHandling.Include;
-            settings.TypeNameHandling = TypeNameHandling.Objects;
+            settings.TypeNameHandling = TypeNameHandling.None;
             settings.TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Full;
             settings.DefaultValueHandling = DefaultValueHandling.Include;
 

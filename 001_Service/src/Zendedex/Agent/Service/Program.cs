@@ -36,6 +36,7 @@ namespace Zendedex.Agent.Service
                                 Console.CancelKeyPress += (s, e) =>
                                 {
                                     Console.WriteLine("\r\nSIGINT received.");
+                                    e.Cancel = true;
                                     unloadingStarted.Set();
                                     // Blocks the Ctrl+C handler until the finally below has
                                     // stopped the service, so the process cannot be torn down
