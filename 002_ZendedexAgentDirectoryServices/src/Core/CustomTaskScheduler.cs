@@ -253,18 +253,18 @@ namespace Zendedex.Agent.DirectoryServices.Core
 
         /// <summary>
         /// Signals all workers and waits up to 30 seconds (polling every 100 ms) for them to exit;
-        /// handles are disposed even if some workers are still alive.
+        /// handles are disposed only once they have, as a worker still running a task waits on them.
         /// </summary>
         public void Dispose()
         {
-            _terminate.Set();
+            _terminate?.Set();
 
             Stopwatch timer = Stopwatch.StartNew();
             while (_workerThreads.Count(t => t.IsAlive) != 0)
             {
                 if (timer.ElapsedMilliseconds > 30000) // 30 seconds
                 {
-                    break;
+                    return;
                 }
 
                 Thread.Sleep(100);
@@ -277,8 +277,8 @@ namespace Zendedex.Agent.DirectoryServices.Core
             _newTasks = null;
             _terminate = null;
 
-            terminate.Dispose();
-            newTasks.Dispose();
+            terminate?.Dispose();
+            newTasks?.Dispose();
         }
     }
 }

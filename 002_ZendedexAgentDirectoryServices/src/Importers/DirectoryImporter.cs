@@ -60,7 +60,8 @@ namespace Zendedex.Agent.DirectoryServices.Importers
             try
             {
                 // The entry is fetched only when path or class name must be read from it, or once
-                // mappings exist, so unmapped search results never load an entry.
+                // mappings exist, so unmapped search results never load an entry (one the async
+                // look-ahead loaded already is taken, so that the finally below disposes it).
                 if (string.IsNullOrEmpty(path))
                 {
                     entry = getDirectoryEntry();
@@ -76,7 +77,10 @@ namespace Zendedex.Agent.DirectoryServices.Importers
                 var mappings = context.ImportContext.ImportConfiguration.GetMappings(schemaClassName);
                 // Classes without mappings are not imported and give no id.
                 if (mappings is null)
+                {
+                    if (context.LookAheadSettings.UseAsyncLookAhead) entry = entry ?? getDirectoryEntry();
                     return default;
+                }
 
                 entry = entry ?? getDirectoryEntry();
                 return Import(schemaClassName, entry, mappings, isRequiredAssociation, context);
