@@ -34,7 +34,11 @@ namespace Zendedex.Agent.Tests
         {
             string pidFile = Path.GetTempFileName();
             string script = $"sleep 300 & echo $! > '{pidFile}'; wait";
-            bool Gone() => !File.Exists($"/proc/{File.ReadAllText(pidFile).Trim()}/stat") || File.ReadAllText($"/proc/{File.ReadAllText(pidFile).Trim()}/stat").Split(' ')[2] == "Z";
+            bool Gone()
+            {
+                try { return File.ReadAllText($"/proc/{File.ReadAllText(pidFile).Trim()}/stat").Split(' ')[2] == "Z"; }
+                catch (IOException) { return true; }
+            }
 
             Assert.False(Common.Script.Run(script, 1000, CancellationToken.None));
             Assert.True(AgentTestHost.WaitFor(Gone, 5));
