@@ -255,6 +255,14 @@ namespace Zendedex.Agent.Tests
         }
 
         [Fact]
+        public void DistinguishedNameValuesKeepEscapedCommasAndEquals()
+        {
+            var dn = new DistinguishedName("CN=Archer\\, Alice,OU=a\\=b,DC=corp,DC=example");
+            Assert.Equal(new[] { ("CN", "Archer, Alice"), ("OU", "a=b"), ("DC", "corp"), ("DC", "example") }, dn.Parts);
+            Assert.Equal("CN=Archer\\, Alice,OU=a\\=b,DC=corp,DC=example", dn.ToString());
+        }
+
+        [Fact]
         public void ConvertersReadStringsGuidsSidsAndRangedMembers()
         {
             using var directory = new DirectoryHost();

@@ -89,19 +89,19 @@ namespace Zendedex.DirectoryServices
 				while ((i = reader.Read()) != -1)
 				{
 					char ch = (char)i;
-					// Escaped commas have already been turned into plain characters by the reader,
-					// so this comma splits components; the unescaped value cannot be told apart
-					// from a real separator here.
-					if (ch == ',')
+					// Only an unescaped comma splits components; an escaped one ("\," or "\2C")
+					// belongs to the value.
+					if (ch == ',' && !reader.IsEscaped)
 					{
 						// Components of zero or one character are silently discarded.
 						if (sb.Length > 1)
 						{
 							var name = sb.ToString();
 							sb = new StringBuilder();
-							// Splits on '='. A component with no '=' gets an empty attribute name,
-							// and with RemoveEmptyEntries "CN=" keeps "CN" as the value.
-							var arr = name.Split(_equals, StringSplitOptions.RemoveEmptyEntries);
+							// Splits at the first '=', so the value keeps any later (escaped) '='. A
+							// component with no '=' gets an empty attribute name, and with
+							// RemoveEmptyEntries "CN=" keeps "CN" as the value.
+							var arr = name.Split(_equals, 2, StringSplitOptions.RemoveEmptyEntries);
 							var tuple = arr.Length > 1 
 								? (arr[0], arr[1]) 
 								: (string.Empty, arr[0]);
@@ -120,7 +120,7 @@ namespace Zendedex.DirectoryServices
 				{
 					var name = sb.ToString();
 					sb = new StringBuilder();
-					var arr = name.Split(_equals, StringSplitOptions.RemoveEmptyEntries);
+					var arr = name.Split(_equals, 2, StringSplitOptions.RemoveEmptyEntries);
 					var tuple = arr.Length > 1
 						? (arr[0], arr[1])
 						: (string.Empty, arr[0]);

@@ -17,6 +17,11 @@ namespace Zendedex.DirectoryServices
 		/// </summary>
 		private string _escape;
 
+		/// <summary>
+		/// True when the last character read came from an escape, such as "\," or "\2C".
+		/// </summary>
+		public bool IsEscaped { get; private set; }
+
 		public DistinguishedNameTextReader(TextReader inner)
 		{
 			_inner = inner ?? throw new ArgumentNullException(nameof(inner));
@@ -29,6 +34,7 @@ namespace Zendedex.DirectoryServices
 		public int Read()
 		{
 			var ch = 0;
+			IsEscaped = false;
 
 			while ((ch = _inner.Read()) != -1)
 			{
@@ -41,6 +47,7 @@ namespace Zendedex.DirectoryServices
 					if (DistinguishedNameEscape.IsUnEscapeChar(c))
 					{
 						_escape = null;
+						IsEscaped = true;
 						return ch;
 					}
 
@@ -53,6 +60,7 @@ namespace Zendedex.DirectoryServices
 
 					ch = _escape.FromHexString()[0];
 					_escape = null;
+					IsEscaped = true;
 
 					return ch;
 				}

@@ -33,6 +33,7 @@ namespace Zendedex.DirectoryServices.Clients
 			}
 			catch (DirectoryServicesCOMException dse)
 			{
+				entry.Dispose();
 				// Extended error 8333 is treated as object not found; every other COM error
 				// becomes a bind failure.
 				if (dse.ExtendedError == 8333)

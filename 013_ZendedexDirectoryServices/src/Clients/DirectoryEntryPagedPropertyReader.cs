@@ -52,15 +52,17 @@ namespace Zendedex.DirectoryServices.Clients
                             var result = searcher.FindAll().FirstOrDefault();
                             // A missing result, or a response without the exact ranged key,
                             // switches to the open-ended form; start is not advanced, so the open
-                            // request begins at the same offset.
+                            // request begins at the same offset. A miss of the open-ended request
+                            // itself ends the loop, as asking again would get the same answer.
                             if (result == null || !result.Properties.Contains(propStr))
                             {
+                                done = complete;
                                 complete = true;
                                 continue;
                             }
                             var pagedValues = result.Properties[propStr];
                             allValues.AddRange(pagedValues);
-                            // The loop ends only after an open-ended request has returned values.
+                            // Otherwise the loop ends after an open-ended request has returned values.
                             if (complete)
                             {
                                 done = true;

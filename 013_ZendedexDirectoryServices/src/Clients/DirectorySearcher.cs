@@ -82,9 +82,15 @@ namespace Zendedex.DirectoryServices.Clients
         /// <returns>The <see cref="IEnumerable{IDirectorySearcherResult}"/></returns>
         public IEnumerable<IDirectorySearcherResult> FindAll()
         {
-            // Each call issues a new search; results are wrapped one by one as they are
-            // enumerated.
-            return _inner.FindAll().OfType<SearchResult>().Select(r => new DirectorySearcherResult(r, _createEntrySearcherFunc));
+            // Each enumeration issues a new search; results are wrapped one by one as they are
+            // enumerated, and the result collection is disposed when enumeration ends.
+            using (var results = _inner.FindAll())
+            {
+                foreach (var r in results.OfType<SearchResult>())
+                {
+                    yield return new DirectorySearcherResult(r, _createEntrySearcherFunc);
+                }
+            }
         }
 
         /// <summary>

@@ -12,13 +12,12 @@ namespace Zendedex.DirectoryServices.Converters
 
 		public override (bool IsConverted, object Value) TryConvert(object value)
 		{
-			// Needs at least 16 bytes; only the first 16 are meant as the Guid, but extra length
-			// is passed to the Guid constructor.
+			// Needs at least 16 bytes; only the first 16 are taken as the Guid.
 			if (!(value is byte[] bytes) || bytes.Length < 16)
 			{
 				return (false, null);
 			}
-			return (true, new Guid(bytes));
+			return (true, new Guid(bytes.AsSpan(0, 16)));
 		}
 	}
 }

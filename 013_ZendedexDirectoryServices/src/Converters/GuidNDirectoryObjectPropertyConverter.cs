@@ -13,7 +13,7 @@ namespace Zendedex.DirectoryServices.Converters
 		public override (bool IsConverted, object Value) TryConvert(object value)
 		{
 			(bool, Guid?) converted = value is byte[] bytes && bytes.Length >= 16
-				? (true, (Guid?)new Guid(bytes))
+				? (true, (Guid?)new Guid(bytes.AsSpan(0, 16)))
 				: (true, null);
 			return (converted.Item1, converted.Item2);
 		}
