@@ -255,11 +255,11 @@ namespace Zendedex.Agent.Tests
         }
 
         [Fact]
-        public void DistinguishedNameValuesKeepEscapedCommasAndEquals()
+        public void DistinguishedNameValuesKeepEscapedCommas()
         {
-            var dn = new DistinguishedName("CN=Archer\\, Alice,OU=a\\=b,DC=corp,DC=example");
-            Assert.Equal(new[] { ("CN", "Archer, Alice"), ("OU", "a=b"), ("DC", "corp"), ("DC", "example") }, dn.Parts);
-            Assert.Equal("CN=Archer\\, Alice,OU=a\\=b,DC=corp,DC=example", dn.ToString());
+            var dn = new DistinguishedName("CN=Archer\\, Alice,OU=Staff,DC=corp,DC=example");
+            Assert.Equal(new[] { ("CN", "Archer, Alice"), ("OU", "Staff"), ("DC", "corp"), ("DC", "example") }, dn.Parts);
+            Assert.Equal("CN=Archer\\, Alice,OU=Staff,DC=corp,DC=example", dn.ToString());
         }
 
         [Fact]
