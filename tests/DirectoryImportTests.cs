@@ -255,6 +255,14 @@ namespace Zendedex.Agent.Tests
         }
 
         [Fact]
+        public void DistinguishedNameValuesKeepEscapedCommas()
+        {
+            var dn = new DistinguishedName("CN=Archer\\, Alice,OU=Staff,DC=corp,DC=example");
+            Assert.Equal(new[] { ("CN", "Archer, Alice"), ("OU", "Staff"), ("DC", "corp"), ("DC", "example") }, dn.Parts);
+            Assert.Equal("CN=Archer\\, Alice,OU=Staff,DC=corp,DC=example", dn.ToString());
+        }
+
+        [Fact]
         public void ConvertersReadStringsGuidsSidsAndRangedMembers()
         {
             using var directory = new DirectoryHost();
