@@ -394,6 +394,40 @@ namespace Zendedex.Agent.Tests
             File.WriteAllText(path, text);
         }
 
+        [Fact]
+        public void LssPasswordResetsKeepThePasswordsOffTheCommandLine()
+        {
+            using var macos = new MacStandIns();
+            macos.AddUser("ladmin", "Adm1n pass!", admin: true);
+            macos.AddUser("alice", "old", admin: false);
+            // A sysadminctl ahead of the stand-in that keeps the arguments it is given.
+            File.WriteAllText(macos.Path("sysadminctl"), $"#!/bin/bash\necho \"$*\" >> {macos.Path("arguments")}\nexec {AgentTestHost.RepositoryRoot}/stubs/macos/bin/sysadminctl \"$@\"\n");
+            File.SetUnixFileMode(macos.Path("sysadminctl"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("PATH", macos.Path() + ":" + Environment.GetEnvironmentVariable("PATH"));
+            var serviceAccount = Fake<IServiceAccount>.Of((m, _) => m.Name == "get_IsSupported" ? true : m.Name == "get_Username" ? "ladmin" : m.Name == "get_GetPassword" ? "Adm1n pass!" : null);
+            var runner = new Zendedex.Agent.LocalSecurity.Mac.MacScriptRunner(Fake<Zendedex.Agent.Common.Configuration.ILocalConfigurationManager>.Of(), serviceAccount);
+
+            runner.SetLocalUserAccountPassword(CancellationToken.None, "alice", "N3w pass!");
+            Assert.Equal("N3w pass!", macos.Password("alice"));
+            runner.SetLocalUserAccountPassword(CancellationToken.None, "alice", "0ther pass'", "ladmin", "Adm1n pass!");
+            Assert.Equal("0ther pass'", macos.Password("alice"));
+            Assert.DoesNotContain("pass", File.ReadAllText(macos.Path("arguments")));
+        }
+
+        [Fact]
+        public void LssGroupIdsBySidAndServicesWithARepeatedArgumentAreRead()
+        {
+            using var macos = new MacStandIns();
+            macos.AddDaemon("com.example.exporter", "/bin/sh", pid: null);
+            macos.Edit("launchd", "com.example.exporter.plist", "</string>\n\t</array>", "</string>\n\t\t<string>--collector=cpu</string>\n\t\t<string>--collector=mem</string>\n\t</array>");
+            using var host = new AgentTestHost(withServer: false);
+            var token = CancellationToken.None;
+
+            Assert.Equal(80, ServiceLocation.Resolve<Zendedex.Agent.LocalSecurity.Mac.IMacScriptRunner>().GetIdForGroupBySid(token, macos.Run("dsmemberutil getsid -G admin")));
+            var service = ServiceLocation.Resolve<IServiceDetailProvider>().GetServices(token).Single();
+            Assert.Equal(("/bin/sh", "daemon"), (service.Program, service.SpawnType));
+        }
+
         /// <summary>
         /// The macOS command stand-ins (stubs/macos/bin) first on PATH, over a temporary store, for
         /// the commands this process and the agent run by name.

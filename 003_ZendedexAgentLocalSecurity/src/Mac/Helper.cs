@@ -208,12 +208,13 @@ namespace Zendedex.Agent.LocalSecurity.Mac
             {
                 // Nested containers are stored as objects, so GetPropertyForService's "as string"
                 // gives null for them.
-                _items.Add(namedItem.Name, namedItem);
+                _items[namedItem.Name] = namedItem;
             }
             else
             {
-                // Dictionary.Add throws if the same key appears twice in one block.
-                _items.Add(nameValueItem.Name, nameValueItem.Value);
+                // A name that appears twice in one block keeps the value of its first line, as
+                // the children are added in reverse.
+                _items[nameValueItem.Name] = nameValueItem.Value;
             }
         }
     }

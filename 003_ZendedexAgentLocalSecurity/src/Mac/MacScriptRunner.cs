@@ -213,9 +213,7 @@ namespace Zendedex.Agent.LocalSecurity.Mac
             try
             {
                 int id;
-                // The group variant parses the raw output with no cut, so output in the form "gid:
-                // 20" does not parse and gives null.
-                if (int.TryParse(RunScript(cancellationToken, "dsmemberutil getid -S " + QuoteArgument(groupSid)).Trim(), out id))
+                if (int.TryParse(RunScript(cancellationToken, "dsmemberutil getid -S " + QuoteArgument(groupSid) + @" | cut -d"":"" -f2").Trim(), out id))
                 {
                     value = id;
                 }
@@ -377,9 +375,11 @@ namespace Zendedex.Agent.LocalSecurity.Mac
             try
             {
                 var error = new StringBuilder();
+                // A password given as "-" is prompted for, so sysadminctl reads both from standard
+                // input (a line each, in argument order) and neither shows in a process listing.
                 RunScript(cancellationToken,
-                    "sysadminctl -resetPasswordFor " + QuoteArgument(accountName) + " -newPassword " + QuoteArgument(newPassword) + " -adminUser " +
-                    QuoteArgument(adminUser) + " -adminPassword " + QuoteArgument(adminPassword), logScript: false, onError: s => error.AppendLine(s));
+                    "printf '%s\\n' " + QuoteArgument(newPassword) + " " + QuoteArgument(adminPassword) + " | sysadminctl -resetPasswordFor " + QuoteArgument(accountName) + " -newPassword - -adminUser " +
+                    QuoteArgument(adminUser) + " -adminPassword -", logScript: false, onError: s => error.AppendLine(s));
                 var stderr = error.ToString();
                 if (!stderr.Contains("Done"))
                 {
@@ -405,8 +405,8 @@ namespace Zendedex.Agent.LocalSecurity.Mac
                 {
                     Logger.Info("Secure Token support enabled. Setting password with service account.");
                     RunScript(cancellationToken,
-                                "sysadminctl -resetPasswordFor " + QuoteArgument(accountName) + " -newPassword " + QuoteArgument(newPassword) + " -adminUser " +
-                                QuoteArgument(_serviceAccount.Username) + " -adminPassword " + QuoteArgument(_serviceAccount.GetPassword), logScript: false, onError: s => error.AppendLine(s));
+                                "printf '%s\\n' " + QuoteArgument(newPassword) + " " + QuoteArgument(_serviceAccount.GetPassword) + " | sysadminctl -resetPasswordFor " + QuoteArgument(accountName) + " -newPassword - -adminUser " +
+                                QuoteArgument(_serviceAccount.Username) + " -adminPassword -", logScript: false, onError: s => error.AppendLine(s));
                     var stderr = error.ToString();
                     if (!stderr.Contains("Done"))
                     {
