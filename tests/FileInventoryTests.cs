@@ -113,18 +113,21 @@ namespace Zendedex.Agent.Tests
             Assert.True(helper.VerifyExecutableSignature(Write(folder, "signed", MachO.Build32(SignaturePayload))));
             Assert.False(helper.VerifyExecutableSignature(Write(folder, "plain", new byte[64])));
             Assert.True(helper.VerifyFileIsRegularFile(Path.Combine(folder, "plain")));
+            Assert.False(helper.VerifyFileIsRegularFile(folder));
 
             // A bundle whose Info.plist is binary: read through "plutil -convert xml1".
             var bundle = Path.Combine(folder, "Tool.app");
             var plist = Path.Combine(bundle, "Contents", "Info.plist");
             Directory.CreateDirectory(Path.GetDirectoryName(plist));
-            File.WriteAllText(plist, InfoPlist("com.example.bundle"));
+            var id = $"com.example.{Guid.NewGuid():N}";
+            File.WriteAllText(plist, InfoPlist(id));
             Assert.True(Common.Script.Run($"plutil -convert binary1 '{plist}'", 5000, CancellationToken.None));
 
             var filter = new AppBundleFilterContract { InfoBundleIdentifier = new ComparableStringValue { Value = "com.example.", CompareBy = CompareOption.StartsWith } };
             Assert.True(new AppBundleFilterMatch().DoesFilterApply(filter, bundle));
             filter.InfoBundleIdentifier.CompareBy = CompareOption.DoesNotContain;
             Assert.False(new AppBundleFilterMatch().DoesFilterApply(filter, bundle));
+            Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp"), f => { try { return File.ReadAllText(f).Contains(id); } catch (IOException) { return false; } });   // XML copies deleted
         }
 
         [Fact]
@@ -150,6 +153,7 @@ namespace Zendedex.Agent.Tests
             Assert.False(FileSpecification(spec, file));
             spec.IncludeSubdirectories = true;
             Assert.True(FileSpecification(spec, file));
+            Assert.False(FileSpecification(new FileSpecificationFilterContract { FilePath = folder[..^1], IncludeSubdirectories = true, FileSpec = "tool.dylib" }, file));   // a sibling folder
             spec.FilePath = "(.*/zendedex-filters-[^/]+$)";
             spec.IncludeSubdirectories = false;
             Assert.True(FileSpecification(spec, file));
@@ -195,6 +199,7 @@ namespace Zendedex.Agent.Tests
             Assert.False(new AppBundleFilterMatch().DoesFilterApply(app, bundle));
             app.BundlePathSubdir = true;
             Assert.True(new AppBundleFilterMatch().DoesFilterApply(app, bundle));
+            Assert.False(new AppBundleFilterMatch().DoesFilterApply(new AppBundleFilterContract { BundlePath = folder[..^1], BundlePathSubdir = true }, bundle));   // a sibling folder
             app.InfoMinSysVersion = new ComparableStringValue { Value = "10", CompareBy = CompareOption.DoesNotEqual };
             Assert.False(new AppBundleFilterMatch().DoesFilterApply(app, bundle));
 

@@ -78,10 +78,11 @@ namespace Zendedex.Agent.FileInventory
             {
                 // numBytesToRead is cast to int for ReadAsync, so sizes above int.MaxValue throw
                 // and are caught as a read failure.
-                var bytes = new byte[numBytesToRead];
-                data = bytes;
+                data = null;
                 try
                 {
+                    var bytes = new byte[numBytesToRead];
+                    data = bytes;
                     using (var cancellationTokenSource = new CancellationTokenSource())
                     {
                         var readAsyncResult = fs.ReadAsync(bytes, 0, (int)numBytesToRead, cancellationTokenSource.Token);

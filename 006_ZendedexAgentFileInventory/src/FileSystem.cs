@@ -50,7 +50,14 @@ namespace Zendedex.Agent.FileInventory
                         Array.Sort(filesInDirectory);
                         foreach (var file in filesInDirectory)
                         {
-                            fileNavFunc(file);
+                            // A failing file is skipped, not the rest of the directory.
+                            try
+                            {
+                                fileNavFunc(file);
+                            }
+                            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                            {
+                            }
                         }
                     }
                     catch(IOException)

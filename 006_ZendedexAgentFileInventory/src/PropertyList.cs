@@ -99,10 +99,9 @@ namespace Zendedex.Agent.FileInventory
             /// </summary>
             private static Zendedex.Agent.Common.PropertyLists.PropertyList ConvertAndLoadNonXmlPropertyList(string filePath)
             {
+                var tempFile = Path.GetTempFileName();
                 try
                 {
-                    var tempFile = Path.GetTempFileName();
-
                     Script.Run($"plutil -convert xml1 -o \"{EscapeForDoubleQuotes(tempFile)}\" \"{EscapeForDoubleQuotes(filePath)}\"", 2000, CancellationToken.None);
 
                     return Zendedex.Agent.Common.PropertyLists.PropertyList.Open(tempFile, false);
@@ -111,6 +110,10 @@ namespace Zendedex.Agent.FileInventory
                 {
                     Logger.Verbose($"Unable to convert file '{filePath}'.");
                     throw;
+                }
+                finally
+                {
+                    File.Delete(tempFile);
                 }
             }
 

@@ -60,7 +60,7 @@ namespace Zendedex.Agent.FileInventory.Events
 				fileInventory.Resource.Element.Add(xelement);
 			}
 			XElement xelement2 = (from el in xelement.Elements("resourceKey")
-			where el.Attribute("filehash.size") != null
+			where (string)el.Attribute("name") == "filehash.size"
 			select el).FirstOrDefault<XElement>();
 			if (xelement2 == null)
 			{

@@ -69,8 +69,8 @@ namespace Zendedex.Agent.FileInventory.Filters
                 // its parent must equal BundlePath exactly.
                 if (filter.BundlePathSubdir)
                 {
-                    // This is a plain prefix test, so "/Apps" also matches "/Apps2/x.app".
-                    if (!path.StartsWith(filter.BundlePath, StringComparison.Ordinal))
+                    // Both end in one separator here, so "/Apps" matches "/Apps/x.app" but not "/Apps2/x.app".
+                    if (!(path + Path.DirectorySeparatorChar).StartsWith(filter.BundlePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
                     {
                         return false;
                     }

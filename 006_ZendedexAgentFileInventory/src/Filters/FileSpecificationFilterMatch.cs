@@ -235,7 +235,7 @@ namespace Zendedex.Agent.FileInventory.Filters
             foreach (var spec in fileSpecs)
             {
                 // Convert the DOS-style wildcard to a regex pattern.
-                string filePattern = "^" + spec.Replace(".", "\\.").Replace("*", ".*").Replace('?', '.') + "$";
+                string filePattern = "^" + Regex.Escape(spec).Replace("\\*", ".*").Replace("\\?", ".") + "$";
                 if (Regex.IsMatch(fileName, filePattern))
                 {
                     Logger.Verbose("Include file '" + file.FullName + "' because it matched file specification '" + spec + "'.");
@@ -260,8 +260,8 @@ namespace Zendedex.Agent.FileInventory.Filters
             }
             else if (pathFilter.IncludeSubdirectories)
             {
-                // Since pathFilter.FilePath doesn't end in a directory seperator, we don't need to strip it if this check matches...
-                if (!directory.StartsWith(pathFilter.FilePath))
+                // Both end in one separator here, so "/a/b" covers "/a/b" and "/a/b/c" but not "/a/bc"...
+                if (!(directory + Path.DirectorySeparatorChar).StartsWith(pathFilter.FilePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
                 {
                     Logger.Verbose("Excluding file " + directory + " because of subdirectory mismatch " + pathFilter.FilePath + ".");
                     return false;

@@ -48,7 +48,7 @@ namespace Zendedex.Agent.FileInventory.MachO
         CPU_SUBTYPE_PENTIUM_3_XEON = 0x28,
         CPU_SUBTYPE_PENTIUM_M = 9,
         CPU_SUBTYPE_PENTIUM_4 = 10,
-        CPU_SUBTYPE_PENTIUM_4_M = 10,
+        CPU_SUBTYPE_PENTIUM_4_M = 0x1a,
         CPU_SUBTYPE_ITANIUM = 11,
         CPU_SUBTYPE_ITANIUM_2 = 0x1b,
         CPU_SUBTYPE_XEON = 12,

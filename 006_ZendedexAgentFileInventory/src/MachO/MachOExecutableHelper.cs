@@ -283,7 +283,7 @@ namespace Zendedex.Agent.FileInventory.MachO
 
             try
             {
-                Script.Run($"ls -l {QuoteForShell(fullFilePath)}", 2000, default,
+                Script.Run($"ls -ld {QuoteForShell(fullFilePath)}", 2000, default,
                     stdout => isRegularFile |= !string.IsNullOrEmpty(stdout) && stdout[0] == '-');
             }
             catch (Exception ex)
