@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Elderen;
 using Xunit;
 using Zendedex.Agent.Common.ClientItems;
+using Zendedex.Agent.Common.Inventory;
 
 namespace Zendedex.Agent.Tests
 {
@@ -22,6 +25,30 @@ namespace Zendedex.Agent.Tests
                 && manager.GetEncryptedClientPassword(host.State.Id) != null), host.Output.ToString());
             Assert.True(File.Exists(Path.Combine(host.ServerData.FullName, "registrations", host.State.Id + ".xml")));
             Assert.Equal("CN=Management Server Stand-in", host.State.AgentCertificates.ServerCertificate.Subject);
+        }
+
+        [Fact]
+        public void AnIssuedClientCertificateExpiringNextYearIsUsedAndNotListedAsAServerCertificate()
+        {
+            using var host = new AgentTestHost(false);
+            var request = new CertificateRequest("CN=" + host.State.Id, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, false));
+            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.2") }, false));
+            var issued = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+            var certificates = host.State.AgentCertificates;
+            certificates.Certificate = issued;
+
+            Assert.Equal(issued.Thumbprint, certificates.Certificate.Thumbprint);
+            Assert.DoesNotContain(certificates.ServerCertificates, c => c.Thumbprint == issued.Thumbprint);
+        }
+
+        [Fact]
+        public void TheDirectoryDomainTheMachineIsBoundToIsReported()
+        {
+            using var macos = new LocalSecurityTests.MacStandIns();
+            using var host = new AgentTestHost(false);
+            File.WriteAllText(macos.Path("ad-domain"), "ad.sales");
+            Assert.Equal("ad.sales", ServiceLocation.Resolve<IInventoryCollector<SystemConfig>>().Collect().DomainName);
         }
 
         [Fact]

@@ -85,7 +85,7 @@ public sealed class X509AgentCertificateStore : IAgentCertificateStore
                 using (var store = new X509Store(StoreName.My, AgentStoreLocation))
                 {
                     store.Open(OpenFlags.ReadOnly);
-                    serverCertificates = store.Certificates.OfType<X509Certificate2>().ToList();
+                    serverCertificates = GetAuthCertificates(store.Certificates, X509ServerAuthenticationUsageOid).ToList();
                 }
 
                 // Moves the current server certificate to index 0 so callers try it first; the
@@ -205,12 +205,11 @@ public sealed class X509AgentCertificateStore : IAgentCertificateStore
                 {
                     store.Open(OpenFlags.ReadOnly);
                     // Candidates must carry the DigitalSignature key usage, pass the
-                    // client-authentication check and stay valid more than two years from now; a
-                    // certificate expiring sooner is skipped and replaced by a self-signed one.
+                    // client-authentication check and not have expired.
                     var clientCerts =
                         store.Certificates.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, false).OfType<X509Certificate2>()
                             .Where(c => IsAuthCertificate(c, X509ClientAuthenticationUsageOid))
-                            .Where(c => c.NotAfter > DateTime.Now.AddYears(2));
+                            .Where(c => c.NotAfter > DateTime.Now);
 
                     // Lookup order is subject "CN=<agent id>", then "CN=<host name>", then the
                     // same host name with a trailing dot, each compared ordinal and ignoring case.

@@ -303,7 +303,7 @@ namespace Zendedex.Agent.Mac.Inventory
             StringBuilder sb = new StringBuilder();
             // The sed expression keeps only the domain segment that follows "/Active Directory/";
             // when the machine is not bound, grep outputs nothing and the result is empty.
-            string cmd = "/usr/bin/dscl /Search -read / CSPSearchPath | grep /Active | sed 's:\\/Active Directory/\\([^/\\s]*\\)/.*:\\1:'";
+            string cmd = "/usr/bin/dscl /Search -read / CSPSearchPath | grep /Active | sed 's:\\/Active Directory/\\([^/[:space:]]*\\)/.*:\\1:'";
 
             try
             {
@@ -364,14 +364,13 @@ namespace Zendedex.Agent.Mac.Inventory
                             string trimmedOutput = output.Trim();
                             // Strip off the RID and the dash separating
                             string[] parts = trimmedOutput.Split('-');
-                            // Replace removes every occurrence of "-RID", not only the last one;
-                            // output without a dash gives a segment that does not match, so it is
-                            // kept unchanged.
+                            // Only the trailing "-RID" is cut off; output without a dash is kept
+                            // unchanged.
                             if (parts.Length > 0)
                             {
                                 string sidSegment = string.Format("-{0}", parts[parts.Length - 1]);
 
-                                sb.Append(trimmedOutput.Replace(sidSegment, ""));
+                                sb.Append(parts.Length > 1 ? trimmedOutput.Substring(0, trimmedOutput.Length - sidSegment.Length) : trimmedOutput);
                             }
                         }
                     },

@@ -253,6 +253,8 @@ namespace Zendedex.Agent.Mac.TaskScheduler
         public void ScheduleTrigger(PropertyList plist, OnceTrigger trigger)
         {
             ScheduleTriggerStart(plist, trigger);
+            // launchd's calendar has no year, so the job is told to run only once.
+            plist.Set("LaunchOnlyOnce", true);
         }
 
         public void ScheduleTrigger(PropertyList plist, DailyTrigger trigger)
@@ -260,9 +262,20 @@ namespace Zendedex.Agent.Mac.TaskScheduler
             if (trigger.DaysInterval > 0)
             {
                 _ = trigger.StartBoundary.Value.Day;
-                // Runs every N days counted from load time, not at the time of day in
-                // StartBoundary; for example an interval of 2 gives 172800 seconds.
-                plist.Set("StartInterval", trigger.DaysInterval * 24 * 60 * 60);
+                // Every day runs at the time of day in StartBoundary; a longer interval runs every
+                // N days counted from load time, for example an interval of 2 gives 172800 seconds.
+                if (trigger.DaysInterval == 1)
+                {
+                    plist.Set("StartCalendarInterval", new Dictionary<string, object>()
+                    {
+                        {"Minute", trigger.StartBoundary.Value.Minute},
+                        {"Hour", trigger.StartBoundary.Value.Hour}
+                    });
+                }
+                else
+                {
+                    plist.Set("StartInterval", trigger.DaysInterval * 24 * 60 * 60);
+                }
             }
         }
 
@@ -270,10 +283,10 @@ namespace Zendedex.Agent.Mac.TaskScheduler
         {
             DateTime boundary = trigger.StartBoundary.Value;
 
-            if (trigger.WeeksInterval > 0)
+            if (trigger.WeeksInterval > 1)
             {
-                // A positive WeeksInterval replaces the per-weekday schedule entirely; for example
-                // 1 week gives 604800 seconds.
+                // An interval of several weeks replaces the per-weekday schedule entirely; for
+                // example 2 weeks gives 1209600 seconds.
                 plist.Set("StartInterval", trigger.WeeksInterval * 7 * 24 * 60 * 60);
             }
             else
