@@ -60,6 +60,19 @@ namespace Zendedex.Agent.Tests
 
             Assert.True(http.PostAsync($"scheduleprocessor?scheduleId={scheduleId}&recordRun=true", null).Result.IsSuccessStatusCode);
             Assert.True(AgentTestHost.WaitFor(() => host.Output.ToString().Contains("Running client command \"Remove-SuccessfulBitsUploads\"")), host.Output.ToString());
+
+            // The update endpoint fetches the applicable policies again: one taken off the server goes.
+            File.Delete(Path.Combine(host.ServerData.FullName, "policies", "remove-successful-uploads-daily.xml"));
+            http.GetAsync("policies/UpdateApplicablePolicies").Result.EnsureSuccessStatusCode();
+            Assert.True(AgentTestHost.WaitFor(() => ServiceLocation.Resolve<IClientItemManager>().ApplicablePolicies.Count == 1), host.Output.ToString());
+        }
+
+        [Fact]
+        public void LocalControlAnswersBeforeAServerIsSet()
+        {
+            using var host = new AgentTestHost(withServer: false);
+            host.State.AgentCertificates.Certificate = SignatureValidationTests.NewCertificate("CN=" + host.State.Id);
+            Assert.False(ServiceLocation.Resolve<ILocalControl>().IsRegistered());
         }
 
         [Fact]

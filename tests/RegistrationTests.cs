@@ -4,6 +4,7 @@ using System.Linq;
 using Elderen;
 using Xunit;
 using Zendedex.Agent.Common.ClientItems;
+using Zendedex.Agent.Common.Configuration;
 
 namespace Zendedex.Agent.Tests
 {
@@ -22,6 +23,11 @@ namespace Zendedex.Agent.Tests
                 && manager.GetEncryptedClientPassword(host.State.Id) != null), host.Output.ToString());
             Assert.True(File.Exists(Path.Combine(host.ServerData.FullName, "registrations", host.State.Id + ".xml")));
             Assert.Equal("CN=Management Server Stand-in", host.State.AgentCertificates.ServerCertificate.Subject);
+
+            // The recorded server certificate is taken; another self-signed one with its name is not.
+            var validator = ServiceLocation.Resolve<IServerCertificateValidatorFactory>().Create();
+            validator.Validate(host.State.AgentCertificates.ServerCertificate);
+            Assert.ThrowsAny<Exception>(() => validator.Validate(SignatureValidationTests.NewCertificate("CN=Management Server Stand-in")));
         }
 
         [Fact]

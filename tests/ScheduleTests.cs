@@ -77,6 +77,19 @@ namespace Zendedex.Agent.Tests
             Assert.False(Scheduler.Tasks.ContainsKey("schedule-test-past"));
         }
 
+        private sealed class UnsupportedTrigger : Trigger, ICalendarTrigger { }
+
+        [Fact]
+        public void ACalendarTriggerTypeWithNoResolverIsSkippedAndTheOthersAreScheduled()
+        {
+            using var host = new AgentTestHost(withServer: false);
+            var job = new RemoteScheduledClientCommandContract { ItemId = Guid.NewGuid(), Name = "Schedule test unsupported",
+                Triggers = new List<Trigger> { new UnsupportedTrigger(), new OnceTrigger { StartBoundary = DateTime.Now.AddDays(1) } } };
+            new TimerScheduleManager().UpdateSchedules(job);
+            Assert.True(Scheduler.Tasks.ContainsKey(job.ItemId.ToString()));
+            Scheduler.Cancel(job.ItemId.ToString());
+        }
+
         [Fact]
         public void RunsOfManyJobsAtOnceAreAllRecorded()
         {

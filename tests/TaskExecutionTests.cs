@@ -6,9 +6,12 @@ using System.Threading;
 using Elderen.Data.Contracts.Agent;
 using Elderen.Data.Contracts.Agent.ClientItems;
 using Elderen.Parameters;
+using Unity;
 using Xunit;
 using Zendedex.Agent.Common.ClientItems;
 using Zendedex.Agent.Common.Commands;
+using Zendedex.Agent.Common.Runtime;
+using Zendedex.Agent.TaskExecution;
 using Zendedex.Stubs.ManagementServer;
 
 namespace Zendedex.Agent.Tests
@@ -37,6 +40,10 @@ namespace Zendedex.Agent.Tests
         public void CommandRunnerFindsTheInstalledCommandByVerbAndNounAndRefusesOtherItems()
         {
             using var host = new AgentTestHost(withServer: false);
+            // With no agentconfig settings the engine polls at the default interval.
+            var engine = (TaskExecutionEngine)Elderen.ServiceLocation.DefaultUnityContainer.Resolve<IAgentHostedFactory>("TaskExecutionEngineFactory").Create();
+            Assert.Equal(300000, engine.PollIntervalMs);
+            Assert.DoesNotContain("Error reading polling interval", host.Output.ToString());
             var echo = Guid.NewGuid();
             var unnamed = Guid.NewGuid();
             var policy = Guid.NewGuid();

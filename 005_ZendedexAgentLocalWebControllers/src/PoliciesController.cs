@@ -27,13 +27,14 @@ namespace Zendedex.Agent.LocalWeb.Controllers
 		}
 
 		/// <summary>
-		/// This GET only reads the applicable policies and returns nothing to the caller.
+		/// This GET starts a registration, which refreshes the applicable policies from the server,
+		/// and returns nothing to the caller.
 		/// </summary>
 		[HttpGet]
 		[Route("UpdateApplicablePolicies")]
 		public void UpdateApplicablePolicies()
 		{
-			_localControl.GetApplicablePolicies();
+			_localControl.Register();
 		}
 
 	}

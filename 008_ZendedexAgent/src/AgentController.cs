@@ -518,7 +518,7 @@ namespace Zendedex.Agent
                     }
                     catch (Exception ex)
                     {
-                        Logger.Exception(ex, "Error during Registration event invocation: \"{0}\".", invokeHandler.Target.GetType().FullName);
+                        Logger.Exception(ex, "Error during Registration event invocation: \"{0}\".", (invokeHandler.Target?.GetType() ?? invokeHandler.Method.DeclaringType).FullName);
                     }
                 }
             }

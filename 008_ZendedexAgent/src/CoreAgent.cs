@@ -203,9 +203,9 @@ namespace Zendedex.Agent
                     try
                     {
                         object currentValue;
-                        // A value is written when it is missing, or when it is stored non-null and
-                        // differs. A stored value that reads back as null is left unchanged.
-                        if (!config.TryGetValue(value.Name, value.Value.GetType(), out currentValue) || (currentValue != null && !value.Value.Equals(currentValue)))
+                        // A value is written when it is missing, or when the stored value (null
+                        // included) differs.
+                        if (!config.TryGetValue(value.Name, value.Value.GetType(), out currentValue) || !value.Value.Equals(currentValue))
                         {
                             Logger.Info("Setting configuration value \"{0}\" from section \"{1}\" to value \"{2}\" (type \"{3}\").", value.Name, section.Name, value.Value, value.Value.GetType().Name);
                             config.SetValue(value.Name, value.Value.GetType(), value.Value);

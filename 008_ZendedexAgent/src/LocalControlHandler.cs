@@ -64,7 +64,7 @@ namespace Zendedex.Agent
             _platformId = agentState.PlatformId != null ? agentState.PlatformId.Value : Guid.Empty;
             _tmsBaseUrl = agentState.TmsBaseUrl;
             _cert = agentState.AgentCertificates.Certificate;
-            if (!_tmsBaseUrl.EndsWith("/", StringComparison.Ordinal)) _tmsBaseUrl += "/";
+            if (_tmsBaseUrl != null && !_tmsBaseUrl.EndsWith("/", StringComparison.Ordinal)) _tmsBaseUrl += "/";
             _agentController = ServiceLocation.DefaultUnityContainer.Resolve<IAgentController>();
             _agentRegistrationFactory = ServiceLocation.DefaultUnityContainer.Resolve<IAgentRegistrationFactory>();
         }

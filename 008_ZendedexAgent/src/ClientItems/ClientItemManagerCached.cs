@@ -147,14 +147,14 @@ namespace Zendedex.Agent.ClientItems
       {
         if (_itemsOfInterest.Count != 0)
         {
-          // The set is swapped out before the inner call so that ids added by RegisterInterest
-          // during the call go into the new set rather than the one being sent.
+          // The set is swapped out only after the inner call succeeds, so ids it failed to send
+          // are sent on the next run.
           var tmpItemsOfInterest = _itemsOfInterest;
-          _itemsOfInterest = new HashSet<Guid>();
 
           // This runs while holding the lock, so RegisterInterest callers block until the inner
           // call returns.
           _inner.RegisterInterest(tmpItemsOfInterest);
+          _itemsOfInterest = new HashSet<Guid>();
         }
       }
     }

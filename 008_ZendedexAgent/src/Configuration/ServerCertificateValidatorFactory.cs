@@ -1,6 +1,8 @@
 using System;
 using System.IdentityModel.Selectors;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using Zendedex.Agent.Common;
 using Zendedex.Agent.Common.Configuration;
 using Zendedex.Agent.Common.Runtime;
 
@@ -37,13 +39,18 @@ namespace Zendedex.Agent.Configuration
         }
         public override void Validate(X509Certificate2 certificate)
         {
-            if (!_validateCertChain || certificate == null) return;
+            if (certificate == null) return;
+            // Without the chain setting, a server certificate recorded at registration is taken, and
+            // any certificate until one is recorded; another must pass the chain check.
+            var certificates = AgentState.Current.AgentCertificates;
+            if (!_validateCertChain && (certificates.ServerCertificate == null
+                || certificates.ServerCertificates.Any(c => c.Thumbprint == certificate.Thumbprint))) return;
             using (var chain = new X509Chain())
             {
                 var sslPolicyErrors = chain.Build(certificate)
                     ? System.Net.Security.SslPolicyErrors.None
                     : System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors;
-                if (!ServerCertificateValidationCallback(certificate, chain, sslPolicyErrors, _validateCertChain))
+                if (!ServerCertificateValidationCallback(certificate, chain, sslPolicyErrors, true))
                     throw new System.Security.Authentication.AuthenticationException("Certificate failed validation!");
             }
         }

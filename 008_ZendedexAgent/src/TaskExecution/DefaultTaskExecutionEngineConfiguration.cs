@@ -29,7 +29,7 @@ namespace Zendedex.Agent.TaskExecution
                 int interval = _defaultServerPollIntervalMs;
                 IConfiguration mainConfig = _configurationManager.GetConfiguration("agentconfig");
 
-                IConfigurationRef<int> intervalRef = mainConfig.TryGetValue<int>("tmsImmediateTaskExecutionPollingIntervalMs");
+                IConfigurationRef<int> intervalRef = mainConfig?.TryGetValue<int>("tmsImmediateTaskExecutionPollingIntervalMs");
                 // A configured value is used as is, with no range check; zero or a negative number
                 // passes through.
                 if (intervalRef != null)

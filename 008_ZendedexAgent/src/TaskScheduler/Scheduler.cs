@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 
 namespace Zendedex.Agent.TaskScheduler
@@ -66,9 +67,10 @@ namespace Zendedex.Agent.TaskScheduler
             DateTime nextRun = DateTime.MinValue;
             if (period.TotalMilliseconds > 0)
             {
-                nextRun = DateTime.Now.Add(period);
+                nextRun = DateTime.Now.Add(timeDiff);
             }
             var scheduledTask = new ScheduledTask(taskId) { StartTime = when, NextRun = nextRun, Period = period, Callback = new TypedHandlerContainer<T>(callback), ErrorCallback = new DoubleTypedHandlerContainer<T,Exception>(onError)};
+            Cancel(scheduledTask.TaskId);
             Tasks.TryAdd(scheduledTask.TaskId, scheduledTask);
             scheduledTask.Timer = new Timer((timerTask) =>
             {
@@ -111,7 +113,7 @@ namespace Zendedex.Agent.TaskScheduler
                 taskState.Timer.Dispose();
                 taskState.Timer = null;
             }
-            Tasks.TryRemove(taskState.TaskId, out taskState);
+            Tasks.TryRemove(new KeyValuePair<string, ScheduledTask>(taskState.TaskId, taskState));
         }
     }
 }

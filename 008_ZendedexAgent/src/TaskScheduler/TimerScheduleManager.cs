@@ -329,7 +329,8 @@ namespace Zendedex.Agent.TaskScheduler
             // The provider is looked up by the trigger's runtime type, because the calls here pass
             // ICalendarTrigger as the generic argument.
             var providerType = typeof (ICalendarTriggerResolutionProvider<>).MakeGenericType(trigger.GetType());
-            var provider = (ICalendarTriggerResolutionProvider<TTrigger>) ServiceLocation.DefaultUnityContainer.Resolve(providerType);
+            var provider = ServiceLocation.DefaultUnityContainer.IsRegistered(providerType)
+                ? (ICalendarTriggerResolutionProvider<TTrigger>) ServiceLocation.DefaultUnityContainer.Resolve(providerType) : null;
 
             // A type with no exported provider yields null and is dropped from the next-run choice
             // rather than failing the whole update.
