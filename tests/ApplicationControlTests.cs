@@ -5,9 +5,12 @@ using System.Linq;
 using System.Text;
 using Elderen;
 using Elderen.Data.Contracts.Agent.ApplicationControl.Policies;
+using Elderen.Data.Contracts.Agent.Constants;
+using Elderen.Data.Contracts.Agent.FileInventory.Filters;
 using Microsoft.Data.Sqlite;
 using Xunit;
 using Zendedex.Agent.ApplicationControl.Database;
+using Zendedex.Agent.Common.ClientItems;
 using Zendedex.Agent.Common.Database.FileHashCache;
 using Zendedex.Agent.Common.PropertyLists;
 using Zendedex.Stubs.ManagementServer;
@@ -35,7 +38,12 @@ CREATE TABLE AcFiles(FilePath char(1024) NOT NULL PRIMARY KEY, Bundle int NOT NU
         {
             using var stubs = new LocalSecurityTests.MacStandIns();
             using var host = new AgentTestHost();
-            var policy = new ApplicationControlPolicyContract { ItemId = Guid.NewGuid(), Name = "Block tools", ApplicationActionIds = new List<Guid>() };
+            // A filter with no exclude list still brings in the filter it includes.
+            var included = new FileSpecificationFilterContract { ItemId = Guid.NewGuid(), FileSpec = "*.app" };
+            var filter = new FileSpecificationFilterContract { ItemId = Guid.NewGuid(), FileSpec = "*", ExcludeFilterIds = null, IncludeFilterIds = { included.ItemId } };
+            ManagementData.WriteFile(Path.Combine(host.ServerData.FullName, "items", "included.xml"), included);
+            ManagementData.WriteFile(Path.Combine(host.ServerData.FullName, "items", "filter.xml"), filter);
+            var policy = new ApplicationControlPolicyContract { ItemId = Guid.NewGuid(), Name = "Block tools", ApplicationActionIds = new List<Guid>(), PositiveFileFilterIds = new List<Guid> { filter.ItemId } };
             var config = new ApplicationControlConfigPolicyContract { ItemId = Guid.NewGuid(), Name = "AC settings", Priority = 1 };
             ManagementData.WriteFile(Path.Combine(host.ServerData.FullName, "policies", "ac-policy.xml"), policy);
             ManagementData.WriteFile(Path.Combine(host.ServerData.FullName, "policies", "ac-config.xml"), config);
@@ -71,6 +79,7 @@ CREATE TABLE AcFiles(FilePath char(1024) NOT NULL PRIMARY KEY, Bundle int NOT NU
             Assert.Equal(host.State.Id.ToString(), plist.GetValueForKey("machine_id", ""));
             Assert.Equal(host.State.PlatformId.ToString(), plist.GetValueForKey("server_id", ""));
             Assert.EndsWith(".db", plist.GetValueForKey("client_items_db", ""));
+            Assert.True(AgentTestHost.WaitFor(() => ServiceLocation.Resolve<IClientItemManager>().GetItemsByType(ClientItemTypes.FileFilter).ContainsKey(included.ItemId)), host.Output.ToString());
 
             // One event with the action and the justification rows, then the rows are gone.
             string uploads = Path.Combine(host.ServerData.FullName, "uploads");

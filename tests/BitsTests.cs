@@ -228,8 +228,10 @@ namespace Zendedex.Agent.Tests
                     response.Headers.Add("BITS-Session-Id", context.Request.Headers["BITS-Session-Id"] ?? Guid.NewGuid().ToString("B"));
                     if (packet == "create-session")
                     {
-                        response.StatusCode = CreateStatus;
-                        response.Headers.Add("BITS-Protocol", "{7df0354d-249b-430f-820d-3d2a9bef4931}");
+                        // The protocol is matched in its braced form, as a BITS server lists it.
+                        const string protocol = "{7df0354d-249b-430f-820d-3d2a9bef4931}";
+                        response.StatusCode = context.Request.Headers["BITS-Supported-Protocols"] == protocol ? CreateStatus : 400;
+                        response.Headers.Add("BITS-Protocol", protocol);
                         response.Headers.Add("Accept-Encoding", "identity");
                     }
                     else if (packet == "fragment")

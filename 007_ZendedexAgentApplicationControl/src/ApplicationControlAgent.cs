@@ -412,21 +412,20 @@ namespace Zendedex.Agent.ApplicationControl
 
         private void ProcessFileSpecFilter(FileSpecificationFilterContract filter, HashSet<Guid> itemsOfInterest)
         {
-            // The null-conditional covers only a null filter; a null id list on a non-null filter
-            // throws, which the caller's catch logs for that filter.
-            filter?.ExcludeFilterIds.ForEach(id => itemsOfInterest.Add(id));
-            filter?.IncludeFilterIds.ForEach(id => itemsOfInterest.Add(id));
-            filter?.ManditoryFilterIds.ForEach(id => itemsOfInterest.Add(id));
+            // A null filter or a null id list adds no ids.
+            filter?.ExcludeFilterIds?.ForEach(id => itemsOfInterest.Add(id));
+            filter?.IncludeFilterIds?.ForEach(id => itemsOfInterest.Add(id));
+            filter?.ManditoryFilterIds?.ForEach(id => itemsOfInterest.Add(id));
         }
         private void ProcessParentProcFilter(ParentProcessFilterContract filter, HashSet<Guid> itemsOfInterest)
         {
-            filter?.ExcludeFilterIds.ForEach(id => itemsOfInterest.Add(id));
-            filter?.IncludeFilterIds.ForEach(id => itemsOfInterest.Add(id));
-            filter?.ManditoryFilterIds.ForEach(id => itemsOfInterest.Add(id));
+            filter?.ExcludeFilterIds?.ForEach(id => itemsOfInterest.Add(id));
+            filter?.IncludeFilterIds?.ForEach(id => itemsOfInterest.Add(id));
+            filter?.ManditoryFilterIds?.ForEach(id => itemsOfInterest.Add(id));
         }
         private void ProcessSecFilter(SecondaryFileFilterContract filter, HashSet<Guid> itemsOfInterest)
         {
-            filter?.FilterIds.ForEach(id => itemsOfInterest.Add(id));
+            filter?.FilterIds?.ForEach(id => itemsOfInterest.Add(id));
         }
 
         private void ProcessConfigPolicies(IEnumerable<ApplicationControlConfigPolicyContract> configs)

@@ -69,7 +69,7 @@ namespace Zendedex.Agent.ApplicationControl
               if (parts.Length > 0)
               {
                 string removeString = string.Format("-{0}", parts[parts.Length - 1]);
-                machineSid.Append(trimOutput.Replace(removeString, ""));
+                machineSid.Append(trimOutput.EndsWith(removeString) ? trimOutput.Remove(trimOutput.Length - removeString.Length) : trimOutput);
                 if (machineSid.ToString().Length > 0)
                   _machineId = machineSid.ToString();
               }

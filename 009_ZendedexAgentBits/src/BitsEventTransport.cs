@@ -51,9 +51,16 @@ namespace Zendedex.Agent.Bits
 
             var finalFilePath = Path.Combine(_eventsPath, string.Format(CultureInfo.InvariantCulture, "{0}.evt.xml", eventId));
 
-            // Copy throws when a file for the same event id already exists.
-            File.Copy(tempFileName, finalFilePath);
-            File.Delete(tempFileName);
+            // Move throws when a file for the same event id already exists; the temp file is
+            // deleted either way.
+            try
+            {
+                File.Move(tempFileName, finalFilePath);
+            }
+            finally
+            {
+                File.Delete(tempFileName);
+            }
         }
     }
 }

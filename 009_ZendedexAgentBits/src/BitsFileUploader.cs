@@ -140,7 +140,7 @@ namespace Zendedex.Agent.Bits
         {
             var headers = new Dictionary<string, string>
             {
-                { "BITS-Supported-Protocols", $"{BitsConstants.BitsProtocol.Bits15}" }
+                { "BITS-Supported-Protocols", BitsConstants.BitsProtocol.Bits15.ToString("B") }
             };
             string sessionIdHeaderValue = string.Empty;
             // The server has to acknowledge BITS 1.5 and identity encoding before the session id
