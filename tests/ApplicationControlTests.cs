@@ -79,7 +79,9 @@ CREATE TABLE AcFiles(FilePath char(1024) NOT NULL PRIMARY KEY, Bundle int NOT NU
             Assert.Equal(host.State.Id.ToString(), plist.GetValueForKey("machine_id", ""));
             Assert.Equal(host.State.PlatformId.ToString(), plist.GetValueForKey("server_id", ""));
             Assert.EndsWith(".db", plist.GetValueForKey("client_items_db", ""));
-            Assert.True(AgentTestHost.WaitFor(() => ServiceLocation.Resolve<IClientItemManager>().GetItemsByType(ClientItemTypes.FileFilter).ContainsKey(included.ItemId)), host.Output.ToString());
+            // The filters become items of interest, fetched as the core agent fetches them.
+            var items = ServiceLocation.Resolve<IClientItemManager>();
+            Assert.True(AgentTestHost.WaitFor(() => items.UpdateUnknownClientItems() != null && items.GetItemsByType(ClientItemTypes.FileFilter).ContainsKey(included.ItemId)), host.Output.ToString());
 
             // One event with the action and the justification rows, then the rows are gone.
             string uploads = Path.Combine(host.ServerData.FullName, "uploads");
