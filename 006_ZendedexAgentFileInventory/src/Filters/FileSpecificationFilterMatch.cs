@@ -64,15 +64,15 @@ namespace Zendedex.Agent.FileInventory.Filters
                             // Interest in all child filters is registered before fetching them so
                             // the client item manager can supply them right away.
                             clientItemManager.RegisterInterest(
-                                pathFilter.ManditoryFilterIds.Concat(pathFilter.IncludeFilterIds).Concat(pathFilter.ExcludeFilterIds));
+                                (pathFilter.ManditoryFilterIds ?? new List<Guid>()).Concat(pathFilter.IncludeFilterIds ?? new List<Guid>()).Concat(pathFilter.ExcludeFilterIds ?? new List<Guid>()));
 
-                            mandatoryFilters = pathFilter.ManditoryFilterIds
+                            mandatoryFilters = (pathFilter.ManditoryFilterIds ?? new List<Guid>())
                                 .Select(id => clientItemManager.GetItem(id, ItemUpdateMode.Immediate).InnerContract)
                                 .Cast<FileFilterBaseContract>().ToList();
-                            includeFilters = pathFilter.IncludeFilterIds
+                            includeFilters = (pathFilter.IncludeFilterIds ?? new List<Guid>())
                                 .Select(id => clientItemManager.GetItem(id, ItemUpdateMode.Immediate).InnerContract)
                                 .Cast<FileFilterBaseContract>().ToList();
-                            excludeFilters = pathFilter.ExcludeFilterIds
+                            excludeFilters = (pathFilter.ExcludeFilterIds ?? new List<Guid>())
                                 .Select(id => clientItemManager.GetItem(id, ItemUpdateMode.Immediate).InnerContract)
                                 .Cast<FileFilterBaseContract>().ToList();
                         });
