@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -20,6 +21,9 @@ using Microsoft.Data.Sqlite;
 using Xunit;
 using Zendedex.Agent.Common;
 using Zendedex.Agent.Common.ClientItems;
+using Zendedex.Agent.Common.Database.FileHashCache;
+using Zendedex.Agent.Common.Inventory;
+using Zendedex.Agent.Common.Security.Cryptography;
 using Zendedex.Agent.LocalSecurity;
 using Zendedex.Agent.LocalSecurity.Accounts;
 using Zendedex.Agent.LocalSecurity.Commands;
@@ -249,6 +253,7 @@ namespace Zendedex.Agent.Tests
             Assert.Matches("^[a-z]$", Generate(1, false, true, false, false));
 
             Assert.IsType<ArgumentOutOfRangeException>(Refusal(0, false, true, false, false));
+            Assert.IsType<ArgumentOutOfRangeException>(Refusal(3, true, true, true, true));
             Assert.IsType<InvalidOperationException>(Refusal(8, false, false, false, false));
         }
 
@@ -276,7 +281,11 @@ namespace Zendedex.Agent.Tests
             var missingMember = new ProvisionedUserGroupResourceContract { ItemId = Guid.NewGuid(), AccountName = "loose" };
             missingMember.IncludeProvisionedUsers.Add(new PrincipalContract { AccountName = "nobodyhere" });
             var missingByRid = new ProvisionedUserGroupResourceContract { ItemId = Guid.NewGuid(), AccountName = "other", RelativeId = 4242 };
-            var items = new BaseClientItemContract[] { exact, loose, created, missingMember, missingByRid };
+            var twice = new ProvisionedUserGroupResourceContract { ItemId = Guid.NewGuid(), AccountName = "twice" };
+            twice.IncludeProvisionedUsers.Add(new PrincipalContract { AccountName = "keep" });
+            var again = new ProvisionedUserGroupResourceContract { ItemId = Guid.NewGuid(), AccountName = "twice" };
+            again.IncludeProvisionedUsers.Add(new PrincipalContract { AccountName = "bob" });
+            var items = new BaseClientItemContract[] { exact, loose, created, missingMember, missingByRid, twice, again };
             var sent = new List<string>();
 
             bool Provision(params BaseClientItemContract[] groups)
@@ -297,6 +306,23 @@ namespace Zendedex.Agent.Tests
             Assert.Contains("Unable to find requested user: '0, nobodyhere'", Assert.Throws<Exception>(() => Provision(missingMember)).Message);
             Assert.Contains("Unable to provision group with RID 4242", Assert.Throws<Exception>(() => Provision(missingByRid)).Message);
             Assert.False(macos.Exists("groups", "other"));
+            // Two items of one group, both changing it: the event holds the group once.
+            Assert.True(Provision(twice, again));
+            Assert.Single(XElement.Parse(sent.Last()).Elements("resourceInventory"), r => ((string)r.Attribute("name")).EndsWith("\\twice"));
+        }
+
+        [Fact]
+        public void LssProvisioningCreatesNoAccountWhenItsPasswordCannotBeFetched()
+        {
+            using var macos = new MacStandIns();
+            using var host = new AgentTestHost(withServer: false);
+            host.State.AgentCertificates.Certificate = SignatureValidationTests.NewCertificate("CN=" + host.State.Id);
+            var user = new ProvisionedUserResourceContract { ItemId = Guid.NewGuid(), AccountName = "erin", PasswordHash = "hash-1", AccountFlags = 512 };
+            var server = Fake<Elderen.Data.Contracts.Agent.LocalSecurity.Services.ILocalSecurity>.Of((_, _) => throw new TimeoutException());
+            var command = new ProvisionSecurityCommand(host.State, Fake<IClientItemManager>.Of(new[] { user }), Fake<ILocalSecurityEventSender>.Of(), ServiceLocation.Resolve<ILocalAccountManager>(),
+                Fake<ILocalSecurityClientFactory>.Of((_, _) => server), Fake<IWebEncryptor>.Of(), Fake<IServiceAccount>.Of(), Path.Combine(host.Configuration.FullName, "none.db"));
+            Assert.Throws<TimeoutException>(() => command.Run(new ParameterValueCollection { new ParameterValue("ProvisionedUserIds", new[] { user.ItemId }) }, CancellationToken.None));
+            Assert.False(macos.Exists("users", "erin"));
         }
 
         [Fact]
@@ -320,6 +346,47 @@ namespace Zendedex.Agent.Tests
             var error = Assert.Throws<Exception>(() => provision.Run(new ParameterValueCollection { new ParameterValue("ProvisionedUserIds", new[] { user.ItemId }) }, CancellationToken.None));
             Assert.Contains("Attempt to provision well-known service account '_privman' not allowed.", error.Message);
             Assert.False(macos.Exists("users", "_privman"));
+
+            // Named by relative id alone.
+            macos.AddUser("_privman", "Svc pw!", admin: false);
+            new RandomizePasswordCommand(host.State, accounts, sender, Fake<ILocalSecurityClientFactory>.Of(), Fake<IWebEncryptor>.Of(), serviceAccount)
+                .Run(new ParameterValueCollection { new ParameterValue("RelativeId", int.Parse(macos.Run("id -P _privman | cut -d: -f3"))), new ParameterValue("PasswordLength", 8), new ParameterValue("UseNumbers", true) }, CancellationToken.None);
+            Assert.Empty(sent);
+            Assert.Equal("Svc pw!", macos.Password("_privman"));
+        }
+
+        [Fact]
+        public void LssServiceInventoryHashesProgramFilesWithoutAFileHashDatabase()
+        {
+            using var macos = new MacStandIns();
+            macos.AddDaemon("com.example.backup", "/bin/sh", pid: null);
+            using var host = new AgentTestHost(withServer: false);
+            var sent = new List<string>();
+            new LocalServiceInventoryCommand(host.State, Fake<ILocalSecurityEventSender>.Of((_, a) => sent.Add((string)a[3])), ServiceLocation.Resolve<IServiceDetailProvider>(),
+                ServiceLocation.Resolve<IHashAlgorithmProvider>(), Fake<IFileHashDatabaseFactory>.Of()).Run(new ParameterValueCollection(), CancellationToken.None);
+            var file = XElement.Parse(sent.Single()).Elements("resourceInventory").Single(r => (string)r.Attribute("key") == "/bin/sh");
+            Assert.NotEmpty(file.Descendants("resourceTypeKey").Where(k => k.Attribute("Hash") != null));
+        }
+
+        [Fact]
+        public void LssInventoryWritesDatesInTheInvariantCulture()
+        {
+            using var macos = new MacStandIns();
+            macos.AddUser("alice", "pw", admin: false);
+            using var host = new AgentTestHost(withServer: false);
+            var sent = new List<string>();
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                new LocalUserGroupInventoryCommand(host.State, Fake<ILocalSecurityEventSender>.Of((_, a) => sent.Add((string)a[3])), ServiceLocation.Resolve<ILocalAccountManager>(),
+                    ServiceLocation.Resolve<IInventoryCollector<SystemConfig>>()).Run(new ParameterValueCollection(), CancellationToken.None);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Contains(XElement.Parse(sent.Single()).Descendants("row"), r => ((string)r.Attribute("c2"))?.StartsWith(DateTime.Now.Year + "-") == true);
         }
 
         // ---- helpers ----

@@ -96,13 +96,13 @@ namespace Zendedex.Agent.LocalSecurity.Commands
                 }
             }
 
-            // Reached also when no cache database exists; the lookups below use the database
-            // without a null check.
+            // Reached also when no cache database exists; the file is then hashed with no
+            // directory record.
             if (existingFileItem == null)
             {
                 var parentDirectoryName = Path.GetDirectoryName(filePath);
-                var directoryId = _fileHashCacheDatabase.GetDirectoryId(parentDirectoryName);
-                var fileDirectory = _fileHashCacheDatabase.GetDirectoryById(directoryId);
+                var directoryId = _fileHashCacheDatabase?.GetDirectoryId(parentDirectoryName) ?? 0;
+                var fileDirectory = _fileHashCacheDatabase?.GetDirectoryById(directoryId);
 
                 var algLookup = _hashAlgorithmProvider.GetAllHashesForFile(filePath);
 

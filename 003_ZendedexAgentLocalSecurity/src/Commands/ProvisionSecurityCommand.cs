@@ -201,13 +201,6 @@ namespace Zendedex.Agent.LocalSecurity.Commands
             {
                 Logger.Verbose($"Unable to find user {user.AccountName} {user.RelativeId}. Will create it.");
 
-                // The account is created with an empty password and only then given the
-                // provisioned one, so a failed password fetch leaves an existing account with an
-                // empty password.
-                _localAccountManager.CreateNewLocalUser(cancellationToken, user.AccountName, string.Empty);
-                localAccount = _localAccountManager.GetLocalUserAccount(cancellationToken, user.AccountName);
-                accountDataChanged = true;
-
                 // Set the password if it's provided
                 if (!string.IsNullOrWhiteSpace(user.PasswordHash))
                 {
@@ -242,6 +235,12 @@ namespace Zendedex.Agent.LocalSecurity.Commands
                     // Decrypt it for use
                     unsecurePass = RSA.Decrypt(agentCertificate, encryptedProvisioningPassword).ToUnsecureString();
                 }
+
+                // The account is created only once its password is at hand, so a failed password
+                // fetch leaves no account behind.
+                _localAccountManager.CreateNewLocalUser(cancellationToken, user.AccountName, string.Empty);
+                localAccount = _localAccountManager.GetLocalUserAccount(cancellationToken, user.AccountName);
+                accountDataChanged = true;
 
                 if (!string.IsNullOrEmpty(unsecurePass))
                 {
@@ -438,9 +437,7 @@ namespace Zendedex.Agent.LocalSecurity.Commands
                 var updatedLocalGroup = _localAccountManager.GetLocalGroupAccount(cancellationToken, localGroup.AccountName);
                 var localGroupDataItemResourceInventory = InventoryLocalGroup(updatedLocalGroup);
                 localGroupDataItemResourceInventory.AddLocalComputerAssociationToGroup(_agentState.Id);
-                // This split uses space and tab, while the parse above uses space, CR and LF; a
-                // Members string separated by newlines would arrive here as one token.
-                foreach (var groupMemberName in updatedLocalGroup.Members.Split(new [] {' ', '\t'}, StringSplitOptions.RemoveEmptyEntries))
+                foreach (var groupMemberName in updatedLocalGroup.Members.Split(new [] {' ', '\t', '\r', '\n'}, StringSplitOptions.RemoveEmptyEntries))
                 {
                     // Each member is re-read by name so its inventory reflects the state after the
                     // adds and removals above.

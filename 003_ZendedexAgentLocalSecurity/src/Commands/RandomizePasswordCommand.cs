@@ -143,7 +143,8 @@ public class RandomizePasswordCommand : BaseLocalSecurityInventoryCommand
         }
 
         // check if the service account is being randomized
-        if (string.Equals(accountName, _serviceAccount.Username, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(accountName, _serviceAccount.Username, StringComparison.OrdinalIgnoreCase)
+            || relativeId != 0 && string.Equals(_localAccountProvider.GetLocalUserAccountByRid(cancellationToken, relativeId)?.AccountName, _serviceAccount.Username, StringComparison.OrdinalIgnoreCase))
         {
             Logger.Info($"Attempt to randomize password for well-known service account '{_serviceAccount.Username}' not allowed.");
             return false;

@@ -185,7 +185,7 @@ namespace Zendedex.Agent.LocalSecurity.Events
             // The display name joins host and account, e.g. "PC01" and "Admin" give "PC01\Admin".
             var hostname = $"{accountDetails.HostName}\\{accountDetails.AccountName}";
 
-            var existingResource = inventoryEvent.GetResource(accountDetails.Sid, ResourceTypes.LocalUser, hostname);
+            var existingResource = inventoryEvent.GetResource(accountDetails.Sid, accountType, hostname);
             if (existingResource != null)
             {
                 return existingResource;

@@ -132,9 +132,7 @@ namespace Zendedex.Agent.LocalSecurity.Events
             }
 
             var displayName = $"{accountDetails.HostName}\\{accountDetails.AccountName}";
-            // Looks up the existing resource as LocalUser regardless of accountType, so a group is
-            // found here only if it was stored under LocalUser.
-            var userResource = inventoryEvent.GetResource(accountDetails.Sid, ResourceTypes.LocalUser, displayName);
+            var userResource = inventoryEvent.GetResource(accountDetails.Sid, accountType, displayName);
             if (userResource != null)
             {
                 return userResource;

@@ -25,7 +25,7 @@ namespace Zendedex.Agent.LocalSecurity.Events
             // Column c6 is left out, and c5 is written only when an id is given.
             var dataClassRow = resource.ResourceData.DataClasses[DataClasses.UserAccountPasswordChange].AddRow();
 
-            dataClassRow.Element.Add(new XAttribute("c1", lastPasswordChange.ToString("yyyy-MM-dd HH:mm:ss zzz")));
+            dataClassRow.Element.Add(new XAttribute("c1", lastPasswordChange.ToString("yyyy-MM-dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture)));
             dataClassRow.Element.Add(new XAttribute("c2", encryptedPasswordBase64));
 
             dataClassRow.Element.Add(new XAttribute("c3", WebEncryptionProviderId));
@@ -74,7 +74,7 @@ namespace Zendedex.Agent.LocalSecurity.Events
             localAccountDetails.Element.Add(new XAttribute("c1", (accountDetails.RealName ?? string.Empty)));
             if (accountDetails.LastPasswordChange.HasValue)
             {
-                localAccountDetails.Element.Add(new XAttribute("c2", accountDetails.LastPasswordChange.Value.ToString("yyyy-MM-dd HH:mm:ss zzz")));
+                localAccountDetails.Element.Add(new XAttribute("c2", accountDetails.LastPasswordChange.Value.ToString("yyyy-MM-dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture)));
             }
             // Flags are cast to uint so they serialize as an unsigned number.
             localAccountDetails.Element.Add(new XAttribute("c4", (uint)accountDetails.Flags));

@@ -27,9 +27,9 @@ namespace Zendedex.Agent.LocalSecurity.Security
             bool useNumbers = true,
             bool useSymbols = true)
         {
-            // Zero is rejected; a length shorter than the number of selected classes can never
-            // contain every class, so the retry loop below would never end.
-            if (passwordLength < 1)
+            // Zero is rejected, and so is a length shorter than the number of selected classes: it
+            // could never contain every class, so the retry loop below would never end.
+            if (passwordLength < 1 || passwordLength < new[] { useUpperCase, useLowerCase, useNumbers, useSymbols }.Count(c => c))
                 throw new ArgumentOutOfRangeException(nameof(passwordLength));
 
             // 255 slots hold every class at once: 26 + 26 + 10 + 14 = 76 characters.

@@ -121,7 +121,7 @@ namespace Zendedex.Agent.FileInventory.Events
             var row = inventoryEvent.ThisResource.ResourceData.DataClasses[DiscoveredFileInventory].AddRow();
             row.Element.SetAttributeValue("c3", fileItem.Name);
             // Uses a 24-hour clock with no time zone, e.g. 2021-03-05 14:07:09.
-            row.Element.SetAttributeValue("c4", fileItem.LastModified.ToString("yyyy-MM-dd HH:mm:ss"));
+            row.Element.SetAttributeValue("c4", fileItem.LastModified.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             var fileResource = AddResourceFromFileItem(inventoryEvent, fileItem, fullFilePath, resourceType);
             row.AddResourceRef("c1", fileResource.ResourceRef);
             row.AddResourceRef("c2", folderResourceRefId);
