@@ -381,6 +381,11 @@ namespace Zendedex.Agent.Tests
             {
                 new LocalUserGroupInventoryCommand(host.State, Fake<ILocalSecurityEventSender>.Of((_, a) => sent.Add((string)a[3])), ServiceLocation.Resolve<ILocalAccountManager>(),
                     ServiceLocation.Resolve<IInventoryCollector<SystemConfig>>()).Run(new ParameterValueCollection(), CancellationToken.None);
+                // Local settings too (e.g. schedules.plist run times) keep Gregorian dates.
+                var when = new DateTime(2026, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+                var plist = Zendedex.Agent.Common.PropertyLists.PropertyList.Parse("<plist version=\"1.0\"><dict/></plist>");
+                plist.Set("run", when);
+                Assert.Equal(when, plist.GetValueForKey("run", DateTime.MinValue).ToUniversalTime());
             }
             finally
             {

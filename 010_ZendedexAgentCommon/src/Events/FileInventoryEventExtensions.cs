@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using Elderen.Data.Contracts.Agent.Constants;
@@ -101,7 +102,7 @@ namespace Zendedex.Agent.FileInventory.Events
 			ResourceDataClassRow resourceDataClassRow = inventoryEvent.ThisResource.ResourceData.DataClasses[InventoryEventExtensions.DiscoveredFileInventory].AddRow();
 			resourceDataClassRow.Element.SetAttributeValue("c3", fileItem.Name);
 			// Seconds precision with no offset, so the stored value carries no time zone.
-			resourceDataClassRow.Element.SetAttributeValue("c4", fileItem.LastModified.ToString("yyyy-MM-dd HH:mm:ss"));
+			resourceDataClassRow.Element.SetAttributeValue("c4", fileItem.LastModified.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
 			ResourceInventory resourceInventory = inventoryEvent.AddResourceFromFileItem(fileItem, fullFilePath, resourceType);
 			resourceDataClassRow.AddResourceRef("c1", resourceInventory.ResourceRef);
 			resourceDataClassRow.AddResourceRef("c2", folderResourceRefId);

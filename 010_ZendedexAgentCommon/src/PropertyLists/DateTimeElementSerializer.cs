@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Linq;
 
 namespace Zendedex.Agent.Common.PropertyLists
@@ -20,12 +21,12 @@ namespace Zendedex.Agent.Common.PropertyLists
 
             // A value of Unspecified kind is treated as local time by ToUniversalTime before
             // conversion.
-            return new XElement("date", value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"));
+            return new XElement("date", value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
         }
 
         public override DateTime Deserialize(XElement element)
         {
-            return DateTime.Parse(element.Value);
+            return DateTime.Parse(element.Value, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Linq;
 
 namespace Zendedex.Agent.Common.PropertyLists
@@ -18,13 +19,13 @@ namespace Zendedex.Agent.Common.PropertyLists
 
             // Writes in UTC with the "Z" suffix and no fractional seconds, so sub-second precision
             // is lost on a round trip.
-            return new XElement("date", value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"));
+            return new XElement("date", value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
         }
 
         public override DateTimeOffset Deserialize(XElement element)
         {
             // The trailing "Z" makes parsing yield a zero offset, not the original one.
-            return DateTimeOffset.Parse(element.Value);
+            return DateTimeOffset.Parse(element.Value, CultureInfo.InvariantCulture);
         }
     }
 }
