@@ -34,13 +34,13 @@ namespace Zendedex.Agent.Tests
         }
 
         [Fact]
-        public void AnIssuedClientCertificateExpiringNextYearIsUsedAndNotListedAsAServerCertificate()
+        public void AnIssuedClientCertificateIsUsedAndNotListedAsAServerCertificate()
         {
             using var host = new AgentTestHost(false);
             var request = new CertificateRequest("CN=" + host.State.Id, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, false));
             request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.2") }, false));
-            var issued = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+            var issued = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(3));
             var certificates = host.State.AgentCertificates;
             certificates.Certificate = issued;
 

@@ -205,11 +205,12 @@ public sealed class X509AgentCertificateStore : IAgentCertificateStore
                 {
                     store.Open(OpenFlags.ReadOnly);
                     // Candidates must carry the DigitalSignature key usage, pass the
-                    // client-authentication check and not have expired.
+                    // client-authentication check and stay valid more than two years from now; a
+                    // certificate expiring sooner is skipped and replaced by a self-signed one.
                     var clientCerts =
                         store.Certificates.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, false).OfType<X509Certificate2>()
                             .Where(c => IsAuthCertificate(c, X509ClientAuthenticationUsageOid))
-                            .Where(c => c.NotAfter > DateTime.Now);
+                            .Where(c => c.NotAfter > DateTime.Now.AddYears(2));
 
                     // Lookup order is subject "CN=<agent id>", then "CN=<host name>", then the
                     // same host name with a trailing dot, each compared ordinal and ignoring case.
