@@ -61,18 +61,21 @@ namespace Zendedex.Agent.FileInventory.Filters
                         () =>
                         {
                             var clientItemManager = ServiceLocation.Resolve<IClientItemManager>();
+                            // A null id list holds no child filters.
+                            var mandatoryIds = pathFilter.ManditoryFilterIds ?? new List<Guid>();
+                            var includeIds = pathFilter.IncludeFilterIds ?? new List<Guid>();
+                            var excludeIds = pathFilter.ExcludeFilterIds ?? new List<Guid>();
                             // Interest in all child filters is registered before fetching them so
                             // the client item manager can supply them right away.
-                            clientItemManager.RegisterInterest(
-                                (pathFilter.ManditoryFilterIds ?? new List<Guid>()).Concat(pathFilter.IncludeFilterIds ?? new List<Guid>()).Concat(pathFilter.ExcludeFilterIds ?? new List<Guid>()));
+                            clientItemManager.RegisterInterest(mandatoryIds.Concat(includeIds).Concat(excludeIds));
 
-                            mandatoryFilters = (pathFilter.ManditoryFilterIds ?? new List<Guid>())
+                            mandatoryFilters = mandatoryIds
                                 .Select(id => clientItemManager.GetItem(id, ItemUpdateMode.Immediate).InnerContract)
                                 .Cast<FileFilterBaseContract>().ToList();
-                            includeFilters = (pathFilter.IncludeFilterIds ?? new List<Guid>())
+                            includeFilters = includeIds
                                 .Select(id => clientItemManager.GetItem(id, ItemUpdateMode.Immediate).InnerContract)
                                 .Cast<FileFilterBaseContract>().ToList();
-                            excludeFilters = (pathFilter.ExcludeFilterIds ?? new List<Guid>())
+                            excludeFilters = excludeIds
                                 .Select(id => clientItemManager.GetItem(id, ItemUpdateMode.Immediate).InnerContract)
                                 .Cast<FileFilterBaseContract>().ToList();
                         });
