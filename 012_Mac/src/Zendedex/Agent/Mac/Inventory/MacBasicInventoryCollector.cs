@@ -370,7 +370,7 @@ namespace Zendedex.Agent.Mac.Inventory
                             {
                                 string sidSegment = string.Format("-{0}", parts[parts.Length - 1]);
 
-                                sb.Append(parts.Length > 1 ? trimmedOutput.Substring(0, trimmedOutput.Length - sidSegment.Length) : trimmedOutput);
+                                sb.Append(trimmedOutput.EndsWith(sidSegment) ? trimmedOutput.Remove(trimmedOutput.Length - sidSegment.Length) : trimmedOutput);
                             }
                         }
                     },
