@@ -46,9 +46,9 @@ namespace Zendedex.Agent.Service
 
                                 currentContext.Unloading += (ctx) =>
                                 {
-                                    Console.WriteLine($"Unloading fired");
+                                    Console.WriteLine("Unloading fired");
                                     unloadingStarted.Set();
-                                    Console.WriteLine($"Waiting for completion");
+                                    Console.WriteLine("Waiting for completion");
                                     // Holding the Unloading callback keeps the runtime from
                                     // finishing unload until the service has stopped and
                                     // unloadingEnded is set.
@@ -63,7 +63,7 @@ namespace Zendedex.Agent.Service
 
                                 try
                                 {
-                                    Console.WriteLine($"Press CTRL+C to stop...");
+                                    Console.WriteLine("Press CTRL+C to stop...");
                                     // Either the SIGINT handler or the Unloading callback releases
                                     // this wait; both may fire, and setting the event twice is
                                     // harmless.
@@ -73,7 +73,7 @@ namespace Zendedex.Agent.Service
                                 {
                                     agentService.Stop();
 
-                                    Console.WriteLine($"Gracefully shutting down.");
+                                    Console.WriteLine("Gracefully shutting down.");
 
                                     // Gives the stopped service one second before the waiting
                                     // handlers are released and the process proceeds to exit.
