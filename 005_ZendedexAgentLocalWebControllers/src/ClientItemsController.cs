@@ -48,7 +48,7 @@ namespace Zendedex.Agent.LocalWeb.Controllers
 
 		[HttpPost]
 		[Route("updatedunknown")]
-		public ClientItemUpdateResult[] UpdateUnkownClientItems()
+		public ClientItemUpdateResult[] UpdateUnknownClientItems()
 		{
 			var itemManager = Elderen.ServiceLocation.Resolve<IClientItemManager>();
 			var results = itemManager.UpdateUnknownClientItems();
