@@ -27,7 +27,7 @@ namespace Zendedex.Agent.External.ServiceModel
 
 			if (config == null)
 			{
-				throw new ConfigurationException(string.Format("Unable to find agentconfig from local configuration"));
+				throw new ConfigurationException("Unable to find agentconfig from local configuration");
 			}
 
 			if (config == null || !config.TryGetValue("tmsLocalWebPort", out ushort servicePort)) servicePort = 59555;
