@@ -95,7 +95,7 @@ namespace Zendedex.Agent.External.ClientItems
 		/// Registers interest in items in addition to these that are explicitly returned by the service. 
 		/// </summary>
 		/// <param name="itemIdsOfInterest">The item ids that we absolutely want to register. This could be due to configuration or user input.</param>
-		/// <returns>Update logic will run on the client items of interest once the foreground client items are updated. These client items will not need an explicit call to <see cref="ThisClientItemManager.UpdateClientItems"/> or any related methods</returns>
+		/// <returns>Update logic will run on the client items of interest once the foreground client items are updated. These client items will not need an explicit call to <see cref="IClientItemManager.UpdateClientItems"/> or any related methods</returns>
 		/// <remarks>This change is only for the runtime duration of the client.</remarks>
 		public IReadOnlySet<Guid> RegisterInterest(IEnumerable<Guid> itemIdsOfInterest) => _inner.RegisterInterest(itemIdsOfInterest);
 

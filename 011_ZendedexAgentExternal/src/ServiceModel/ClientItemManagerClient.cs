@@ -104,7 +104,7 @@ namespace Zendedex.Agent.External.ServiceModel
 		/// Registers interest in items in addition to these that are explicitly returned by the service. 
 		/// </summary>
 		/// <param name="itemIdsOfInterest">The item ids that we absolutely want to register. This could be due to configuration or user input.</param>
-		/// <returns>Update logic will run on the queries of interest once the foreground queries are updated. These queries will not need an explicit call to <see cref="ThisClientItemManager.UpdateClientItems"/> or any related methods</returns>
+		/// <returns>Update logic will run on the queries of interest once the foreground queries are updated. These queries will not need an explicit call to <see cref="IClientItemManager.UpdateClientItems"/> or any related methods</returns>
 		/// <remarks>This change is only for the runtime duration of the client.</remarks>
 		public IReadOnlySet<Guid> RegisterInterest(IEnumerable<Guid> itemIdsOfInterest)
 		{
