@@ -70,8 +70,7 @@ namespace Zendedex.Agent.DirectoryServices.Core
                         {
                             try
                             {
-                                var ct = _cancel;
-                                ct.ThrowIfCancellationRequested();
+                                _cancel.ThrowIfCancellationRequested();
                                 if (_terminate.WaitOne(0)) break;
                                 // Back-pressure: the queue can hold up to one more than the limit
                                 // before the producer waits. It polls every millisecond instead of

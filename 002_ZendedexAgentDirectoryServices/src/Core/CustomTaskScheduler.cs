@@ -158,7 +158,7 @@ namespace Zendedex.Agent.DirectoryServices.Core
             }
         }
 
-        private void ExecuteTask(object task)
+        private void ExecuteTask(Task task)
         {
             try
             {
@@ -168,7 +168,7 @@ namespace Zendedex.Agent.DirectoryServices.Core
 
                 try
                 {
-                    if (!TryExecuteTask(((Task)task)))
+                    if (!TryExecuteTask(task))
                     {
                         // TryExecuteTask returns false when the task already ran or was cancelled;
                         // this is reported through OnException rather than lost.
