@@ -98,8 +98,7 @@ namespace Zendedex.Agent.DirectoryServices.Importers
 
             makeGetDirectoryEntry = delegate (string adn)
             {
-                var assocdn = adn;
-                return (assocdn, () => context.ImportContext.EntryFactory.Create(assocdn));
+                return (adn, () => context.ImportContext.EntryFactory.Create(adn));
             };
 
             foreach (var mapping in rmappings)
@@ -108,7 +107,6 @@ namespace Zendedex.Agent.DirectoryServices.Importers
                 var pn = pm.PropertyName;
 
                 var id = mapping.ResourceAssociationId;
-                var isparent = mapping.IsParent;
 
                 var cname = pm.ConverterName;
                 // Associations need a converter to turn the property into distinguished names; a
@@ -127,8 +125,8 @@ namespace Zendedex.Agent.DirectoryServices.Importers
                     continue;
                 }
 
-                var (canchr, ch) = converter.TryConvert(pn, entry.Properties);
-                if (!canchr)
+                var (isConverted, converted) = converter.TryConvert(pn, entry.Properties);
+                if (!isConverted)
                 {
                     _log.Error($"Failed to convert associations \"{pn}\" ({id}), using converter \"{cname}\".");
                     continue;
@@ -136,7 +134,7 @@ namespace Zendedex.Agent.DirectoryServices.Importers
 
                 // A result that is not a sequence of strings is skipped silently, without an error
                 // and without adding a key to the result.
-                var assocDistinguishedNames = ch as IEnumerable<string>;
+                var assocDistinguishedNames = converted as IEnumerable<string>;
                 if (assocDistinguishedNames is null)
                     continue;
 
@@ -153,9 +151,8 @@ namespace Zendedex.Agent.DirectoryServices.Importers
                     enumerable = new AsyncEnumerable<(string DistinguishedName, Func<IDirectoryEntry> GetDirectoryEntry)>(() =>
                       assocDistinguishedNames.Select(adn =>
                       {
-                          var assocdn = adn;
-                          Task<IDirectoryEntry> task = maketask(assocdn);
-                          return (assocdn, (Func<IDirectoryEntry>)(() => task.Result));
+                          Task<IDirectoryEntry> task = maketask(adn);
+                          return (adn, (Func<IDirectoryEntry>)(() => task.Result));
                       }), context.LookAheadSettings.MaxMemberLookAhead, context.Cancel);
                 else
                     enumerable = assocDistinguishedNames
@@ -173,7 +170,7 @@ namespace Zendedex.Agent.DirectoryServices.Importers
                         // the id and its distinguished name are kept.
                         using var assocEntry = getdirentry();
 
-                        var d = assocEntry.DistinguishedName;
+                        _ = assocEntry.DistinguishedName;
                         var entryId = context.EnsureRelatedEntry(assocEntry);
                         if (entryId.HasValue)
                         {
@@ -197,9 +194,9 @@ namespace Zendedex.Agent.DirectoryServices.Importers
         public int Import(IDirectoryEntry entry, DirectoryClassMapping mappings, bool minimum,
             IDirectoryImporterContext context)
         {
-            var dn = entry.Path;
+            var path = entry.Path;
             var writer = context.ImportContext.Writer;
-            _log.Verbose($"Importing directory entry from path \"{dn}\" from domain \"{context.ImportContext.DnsName}\".");
+            _log.Verbose($"Importing directory entry from path \"{path}\" from domain \"{context.ImportContext.DnsName}\".");
             using var importResctx = writer.StartResource(entry.Guid, entry.Name);
             var contextid = importResctx.ReferenceId;
             importResctx.SetMinimum(minimum);
