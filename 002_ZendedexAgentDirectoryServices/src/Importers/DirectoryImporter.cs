@@ -49,8 +49,7 @@ namespace Zendedex.Agent.DirectoryServices.Importers
                 return default;
 
             var importer = _impprov.GetImporter(context.ImportContext.DnsName, schemaClassName);
-            currentid = importer.Import(entry, mappings, isminimum, context);
-            return currentid;
+            return importer.Import(entry, mappings, isminimum, context);
         }
 
         private int? Import(string schemaClassName, string path, bool isRequiredAssociation,
@@ -179,15 +178,15 @@ namespace Zendedex.Agent.DirectoryServices.Importers
                     {
                         var path = result.Path;
                         var scn = result.SchemaClassName;
-                        var del = ictx.StartTask(() =>
+                        var task = ictx.StartTask(() =>
                         {
                             var found = result.GetDirectoryEntry();
                             _ = found.Guid;
                             return found;
                         });
                         // Up to MaxRootLookAhead search results have their entries loaded ahead;
-                        // del.Result blocks until that entry is ready.
-                        return (path, scn, (Func<IDirectoryEntry>)(() => del.Result));
+                        // task.Result blocks until that entry is ready.
+                        return (path, scn, (Func<IDirectoryEntry>)(() => task.Result));
                     }), ictx.LookAheadSettings.MaxRootLookAhead, ictx.Cancel);
             else
                 enumerable = searcher.FindAll()
