@@ -90,13 +90,13 @@ namespace Zendedex.Agent.DirectoryServices.Automation
         protected override void ProcessRecord()
         {
             // Parameters left unset fall back to the default look-ahead settings one by one.
-            ImporterLookAheadSettings laSettings = ImporterLookAheadSettings.Default;
+            ImporterLookAheadSettings defaultSettings = ImporterLookAheadSettings.Default;
             ImporterLookAheadSettings lookAheadSettings = new ImporterLookAheadSettings
             {
-                UseAsyncLookAhead = UseAsyncLookAhead ?? laSettings.UseAsyncLookAhead,
-                MaxTotalLookAhead = MaxTotalLookAhead ?? laSettings.MaxTotalLookAhead,
-                MaxRootLookAhead = MaxRootLookAhead ?? laSettings.MaxRootLookAhead,
-                MaxMemberLookAhead = MaxMemberLookAhead ?? laSettings.MaxMemberLookAhead
+                UseAsyncLookAhead = UseAsyncLookAhead ?? defaultSettings.UseAsyncLookAhead,
+                MaxTotalLookAhead = MaxTotalLookAhead ?? defaultSettings.MaxTotalLookAhead,
+                MaxRootLookAhead = MaxRootLookAhead ?? defaultSettings.MaxRootLookAhead,
+                MaxMemberLookAhead = MaxMemberLookAhead ?? defaultSettings.MaxMemberLookAhead
             };
 
             // Limits only apply with async look-ahead, e.g. MaxTotalLookAhead 5 becomes 12 and
@@ -166,9 +166,9 @@ namespace Zendedex.Agent.DirectoryServices.Automation
                         // getter is called.
                         return Deserialize().ToImmutableList();
                     }
-                    catch (Exception rex)
+                    catch (Exception ex)
                     {
-                        _log.Exception(rex, "Remoting exception getting applicable policies, the Zendedex Agent service is likely not running.");
+                        _log.Exception(ex, "Remoting exception getting applicable policies, the Zendedex Agent service is likely not running.");
                         // Logged with a hint that the agent service may be down, then rethrown so
                         // the caller still sees the failure.
                         throw;

@@ -94,7 +94,7 @@ namespace Zendedex.Agent.DirectoryServices.Automation
                 _log.Info("Syncing \"" + dnsName + "\" with username \"" + cred.UserName + "\" and dc \"" + directoryPartnerDnsName + "\" using query: " + query + ".");
 
                 // Attributes loaded for every search result.
-                var pResults = new[] { "objectClass", "distinguishedName", "sAMAccountName", "objectSID", "objectGUID" };
+                var propertiesToLoad = new[] { "objectClass", "distinguishedName", "sAMAccountName", "objectSID", "objectGUID" };
 
                 var defactory2 = _defactory.CreateFactory2(dnsName, cred.UserName, cred.Password.ToUnsecureString(), directoryPartnerDnsName, useLdaps);
 
@@ -110,10 +110,7 @@ namespace Zendedex.Agent.DirectoryServices.Automation
                     // different filter.
                     hashOfQuery = _hasher.HashStringSha1Base64(query);
 
-                    (long? seqNum, Guid? invocId) = _storage.GetLastImport(dnsName, directoryPartnerDnsName, hashOfQuery);
-
-                    lastUpdateSeqNum = seqNum;
-                    lastInvocationIdContext = invocId;
+                    (lastUpdateSeqNum, lastInvocationIdContext) = _storage.GetLastImport(dnsName, directoryPartnerDnsName, hashOfQuery);
 
                     // Differential sync needs both values; with either missing the search runs
                     // from the start.
@@ -124,7 +121,7 @@ namespace Zendedex.Agent.DirectoryServices.Automation
                 }
 
                 // Page size 128 over the whole subtree.
-                using (var searcher = _sfactory.CreateSearcher(defactory2, query, searchConfiguration, 128, System.DirectoryServices.SearchScope.Subtree, pResults, lastUpdateSeqNum, lastInvocationIdContext))
+                using (var searcher = _sfactory.CreateSearcher(defactory2, query, searchConfiguration, 128, System.DirectoryServices.SearchScope.Subtree, propertiesToLoad, lastUpdateSeqNum, lastInvocationIdContext))
                 {
                     using (var writer = _wfactory.Create(policyId, maxEventResourceCount))
                     {
