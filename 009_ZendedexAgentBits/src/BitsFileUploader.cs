@@ -120,7 +120,7 @@ namespace Zendedex.Agent.Bits
             }
         }
 
-        private void SendBitMessageWithAction(string bitsPacketType, IDictionary<string, string> requestHeaders, byte[] requestBody, uint requestBodyLength, Action<IDictionary<string, string>, byte[]> action)
+        private void SendBitsMessageWithAction(string bitsPacketType, IDictionary<string, string> requestHeaders, byte[] requestBody, uint requestBodyLength, Action<IDictionary<string, string>, byte[]> action)
         {
             SendBitsMessage(bitsPacketType, requestHeaders, requestBody, requestBodyLength, out IDictionary<string, string> responseHeaders, out byte[] responseBody);
             action.Invoke(responseHeaders, responseBody);
@@ -145,7 +145,7 @@ namespace Zendedex.Agent.Bits
             string sessionIdHeaderValue = string.Empty;
             // The server has to acknowledge BITS 1.5 and identity encoding before the session id
             // is accepted.
-            SendBitMessageWithAction("create-session", headers, null, 0, (h, b) =>
+            SendBitsMessageWithAction("create-session", headers, null, 0, (h, b) =>
             {
                 AssertResponseHeaderValue(h, "BITS-Packet-Type", "Ack");
                 AssertResponseHeaderValue(h, "BITS-Protocol", BitsConstants.BitsProtocol.Bits15.ToString("B"));
@@ -162,7 +162,7 @@ namespace Zendedex.Agent.Bits
                 { "BITS-Session-Id", sessionId.ToString("B") }
             };
 
-            SendBitMessageWithAction("cancel-session", headers, null, 0, (h, b) =>
+            SendBitsMessageWithAction("cancel-session", headers, null, 0, (h, b) =>
             {
                 AssertResponseHeaderValue(h, "BITS-Packet-Type", "Ack");
                 AssertResponseHeaderValue(h, "BITS-Session-Id", sessionId.ToString("B"));
@@ -176,7 +176,7 @@ namespace Zendedex.Agent.Bits
                 { "BITS-Session-Id", sessionId.ToString("B") }
             };
 
-            SendBitMessageWithAction("close-session", headers, null, 0, (h, b) =>
+            SendBitsMessageWithAction("close-session", headers, null, 0, (h, b) =>
             {
                 AssertResponseHeaderValue(h, "BITS-Packet-Type", "Ack");
                 AssertResponseHeaderValue(h, "BITS-Session-Id", sessionId.ToString("B"));
@@ -204,7 +204,7 @@ namespace Zendedex.Agent.Bits
             Guid? fileUploadId = null;
             // Only the first rangeEnd - rangeStart bytes of the buffer are sent, which handles a
             // short last read.
-            SendBitMessageWithAction("fragment", headers, body, (uint)(rangeEnd - rangeStart), (h, b) =>
+            SendBitsMessageWithAction("fragment", headers, body, (uint)(rangeEnd - rangeStart), (h, b) =>
             {
                 AssertResponseHeaderValue(h, "BITS-Packet-Type", "Ack");
                 AssertResponseHeaderValue(h, "BITS-Session-Id", sessionId.ToString("B"));
