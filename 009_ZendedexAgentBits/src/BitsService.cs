@@ -137,17 +137,17 @@ namespace Zendedex.Agent.Bits
                 try
                 {
                     fileName = Path.GetFileName(f);
-                    uint numGuid = 0;
+                    uint retryNumber = 0;
                     // Without a dot, IndexOf returns -1 and Substring throws, which the catch
                     // logs.
                     var dot = fileName.IndexOf('.');
-                    if (!uint.TryParse(fileName.Substring(0, dot), out numGuid))
+                    if (!uint.TryParse(fileName.Substring(0, dot), out retryNumber))
                     {
-                        // With dot at -1 the whole name is kept and numGuid stays 0, so "abc.x"
+                        // With dot at -1 the whole name is kept and retryNumber stays 0, so "abc.x"
                         // becomes "1.abc.x" and "3.abc.x" becomes "4.abc.x".
                         dot = -1; // couldn't parse it so there must be a dot in the filename.
                     }
-                    var resumeAttempt = string.Format("{0}.{1}", numGuid+1, fileName.Substring(dot + 1));
+                    var resumeAttempt = string.Format("{0}.{1}", retryNumber+1, fileName.Substring(dot + 1));
                     var target = Path.Combine(_inProgressBitsFolder, resumeAttempt);
                     File.Move(f, target);
                     ResumeFile(target);
@@ -208,7 +208,7 @@ namespace Zendedex.Agent.Bits
             }
             catch (Exception ex)
             {
-                _logger.WriteInfo($"Exception in ResumeFile, cancelling upload for now.");
+                _logger.WriteInfo("Exception in ResumeFile, cancelling upload for now.");
                 // Routes setup failures such as a missing file to the Errored folder too.
                 UploadCancelled(this, new UploadCancelledEventArgs { Error = ex, FilePath = fileToResume, SessionId = sessionId });
             }
