@@ -274,9 +274,7 @@ namespace Zendedex.Agent
                 baseUrl, GetCertificateName(cert), id, string.IsNullOrEmpty(registration.InstallCode) ? "no" : "an");
 
             var serviceClient = AgentRegistrationFactory.Create();
-            var platformRegistration = serviceClient.Register(registration);
-
-            return platformRegistration;
+            return serviceClient.Register(registration);
         }
 
         private string GetCertificateName(X509Certificate2 certificate)
@@ -487,14 +485,14 @@ namespace Zendedex.Agent
         /// </summary>
         private void OnNetworkAddressChanged(object sender, EventArgs e)
         {
-            Logger.Info($"Network address changed event, waiting before signaling registration thread.");
+            Logger.Info("Network address changed event, waiting before signaling registration thread.");
             Task.Factory.StartNew(() => 
             {
                 // The wait gives the new address time to settle before the server is contacted.
                 // Registering at the moment of the change would likely fail with a
                 // CommunicationException.
                 Thread.Sleep(TimeSpan.FromSeconds(60));
-                Logger.Info($"Network address changed event, signaling registration thread.");
+                Logger.Info("Network address changed event, signaling registration thread.");
                 Register(); 
             });
         }
