@@ -14,15 +14,15 @@ namespace Zendedex.Agent.Agent
         {
             get
             {
-                var temp = new List<Type>();
+                var agentTypes = new List<Type>();
                 // The list is rebuilt on every read; only concrete classes that implement IAgent
                 // are kept.
                 AgentEnvironment.ForEachInstalledType(true, type =>
                     {
                         if (typeof(IAgent).GetTypeInfo().IsAssignableFrom(type) && type.GetTypeInfo().IsClass && !type.GetTypeInfo().IsAbstract)
-                            temp.Add(type);
+                            agentTypes.Add(type);
                     });
-                return temp;
+                return agentTypes;
             }
         }
     }
