@@ -23,7 +23,7 @@ namespace Zendedex.Agent
     public sealed class CoreAgent : AgentBase
     {
         // Refresh far sooner on first start
-        private volatile bool _initialRefresh = false;
+        private volatile bool _initialRefreshDone = false;
         /// <summary>
         /// Read again after the first non-empty refresh, because the worker's interval is a copy
         /// taken at that moment. Changing this getter alone does not change a running worker.
@@ -31,7 +31,7 @@ namespace Zendedex.Agent
         public TimeSpan RefreshPoliciesInterval
         {
             get {
-                if (_initialRefresh)
+                if (_initialRefreshDone)
                     return TimeSpan.FromDays(7);
                 return TimeSpan.FromMinutes(1);
             }
@@ -134,9 +134,9 @@ namespace Zendedex.Agent
                     // The interval only switches to weekly once at least one policy has arrived.
                     // An empty result keeps the one-minute polling. After the switch, new policies
                     // still take effect through the update event's RunWorkNow.
-                    if (!_initialRefresh && 0 < items.Count)
+                    if (!_initialRefreshDone && 0 < items.Count)
                     {
-                        _initialRefresh = true;
+                        _initialRefreshDone = true;
                         _refreshPoliciesWorker.WorkInterval = RefreshPoliciesInterval;
                     }
                 }
