@@ -290,10 +290,8 @@ namespace Zendedex.Agent.ClientItems
                 items = db.GetItems(typeId);
             }
 
-            var retVal = items.Values.Where(ci => !enabledOnly || ci.Enabled).Select(ci => ToClientItem(ci))
+            return items.Values.Where(ci => !enabledOnly || ci.Enabled).Select(ci => ToClientItem(ci))
                 .ToDictionarySafe(ci => ci.ItemId);
-
-            return retVal;
         }
 
         /// <summary>
@@ -409,7 +407,7 @@ namespace Zendedex.Agent.ClientItems
             {
                 foreach (var itemId in itemIds)
                 {
-                    if (itemsFromServer.TryGetValue(itemId, out Elderen.Data.Contracts.Agent.ClientItems.ClientItem itemFromServer) && ValidateClientItem(itemFromServer))
+                    if (itemsFromServer.TryGetValue(itemId, out ClientItem itemFromServer) && ValidateClientItem(itemFromServer))
                     {
                         retVal[itemId] = ProcessUpdatedItemFromServer(itemFromServer, db, allowAdd, allowAddFromUnknown);
                     }
