@@ -66,10 +66,10 @@ namespace Zendedex.Agent.ClientItems
         WorkInterval = TimeSpan.FromMinutes(5)
       };
 
-      _commitInterestWorker.Working += (s, e) => OnWokerProcess();
+      _commitInterestWorker.Working += (s, e) => OnWorkerProcess();
       // Running the commit on Ending as well flushes interests collected since the last
       // five-minute run when the worker stops.
-      _commitInterestWorker.Ending += (s, e) => OnWokerProcess();
+      _commitInterestWorker.Ending += (s, e) => OnWorkerProcess();
       _commitInterestWorker.Start();
 
 
@@ -132,7 +132,7 @@ namespace Zendedex.Agent.ClientItems
     /// Worker process for commiting registered interests in client items
     /// to the inner <see cref="IClientItemManager"/>.
     /// </summary>
-    void OnWokerProcess()
+    void OnWorkerProcess()
     {
       RegisterItemsOfInterest();
     }
@@ -149,11 +149,9 @@ namespace Zendedex.Agent.ClientItems
         {
           // The set is swapped out only after the inner call succeeds, so ids it failed to send
           // are sent on the next run.
-          var tmpItemsOfInterest = _itemsOfInterest;
-
           // This runs while holding the lock, so RegisterInterest callers block until the inner
           // call returns.
-          _inner.RegisterInterest(tmpItemsOfInterest);
+          _inner.RegisterInterest(_itemsOfInterest);
           _itemsOfInterest = new HashSet<Guid>();
         }
       }
@@ -222,7 +220,7 @@ namespace Zendedex.Agent.ClientItems
       {
         // Lookup in the cache first
 
-        var cachedItem = _cachedItems.GetOrAdd(itemId, (iid) => GetItemI(iid, mode));
+        var cachedItem = _cachedItems.GetOrAdd(itemId, (iid) => GetInnerItem(iid, mode));
 
         // A GetOrAdd entry can be older than _cacheLife because removal happens only on Clear; a
         // stale entry falls through and is refetched below.
@@ -237,17 +235,17 @@ namespace Zendedex.Agent.ClientItems
       if (retVal == null)
       {
         // Request the item from the inner ClientItemManager to avoid a loop
-        var gi = GetItemI(itemId, mode);
+        var innerItem = GetInnerItem(itemId, mode);
         // The indexer overwrites any stale entry; a null item is stored too, so GetItem repeats
         // the inner call on every request for a missing id.
-        _cachedItems[itemId] = gi;
-        retVal = gi.ClientItem;  // NOTE: retVal could be null
+        _cachedItems[itemId] = innerItem;
+        retVal = innerItem.ClientItem;  // NOTE: retVal could be null
       }
 
       return retVal;
     }
 
-    private CachedItem GetItemI(Guid itemId, ItemUpdateMode mode)
+    private CachedItem GetInnerItem(Guid itemId, ItemUpdateMode mode)
     {
       return new CachedItem(_inner.GetItem(itemId, mode));
     }
@@ -278,7 +276,7 @@ namespace Zendedex.Agent.ClientItems
 
       // This is lazy, so it is evaluated again by Any() and by the inner call, and itemIds is
       // enumerated more than once; pass a materialized collection.
-      var nonCachedItemIds = itemIds.Where(e => !retVal.ContainsKey(e));
+      var nonCachedItemIds = itemIds.Where(id => !retVal.ContainsKey(id));
 
       if (nonCachedItemIds.Any())
       {
