@@ -109,9 +109,9 @@ namespace Zendedex.Agent.ClientItems
                             if (result.Valid) break;
                         }
                     }
-                    catch (Exception gex)
+                    catch (Exception ex)
                     {
-                        _log.Exception(gex, "Failure while verifying detached signatures");
+                        _log.Exception(ex, "Failure while verifying detached signatures");
                     }
                 }
 
