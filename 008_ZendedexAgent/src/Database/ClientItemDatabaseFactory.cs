@@ -14,7 +14,7 @@ namespace Zendedex.Agent.Database
     {
         public IAgentState AgentState { get; private set; }
 
-        public IAgentEnvironment AgentEnvorinment { get; private set; }
+        public IAgentEnvironment AgentEnvironment { get; private set; }
 
 
         private static readonly object CreateLock = new object();
@@ -25,7 +25,7 @@ namespace Zendedex.Agent.Database
             if (agentState == null) throw new ArgumentNullException(nameof(agentState));
             if (agentEnvironment == null) throw new ArgumentNullException(nameof(agentEnvironment));
             AgentState = agentState;
-            AgentEnvorinment = agentEnvironment;
+            AgentEnvironment = agentEnvironment;
         }
 
         public IClientItemDatabase Create()
@@ -35,7 +35,7 @@ namespace Zendedex.Agent.Database
             var uri = new Uri(AgentState.TmsBaseUrl);
             ClientItemDatabase db = null;
             try { 
-                db = new ClientItemDatabase(AgentState.PlatformId.Value, uri.Host + uri.PathAndQuery, new DirectoryInfo(Path.Combine(AgentEnvorinment.ProgramDataDirectory.FullName, "ClientItems")));
+                db = new ClientItemDatabase(AgentState.PlatformId.Value, uri.Host + uri.PathAndQuery, new DirectoryInfo(Path.Combine(AgentEnvironment.ProgramDataDirectory.FullName, "ClientItems")));
                 if (!db.DatabaseFile.Directory.Exists) db.DatabaseFile.Directory.Create();
                 // Agents open the database on several threads at once; only one may create it.
                 lock (CreateLock) db.Database.EnsureCreated();
