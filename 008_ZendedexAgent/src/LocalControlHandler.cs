@@ -199,8 +199,7 @@ namespace Zendedex.Agent
                 {
                     try
                     {
-                        var approvalRequest = ar.GetExistingApproval(_agentId, requestor, approvalTypeId, metadata);
-                        return approvalRequest;
+                        return ar.GetExistingApproval(_agentId, requestor, approvalTypeId, metadata);
                     }
                     catch (Exception ex)
                     {
@@ -230,8 +229,8 @@ namespace Zendedex.Agent
                     approvalRequest.Metadata.Remove(OfflineRequestVerifyFailureMessageXName);
                 }
 
-                var cim = ServiceLocation.DefaultUnityContainer.Resolve<IClientItemManager>();
-                var encryptedClientPassword = cim.GetEncryptedClientPassword(_agentId);
+                var clientItemManager = ServiceLocation.DefaultUnityContainer.Resolve<IClientItemManager>();
+                var encryptedClientPassword = clientItemManager.GetEncryptedClientPassword(_agentId);
                 if (string.IsNullOrEmpty(encryptedClientPassword))
                 {
                     throw new Exception("Shared Secret has not been set, please re-register.");
