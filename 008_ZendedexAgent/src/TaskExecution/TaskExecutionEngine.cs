@@ -53,14 +53,14 @@ namespace Zendedex.Agent.TaskExecution
         private readonly IClientCommandRunner _commandRunner;
         private readonly IAgentController _agentController;
         private readonly IApplicationLog _log;
-        private System.Threading.AutoResetEvent _runNowEvent = new System.Threading.AutoResetEvent(false);
+        private AutoResetEvent _runNowEvent = new AutoResetEvent(false);
         private Task _reportStatusTask;
         /// <summary>
         /// Unused by the shown code; statuses are carried on the PendingTaskInstance entries
         /// instead.
         /// </summary>
         private ConcurrentQueue<TaskExecutionInstanceStatus> _pendingTaskStatus = new ConcurrentQueue<TaskExecutionInstanceStatus>();
-        private AutoResetEvent _reportStatusNowEvent = new System.Threading.AutoResetEvent(false);
+        private AutoResetEvent _reportStatusNowEvent = new AutoResetEvent(false);
 
         public TaskExecutionEngine(ITaskExecutionEngineConfiguration config, IAgentRegistrationFactory clientFactory, 
             IClientCommandRunner commandRunner, IAgentController agentController, IApplicationLog log)
@@ -118,7 +118,7 @@ namespace Zendedex.Agent.TaskExecution
         {
             try
             {
-                var wh = new WaitHandle[]
+                var waitHandles = new WaitHandle[]
                 {
                     cancellationToken.WaitHandle,
                     _reportStatusNowEvent
@@ -130,7 +130,7 @@ namespace Zendedex.Agent.TaskExecution
                         // Waking on either handle or on the 30 second timeout always causes a
                         // report. When cancellation is the cause (index 0), one last report runs
                         // before the loop exits, so finished statuses are flushed on stop.
-                        var waitReason = WaitHandle.WaitAny(wh, 30000);
+                        var waitReason = WaitHandle.WaitAny(waitHandles, 30000);
 
                         ReportTaskStatus();
 
@@ -196,7 +196,7 @@ namespace Zendedex.Agent.TaskExecution
                 // Subscribed here and removed in the finally block, so the registration wake-up
                 // only happens while this loop is alive.
                 _agentController.Registered += OnAgentRegistered;
-                var wh = new WaitHandle[]
+                var waitHandles = new WaitHandle[]
                 {
                     cancellationToken.WaitHandle,
                     _runNowEvent
@@ -205,7 +205,7 @@ namespace Zendedex.Agent.TaskExecution
                 {
                     try
                     {
-                        var waitReason = WaitHandle.WaitAny(wh, PollIntervalMs);
+                        var waitReason = WaitHandle.WaitAny(waitHandles, PollIntervalMs);
 
                         // Index 0 is the cancellation handle; index 1 (_runNowEvent) and a timeout
                         // both lead to a poll.
@@ -242,15 +242,15 @@ namespace Zendedex.Agent.TaskExecution
         {
             try
             {
-                var pts = GetLatestPendingTasksFromServer();
-                if (pts.Any())
+                var pendingInstances = GetLatestPendingTasksFromServer();
+                if (pendingInstances.Any())
                 {
                     try
                     {
                         List<PendingTaskExecutionInstance> tasksToStart = new List<PendingTaskExecutionInstance>();
                         // The server may return instances already running or waiting to report.
                         // Skipping known InstanceIds prevents starting or scheduling them twice.
-                        tasksToStart.AddRange(pts.Where(pt => !_pendingTasks.ContainsKey(pt.InstanceId)));
+                        tasksToStart.AddRange(pendingInstances.Where(pt => !_pendingTasks.ContainsKey(pt.InstanceId)));
                         var client = _clientFactory.Create();
 
                         client.NotifyTaskStatus(AgentState.Id, tasksToStart.Select(pt =>
@@ -287,7 +287,7 @@ namespace Zendedex.Agent.TaskExecution
                     }  
                     catch (Exception ex)
                     {
-                        Logger.Exception(ex, "Error starting {0} pending tasks from the server.", pts.Count());
+                        Logger.Exception(ex, "Error starting {0} pending tasks from the server.", pendingInstances.Count());
                     }
                 }
             }
@@ -313,9 +313,7 @@ namespace Zendedex.Agent.TaskExecution
 
         private IEnumerable<PendingTaskExecutionInstance> GetLatestPendingTasksFromServer()
         {
-            IAgentRegistration2 client;
-            client = _clientFactory.Create();
-            return client.GetPendingTaskExecutionInstances(AgentState.Id);
+            return _clientFactory.Create().GetPendingTaskExecutionInstances(AgentState.Id);
         }
 
         /// <summary>
@@ -332,7 +330,7 @@ namespace Zendedex.Agent.TaskExecution
                 InstanceId = taskToRun.InstanceId
             };
 
-            var t = Task.Factory.StartNew(() =>
+            var commandTask = Task.Factory.StartNew(() =>
                 {
                     Logger.Info("Running task instance {0}, client command {1}.", taskToRun.InstanceId, taskToRun.CommandId);
                     var results = _commandRunner.Run(taskToRun.CommandId, taskToRun.Input, cancellationToken);
@@ -344,7 +342,7 @@ namespace Zendedex.Agent.TaskExecution
             {
                 // Waiting on the inner task wraps failures in an AggregateException. That wrapping
                 // is why the first inner exception is checked for TaskCanceledException.
-                t.Wait();
+                commandTask.Wait();
             }
             catch (Exception ex)
             {
