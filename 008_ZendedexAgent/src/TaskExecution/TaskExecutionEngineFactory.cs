@@ -17,7 +17,7 @@ namespace Zendedex.Agent.TaskExecution
     public class TaskExecutionEngineFactory : IAgentHostedFactory
     {
         private readonly ILocalConfigurationManager _configurationManager;
-        private readonly IAgentRegistrationFactory _agentFactory;
+        private readonly IAgentRegistrationFactory _agentRegistrationFactory;
         private readonly IClientCommandRunner _commandRunner;
         private readonly IAgentController _agentController;
         private readonly IApplicationLog _log;
@@ -26,11 +26,11 @@ namespace Zendedex.Agent.TaskExecution
         /// A null registration factory, command runner or controller is resolved from the service
         /// locator. The configuration manager and log are kept as given.
         /// </summary>
-        public TaskExecutionEngineFactory(ILocalConfigurationManager configurationManager, IAgentRegistrationFactory agentFactory,
+        public TaskExecutionEngineFactory(ILocalConfigurationManager configurationManager, IAgentRegistrationFactory agentRegistrationFactory,
             IClientCommandRunner commandRunner, IAgentController agentController, IApplicationLog log)
         {
             _configurationManager = configurationManager;
-            _agentFactory = agentFactory ?? ServiceLocation.Resolve<IAgentRegistrationFactory>();
+            _agentRegistrationFactory = agentRegistrationFactory ?? ServiceLocation.Resolve<IAgentRegistrationFactory>();
             _commandRunner = commandRunner ?? ServiceLocation.Resolve<IClientCommandRunner>();
             _agentController = agentController ?? ServiceLocation.Resolve<IAgentController>();
             _log = log;
@@ -42,7 +42,7 @@ namespace Zendedex.Agent.TaskExecution
             // through its own instance.
             var config = new DefaultTaskExecutionEngineConfiguration(_configurationManager);
 
-            return new TaskExecutionEngine(config, _agentFactory, _commandRunner, _agentController, _log);
+            return new TaskExecutionEngine(config, _agentRegistrationFactory, _commandRunner, _agentController, _log);
         }
 
     }
