@@ -74,23 +74,23 @@ namespace Zendedex.Agent.TaskScheduler
             Tasks.TryAdd(scheduledTask.TaskId, scheduledTask);
             scheduledTask.Timer = new Timer((timerTask) =>
             {
-                var state1 = (ScheduledTask)timerTask;
+                var dueTask = (ScheduledTask)timerTask;
                 try
                 {
-                    state1.Callback?.Invoke(state);
+                    dueTask.Callback?.Invoke(state);
                 }
                 catch (Exception ex)
                 {
-	                state1.ErrorCallback?.Invoke(state, ex);
+	                dueTask.ErrorCallback?.Invoke(state, ex);
                 }
 
-                if (state1.NextRun == DateTime.MinValue)
+                if (dueTask.NextRun == DateTime.MinValue)
                 {
-                    RemoveScheduledTask(state1);
+                    RemoveScheduledTask(dueTask);
                 }
                 else
                 {
-                    state1.NextRun = state1.NextRun.Add(state1.Period);
+                    dueTask.NextRun = dueTask.NextRun.Add(dueTask.Period);
                 }
             }, scheduledTask, timeDiff, period);
             return scheduledTask;
