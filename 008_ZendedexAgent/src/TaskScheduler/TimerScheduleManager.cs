@@ -206,10 +206,10 @@ namespace Zendedex.Agent.TaskScheduler
 
                 Logger.Trace("ScheduleManager invoking ScheduleProcessor for task \"{0}\" ({1})", contract.Name, contract.ItemId);
 
-                var command = ServiceLocation.DefaultUnityContainer
+                var runner = ServiceLocation.DefaultUnityContainer
                                   .Resolve<IScheduledItemRunner>();
 
-                command.RunSchedule(contract, cancellationToken);
+                runner.RunSchedule(contract, cancellationToken);
 
             }
             catch (CommunicationException ex)
@@ -240,8 +240,7 @@ namespace Zendedex.Agent.TaskScheduler
             finally
             {
                 // garbage collect task from pool
-                Task bye;
-                _scheduleTasks.TryRemove(taskInstanceId, out bye);
+                _scheduleTasks.TryRemove(taskInstanceId, out _);
 
                 // reinstate master schedule
                 if (recordRun) UpdateSchedules(contract);
