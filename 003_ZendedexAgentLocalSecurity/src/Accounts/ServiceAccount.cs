@@ -42,9 +42,9 @@ public sealed class ServiceAccount : IServiceAccount
                 return null;
             }
 
-            var secureStringPassword = RSA.Decrypt(UnityContainerExtensions.Resolve<IAgentState>(ServiceLocation.DefaultUnityContainer).AgentCertificates.Certificate,
+            var secureStringPassword = RSA.Decrypt(ServiceLocation.DefaultUnityContainer.Resolve<IAgentState>().AgentCertificates.Certificate,
                 encryptedPassword);
-            return (string)secureStringPassword.ToUnsecureString();
+            return secureStringPassword.ToUnsecureString();
         }
     }
 
@@ -79,7 +79,7 @@ public sealed class ServiceAccount : IServiceAccount
             passwordDigest = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(password)));
         }
 
-        var encryptedPassword = RSA.Encrypt(UnityContainerExtensions.Resolve<IAgentState>(ServiceLocation.DefaultUnityContainer).AgentCertificates.Certificate,
+        var encryptedPassword = RSA.Encrypt(ServiceLocation.DefaultUnityContainer.Resolve<IAgentState>().AgentCertificates.Certificate,
             password.ToSecureString());
 
         return ClientItemManager.SetEncryptedClientPassword(Guid, passwordDigest, encryptedPassword);

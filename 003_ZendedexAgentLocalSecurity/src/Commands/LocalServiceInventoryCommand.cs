@@ -46,7 +46,7 @@ namespace Zendedex.Agent.LocalSecurity.Commands
 
             // The factory is checked for null just above, so Create always runs here; its result
             // may still be null.
-            _fileHashCacheDatabase = fileHashDatabaseFactory?.Create();
+            _fileHashCacheDatabase = fileHashDatabaseFactory.Create();
         }
 
         protected override bool Execute(ParameterValueCollection parameters, CancellationToken cancellationToken)

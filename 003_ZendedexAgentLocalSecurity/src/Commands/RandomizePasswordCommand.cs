@@ -14,7 +14,6 @@ using Security;
 using Mac;
 using ServiceModel;
 using Unity;
-using ParameterValueCollection = Elderen.Parameters.ParameterValueCollection;
 
 /// <summary>
 /// This command is executed by an agent to randomize local passwords.

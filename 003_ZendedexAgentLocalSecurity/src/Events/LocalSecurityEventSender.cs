@@ -22,7 +22,7 @@ namespace Zendedex.Agent.LocalSecurity.Events
             }
             catch (Exception)
             {
-                Elderen.Diagnostics.Logger.Error("Error sending event to server.");
+                Logger.Error("Error sending event to server.");
                 throw;
             }
         }

@@ -95,8 +95,7 @@ namespace Zendedex.Agent.LocalSecurity.Security
             // public key.
             RSA privateKey = _serverCertificate.GetRSAPrivateKey();
             byte[] decryptedBytes = privateKey.Decrypt(encryptedBytes, _padding);
-            var decryptedSecret = Encoding.Unicode.GetString(decryptedBytes);
-            return decryptedSecret;
+            return Encoding.Unicode.GetString(decryptedBytes);
         }
 
         /// <summary>
