@@ -145,7 +145,7 @@ namespace Zendedex.Agent.LocalSecurity
                         Guid.Empty.Equals(configPolicy.AgentCredentialIds.FirstOrDefault()))
                 {
                     Logger.Info($"Agent configuration policy '{configPolicy.Name}' has no valid agent credential Ids. " +
-                                $"Service Account is invalidated.");
+                                "Service Account is invalidated.");
                     _serviceAccount.Valid = false;
                     return;
                 }
@@ -238,13 +238,13 @@ namespace Zendedex.Agent.LocalSecurity
         {
             var localAccountManager = ServiceLocation.Resolve<MacLocalAccountManager>();
 
-            Logger.Info($@"Checking for initial existence of service account...");
+            Logger.Info(@"Checking for initial existence of service account...");
             var localUserAccount = localAccountManager.GetLocalUserAccount(System.Threading.CancellationToken.None,
                 _serviceAccount.Username);
 
             if (localUserAccount == null)
             {
-                Logger.Info($@"Service account does not exist, creating...");
+                Logger.Info(@"Service account does not exist, creating...");
 
                 localAccountManager.CreateNewLocalUser(System.Threading.CancellationToken.None,
                     _serviceAccount.Username, _serviceAccount.HomeDirectory);
@@ -259,17 +259,17 @@ namespace Zendedex.Agent.LocalSecurity
                     return null;
                 }
 
-                Logger.Info($@"Service account created, configuring...");
+                Logger.Info(@"Service account created, configuring...");
             }
 
-            Logger.Info($@"Adding service account to admin group...");
+            Logger.Info(@"Adding service account to admin group...");
             localAccountManager.AddLocalUserToGroup(System.Threading.CancellationToken.None, "admin", _serviceAccount.Username);
 
             // Failures in these attribute settings are logged and ignored. The account stays
             // usable even if it is visible or has a different home path.
             try
             {
-                Logger.Info($@"Setting service account to be hidden...");
+                Logger.Info(@"Setting service account to be hidden...");
                 localAccountManager.SetLocalUserAccountProperty(System.Threading.CancellationToken.None,
                     _serviceAccount.Username, "IsHidden", "1");
 
@@ -279,7 +279,7 @@ namespace Zendedex.Agent.LocalSecurity
             }
             catch (Exception)
             {
-                Logger.Warning($@"Non-critical error while provisioning service account.");
+                Logger.Warning(@"Non-critical error while provisioning service account.");
             }
 
             // Makes a 14-character password. The four flags are passed as true, and their meaning
@@ -297,7 +297,7 @@ namespace Zendedex.Agent.LocalSecurity
             _serviceAccount.Valid = _serviceAccount.AddToClientItemDatabase(generatedPassword);
             if (!_serviceAccount.Valid)
             {
-                Logger.Error($@"Failed to add service account client item.");
+                Logger.Error(@"Failed to add service account client item.");
                 return null;
             }
 
