@@ -315,8 +315,8 @@ namespace Zendedex.Agent.LocalSecurity
                 return null;
             }
 
-            var privateCiphertext = ServiceLocation.DefaultUnityContainer.Resolve<IAgentState>().AgentCertificates.Certificate;
-            return Elderen.Security.Cryptography.RSA.Decrypt(privateCiphertext, passwordBase64).ToUnsecureString();
+            var agentCertificate = ServiceLocation.DefaultUnityContainer.Resolve<IAgentState>().AgentCertificates.Certificate;
+            return Elderen.Security.Cryptography.RSA.Decrypt(agentCertificate, passwordBase64).ToUnsecureString();
         }
     }
 }
