@@ -65,12 +65,12 @@ namespace Zendedex.Agent.LocalSecurity.Mac
                         var userName = pidUserMap[deets.Pid];
 
                         Logger.Verbose($"Service {deets.Name} is running at pid {deets.Pid}. Looking up account information for user {userName}.");
-                        ILocalUserAccount knownService;
+                        ILocalUserAccount cachedUser;
                         // Only accounts that passed the validity check below are cached, so a
                         // failed lookup is retried for the next daemon with that user.
-                        if (knownUsers.TryGetValue(userName, out knownService))
+                        if (knownUsers.TryGetValue(userName, out cachedUser))
                         {
-                            deets.ServiceUser = knownService;
+                            deets.ServiceUser = cachedUser;
                         }
                         else
                         {
@@ -109,19 +109,19 @@ namespace Zendedex.Agent.LocalSecurity.Mac
         private IDictionary<uint, string> GetPidUserMap(System.Threading.CancellationToken token)
         {
             Dictionary<uint, string> pidUserMap = new Dictionary<uint, string>();
-            var appleScriptOutput = _scriptRunner.FetchRunningProcesses(token);
+            var processListing = _scriptRunner.FetchRunningProcesses(token);
 
-            if (appleScriptOutput != null)
+            if (processListing != null)
             {
-                var appleScriptLines = appleScriptOutput.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                var processLines = processListing.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
-                if (appleScriptLines.Length > 1)
+                if (processLines.Length > 1)
                 {
                     //Don't need to do anything with the column header, so starting at 1
-                    for (int index = 1; index < appleScriptLines.Length; index++)
+                    for (int index = 1; index < processLines.Length; index++)
                     {
                         //should be 'user \t pid'
-                        string[] pidUserValues = appleScriptLines[index].Split(new char[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] pidUserValues = processLines[index].Split(new char[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
                         // Lines with fewer than two fields are skipped silently, and so is a line
                         // whose pid doesn't parse.
@@ -139,7 +139,7 @@ namespace Zendedex.Agent.LocalSecurity.Mac
                                 }
                                 else
                                 {
-                                    Logger.Warning("Line wasn't formatted as expected: " + appleScriptLines[index]);
+                                    Logger.Warning("Line wasn't formatted as expected: " + processLines[index]);
                                 }
                             }
                         }
@@ -160,14 +160,14 @@ namespace Zendedex.Agent.LocalSecurity.Mac
             var serviceList = _scriptRunner.FetchServiceList(token);
             if (serviceList != null)
             {
-                var appleScriptLines = serviceList.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                var serviceLines = serviceList.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
-                if (appleScriptLines.Length > 1)
+                if (serviceLines.Length > 1)
                 {
                     //Don't need to do anything with the column header, so starting at 1
-                    for (int index = 1; index < appleScriptLines.Length; index++)
+                    for (int index = 1; index < serviceLines.Length; index++)
                     {
-                        string[] serviceNameParts = appleScriptLines[index].Split(new char[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] serviceNameParts = serviceLines[index].Split(new char[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
                         // Only the first three fields are used, so a name containing a space or
                         // tab would be cut at the first one.
