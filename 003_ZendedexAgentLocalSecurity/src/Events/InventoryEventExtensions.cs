@@ -183,9 +183,9 @@ namespace Zendedex.Agent.LocalSecurity.Events
 
 
             // The display name joins host and account, e.g. "PC01" and "Admin" give "PC01\Admin".
-            var hostname = $"{accountDetails.HostName}\\{accountDetails.AccountName}";
+            var displayName = $"{accountDetails.HostName}\\{accountDetails.AccountName}";
 
-            var existingResource = inventoryEvent.GetResource(accountDetails.Sid, accountType, hostname);
+            var existingResource = inventoryEvent.GetResource(accountDetails.Sid, accountType, displayName);
             if (existingResource != null)
             {
                 return existingResource;
@@ -193,7 +193,7 @@ namespace Zendedex.Agent.LocalSecurity.Events
 
             // The account wasn't found--return a new one
             added = true;
-            var resource = inventoryEvent.AddResource(accountDetails.Sid, accountType, hostname);
+            var resource = inventoryEvent.AddResource(accountDetails.Sid, accountType, displayName);
             var domainRidKeyElt = new System.Xml.Linq.XElement("resourceTypeKey");
             domainRidKeyElt.SetAttributeValue("guid", ResourceTypeKeys.GlobalAccountDetails_DomainRid);
             // The agent ID stands in as the account domain, so the domain and RID pair is unique
