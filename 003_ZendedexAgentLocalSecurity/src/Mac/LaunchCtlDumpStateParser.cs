@@ -37,10 +37,10 @@ namespace Zendedex.Agent.LocalSecurity.Mac
             if (!(_items[serviceName].FirstOrDefault() is ParsedDictionary serviceProperties))
                 return null;
 
-            if (!serviceProperties.Items.TryGetValue(propertyName, out var programObj))
+            if (!serviceProperties.Items.TryGetValue(propertyName, out var propertyValue))
                 return null;
 
-            return programObj as string;
+            return propertyValue as string;
         }
 
         private void Parse(IEnumerable<string> dumpStateLines)
