@@ -105,9 +105,9 @@ namespace Zendedex.Agent.LocalSecurity.Security
                 {
                     // GetInt32 draws uniformly from 0 to numChars - 1, so every pool character is
                     // equally likely.
-                    var t = RandomNumberGenerator.GetInt32(numChars);
-                    password.Append(chars[t]);
-                    types[charTypes[t]] = true;
+                    var index = RandomNumberGenerator.GetInt32(numChars);
+                    password.Append(chars[index]);
+                    types[charTypes[index]] = true;
                 }
 
                 // If any of the required character classes were missed, retry.
