@@ -138,17 +138,17 @@ namespace Zendedex.DirectoryServices.Clients
                     searchRootDistinguishedName = distinguishedName;
                 }
                 Guid? invocationId = default(Guid?);
-                var val = rootEntry.Properties["highestCommittedUSN"];
+                var highestCommittedUsn = rootEntry.Properties["highestCommittedUSN"];
                 // A missing highestCommittedUSN gives 0. The value is read before the search, so
                 // changes made while the search runs still have a higher USN on the next run.
-                var usn = (long?)(val != null && val.Value != null
-                    ? Convert.ToInt64(val.Value)
+                var usn = (long?)(highestCommittedUsn != null && highestCommittedUsn.Value != null
+                    ? Convert.ToInt64(highestCommittedUsn.Value)
                     : 0);
-                var tmpStr = rootEntry.Properties.TryGetValue("dsServiceName", string.Empty);
-                if (!string.IsNullOrWhiteSpace(tmpStr))
+                var dsServiceName = rootEntry.Properties.TryGetValue("dsServiceName", string.Empty);
+                if (!string.IsNullOrWhiteSpace(dsServiceName))
                 {
                     // The invocation ID is read from the server object named by dsServiceName.
-                    using (var dsServiceEntry = factory.Create(tmpStr))
+                    using (var dsServiceEntry = factory.Create(dsServiceName))
                     {
                         invocationId = dsServiceEntry.Properties.TryGetValue<Guid?>("invocationId", default(Guid?));
                     }
@@ -177,8 +177,7 @@ namespace Zendedex.DirectoryServices.Clients
                 var searchDomain = factory.Create(distinguishedName);
                 // The new USN and invocation ID travel with the searcher so the caller can store
                 // them as the next run's lastUsn and lastInvocationId.
-                var searcher = CreateSearcher(searchEntry, true, query, pageSize, searchScope, propertiesToLoad, domain: searchDomain, lastUsn: usn, lastInvocationId: invocationId);
-                return searcher;
+                return CreateSearcher(searchEntry, true, query, pageSize, searchScope, propertiesToLoad, domain: searchDomain, lastUsn: usn, lastInvocationId: invocationId);
             }
         }
 
@@ -209,8 +208,7 @@ namespace Zendedex.DirectoryServices.Clients
             var distinguishedName = NameUtils.GetDistinguishedNameFromDns(factory.DnsName);
             // Matches computer objects whose userAccountControl has bit 8192 (server trust
             // account) set, using the bitwise-AND matching rule, under OU=Domain Controllers.
-            var dnsSearcher = CreateSearcher(factory.Create("OU=Domain Controllers," + distinguishedName), true, query: "(&(objectCategory=computer)(userAccountControl:1.2.840.113556.1.4.803:=8192))", pageSize: 50, searchScope: SearchScope.Subtree);
-            return dnsSearcher;
+            return CreateSearcher(factory.Create("OU=Domain Controllers," + distinguishedName), true, query: "(&(objectCategory=computer)(userAccountControl:1.2.840.113556.1.4.803:=8192))", pageSize: 50, searchScope: SearchScope.Subtree);
         }
         /// <summary>
         /// The FindNetbiosName
@@ -228,21 +226,21 @@ namespace Zendedex.DirectoryServices.Clients
             {
                 throw new ArgumentException($"{nameof(dnsName)} cannot be null or empty", nameof(dnsName));
             }
-            var namebiosName = string.Empty;
+            var netbiosName = string.Empty;
             using (var rootEntry = factory.CreateRootDSE())
             {
-                var schemaContextPath = rootEntry.Properties.TryGetValue("configurationNamingContext", string.Empty);
+                var configurationNamingContext = rootEntry.Properties.TryGetValue("configurationNamingContext", string.Empty);
                 // The Partitions container under the configuration naming context holds the
                 // crossRef objects that map DNS roots to short names.
-                var extendedRightsContextPath = $"CN=Partitions," + schemaContextPath;
-                using (var extendedRightsEntry = factory.Create(extendedRightsContextPath))
+                var partitionsPath = "CN=Partitions," + configurationNamingContext;
+                using (var partitionsEntry = factory.Create(partitionsPath))
                 {
                     // dnsName is escaped so characters such as * or ( match literally instead of
                     // acting as filter syntax.
                     var query = "(&(objectCategory=crossRef)(dnsRoot=" + EscapeFilterValue(dnsName) + ")(nETBIOSName=*))";
                     var list = new List<(string dnsRoot, string netBios)>();
                     // Ownership is false because the enclosing using already disposes this entry.
-                    using (var searcher = CreateSearcher(extendedRightsEntry, false, query, searchScope: SearchScope.OneLevel, propertiesToLoad: new[] { "nETBIOSName", "DnsRoot" }))
+                    using (var searcher = CreateSearcher(partitionsEntry, false, query, searchScope: SearchScope.OneLevel, propertiesToLoad: new[] { "nETBIOSName", "DnsRoot" }))
                     {
                         foreach (var result in searcher.FindAll())
                         {
@@ -261,18 +259,18 @@ namespace Zendedex.DirectoryServices.Clients
                         // A case-insensitive exact dnsRoot match is preferred; otherwise the first
                         // collected entry is used, and an empty string is returned when nothing
                         // was found.
-                        namebiosName = list
+                        netbiosName = list
                             .Where(c => StringComparer.OrdinalIgnoreCase.Equals(c.dnsRoot, dnsName))
                             .Select(c => c.netBios)
                             .FirstOrDefault();
-                        if (string.IsNullOrEmpty(namebiosName))
+                        if (string.IsNullOrEmpty(netbiosName))
                         {
-                            namebiosName = list[0].netBios;
+                            netbiosName = list[0].netBios;
                         }
                     }
                 }
             }
-            return namebiosName;
+            return netbiosName;
         }
 
         /// <summary>
