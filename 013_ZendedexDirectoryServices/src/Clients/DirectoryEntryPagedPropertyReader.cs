@@ -44,23 +44,23 @@ namespace Zendedex.DirectoryServices.Clients
                         // After a range request has missed, the upper bound becomes "*" so the
                         // next request asks for everything from start onward.
                         var last = complete ? "*" : $"{end}";
-                        var propStr = $"{_propertyValues.PropertyName};range={start}-{last}";
+                        var rangedPropertyName = $"{_propertyValues.PropertyName};range={start}-{last}";
                         // Each range gets its own searcher, which is disposed before the next
                         // request.
-                        using (var searcher = _createEntrySearcherFunc(propStr))
+                        using (var searcher = _createEntrySearcherFunc(rangedPropertyName))
                         {
                             var result = searcher.FindAll().FirstOrDefault();
                             // A missing result, or a response without the exact ranged key,
                             // switches to the open-ended form; start is not advanced, so the open
                             // request begins at the same offset. A miss of the open-ended request
                             // itself ends the loop, as asking again would get the same answer.
-                            if (result == null || !result.Properties.Contains(propStr))
+                            if (result == null || !result.Properties.Contains(rangedPropertyName))
                             {
                                 done = complete;
                                 complete = true;
                                 continue;
                             }
-                            var pagedValues = result.Properties[propStr];
+                            var pagedValues = result.Properties[rangedPropertyName];
                             allValues.AddRange(pagedValues);
                             // Otherwise the loop ends after an open-ended request has returned values.
                             if (complete)

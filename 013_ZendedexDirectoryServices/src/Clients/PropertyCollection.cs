@@ -47,8 +47,7 @@ namespace Zendedex.DirectoryServices.Clients
                     return null;
                 }
                 // Each access builds a new wrapper over the live native values.
-                var propertyCollection = new PropertyValueCollection(property);
-                return propertyCollection;
+                return new PropertyValueCollection(property);
             }
         }
 
@@ -87,8 +86,7 @@ namespace Zendedex.DirectoryServices.Clients
             {
                 return null;
             }
-            var reader = new DirectoryEntryPagedPropertyReader(property, _createEntrySearcherFunc);
-            return reader;
+            return new DirectoryEntryPagedPropertyReader(property, _createEntrySearcherFunc);
         }
 
         /// <summary>

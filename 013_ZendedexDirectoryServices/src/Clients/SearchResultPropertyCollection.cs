@@ -46,8 +46,7 @@ namespace Zendedex.DirectoryServices.Clients
                     return null;
                 }
                 // Each access builds a new wrapper, carrying the name in the caller's spelling.
-                var propertyCollection = new SearchResultPropertyValueCollection(property, propertyName);
-                return propertyCollection;
+                return new SearchResultPropertyValueCollection(property, propertyName);
             }
         }
 
@@ -87,8 +86,7 @@ namespace Zendedex.DirectoryServices.Clients
             {
                 return null;
             }
-            var reader = new DirectoryEntryPagedPropertyReader(property, _createEntrySearcherFunc);
-            return reader;
+            return new DirectoryEntryPagedPropertyReader(property, _createEntrySearcherFunc);
         }
 
         /// <summary>
@@ -100,10 +98,9 @@ namespace Zendedex.DirectoryServices.Clients
         {
             // Contains is checked first so a missing name returns (false, null) without building a
             // wrapper.
-            var (found, propertyValueCollection) = _inner.Contains(propertyName)
-                ? (found: true, propertyValueCollection: new SearchResultPropertyValueCollection(_inner[propertyName], propertyName))
-                : (found: false, propertyValueCollection: null);
-            return (found, propertyValueCollection);
+            return _inner.Contains(propertyName)
+                ? (found: true, new SearchResultPropertyValueCollection(_inner[propertyName], propertyName))
+                : (found: false, null);
         }
     }
 }
