@@ -30,8 +30,8 @@ namespace Zendedex.DirectoryServices.Clients
             }
             // The converter receives all values, not only the first, and decides how to reduce
             // them.
-            var (cast, value) = converter(propertyValues.Values);
-            if (!cast)
+            var (converted, value) = converter(propertyValues.Values);
+            if (!converted)
             {
                 return defaultValue;
             }
@@ -59,8 +59,8 @@ namespace Zendedex.DirectoryServices.Clients
             {
                 return (false, default(T));
             }
-            var (cast, value) = converter(propertyValues.Values);
-            if (!cast)
+            var (converted, value) = converter(propertyValues.Values);
+            if (!converted)
             {
                 return (false, default(T));
             }

@@ -13,11 +13,9 @@ namespace Zendedex.DirectoryServices.Converters
 
 		public override (bool IsConverted, object Value) TryConvert(object value)
 		{
-			(bool, SecurityIdentifier) converted = value is byte[] bytes
+			return value is byte[] bytes
 				? (true, OperatingSystem.IsWindows() ? new SecurityIdentifier(bytes, 0) : null) // SecurityIdentifier is Windows-only
 				: (false, null);
-
-			return (converted.Item1, converted.Item2);
 		}
 	}
 }

@@ -20,11 +20,9 @@ namespace Zendedex.DirectoryServices.Converters
 		{
 			// A null array fails. Otherwise the values are joined with ';' and null elements
 			// become empty strings.
-			var result = values != null
+			return values != null
 				? (true, string.Join(";", values.Select(v => v?.ToString() ?? string.Empty)))
 				: (false, default);
-
-			return (result.Item1, result.Item2);
 		}
 
 		public static (bool success, object result) ConvertGuid(object[] values)

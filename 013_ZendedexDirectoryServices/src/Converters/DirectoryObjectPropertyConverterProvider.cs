@@ -17,9 +17,9 @@ namespace Zendedex.DirectoryServices.Converters
 			_converters = new SafeLazy<Converters>(() =>
 			{
 				var converters = new Converters();
-				var arr = _resolveAllAction(typeof(IDirectoryObjectPropertyConverter))
+				var resolvedConverters = _resolveAllAction(typeof(IDirectoryObjectPropertyConverter))
 					.OfType<IDirectoryObjectPropertyConverter>();
-				foreach (var converter in arr)
+				foreach (var converter in resolvedConverters)
 				{
 					// When two converters share a name or a target type, the one resolved last
 					// silently wins.

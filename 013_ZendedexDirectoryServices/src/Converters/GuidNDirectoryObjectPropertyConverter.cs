@@ -12,10 +12,9 @@ namespace Zendedex.DirectoryServices.Converters
 
 		public override (bool IsConverted, object Value) TryConvert(object value)
 		{
-			(bool, Guid?) converted = value is byte[] bytes && bytes.Length >= 16
-				? (true, (Guid?)new Guid(bytes.AsSpan(0, 16)))
+			return value is byte[] bytes && bytes.Length >= 16
+				? (true, new Guid(bytes.AsSpan(0, 16)))
 				: (true, null);
-			return (converted.Item1, converted.Item2);
 		}
 	}
 }

@@ -38,7 +38,7 @@ namespace Zendedex.DirectoryServices.Converters
 			}
 
 			// Null and whitespace-only members are removed; the result is a string array.
-			var arr = reader.Values.Select(v =>
+			var members = reader.Values.Select(v =>
 			{
 				if (v == null)
 				{
@@ -46,7 +46,7 @@ namespace Zendedex.DirectoryServices.Converters
 				}
 				return v.ToString();
 			}).Where(v => !string.IsNullOrWhiteSpace(v)).ToArray();
-			return (true, arr);
+			return (true, members);
 		}
 	}
 }
