@@ -4,6 +4,7 @@ namespace Zendedex.DirectoryServices.Clients
 	using System.Net;
 	using System.DirectoryServices.ActiveDirectory;
 	using System.DirectoryServices;
+	using Zendedex.Data.Contracts.Agent.DirectoryServices.Constants;
 
 	public class DirectoryEntryFactory : IDirectoryEntryFactory
 	{
@@ -36,7 +37,7 @@ namespace Zendedex.DirectoryServices.Clients
 				entry.Dispose();
 				// Extended error 8333 is treated as object not found; every other COM error
 				// becomes a bind failure.
-				if (dse.ExtendedError == 8333)
+				if (dse.ExtendedError == DsErrorCodes.ERROR_DS_OBJ_NOT_FOUND)
 				{
 					throw new DirectoryEntryNotFoundException($"Unable to find directory object \"{path}\"", dse) { Path = path };
 				}
@@ -72,7 +73,7 @@ namespace Zendedex.DirectoryServices.Clients
 
 		public IDirectoryEntryFactory2 CreateFactory2(string dnsName, string userName, string password, string directoryPartnerDnsName, bool? useLdaps = null)
 		{
-			return new DirectoryEntryFactory2((Func<(string path, string userName, string password), IDirectoryEntry>)Create2, dnsName, userName, password, directoryPartnerDnsName, useLdaps);
+			return new DirectoryEntryFactory2(Create2, dnsName, userName, password, directoryPartnerDnsName, useLdaps);
 		}
 
 		public IDirectoryEntryFactory2 GetFactory2(string dnsName, NetworkCredential credential, string directoryPartnerDnsName, bool? useLdaps = null)
