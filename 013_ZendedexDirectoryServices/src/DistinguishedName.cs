@@ -24,11 +24,11 @@ namespace Zendedex.DirectoryServices
 			// "corp.example".
 			get
 			{
-				var arr = _parts
+				var labels = _parts
 					.Where(p => StringComparer.OrdinalIgnoreCase.Equals(p.Item1, _dc))
 					.Select(p => p.Item2);
 
-				return string.Join(".", arr);
+				return string.Join(".", labels);
 			}
 		}
 
@@ -38,12 +38,12 @@ namespace Zendedex.DirectoryServices
 			// "a.corp.example".
 			get
 			{
-				var arr = _parts
+				var labels = _parts
 					.Where(p => StringComparer.OrdinalIgnoreCase.Equals(p.Item1, _cn) || 
 						StringComparer.OrdinalIgnoreCase.Equals(p.Item1, _dc))
 					.Select(p => p.Item2);
 
-				return string.Join(".", arr);
+				return string.Join(".", labels);
 			}
 		}
 
@@ -101,11 +101,11 @@ namespace Zendedex.DirectoryServices
 							// Splits at the first '=', so the value keeps any later (escaped) '='. A
 							// component with no '=' gets an empty attribute name, and with
 							// RemoveEmptyEntries "CN=" keeps "CN" as the value.
-							var arr = name.Split(_equals, 2, StringSplitOptions.RemoveEmptyEntries);
-							var tuple = arr.Length > 1 
-								? (arr[0], arr[1]) 
-								: (string.Empty, arr[0]);
-							list.Add(tuple);
+							var nameAndValue = name.Split(_equals, 2, StringSplitOptions.RemoveEmptyEntries);
+							var part = nameAndValue.Length > 1 
+								? (nameAndValue[0], nameAndValue[1]) 
+								: (string.Empty, nameAndValue[0]);
+							list.Add(part);
 						}
 					}
 					else
@@ -120,11 +120,11 @@ namespace Zendedex.DirectoryServices
 				{
 					var name = sb.ToString();
 					sb = new StringBuilder();
-					var arr = name.Split(_equals, 2, StringSplitOptions.RemoveEmptyEntries);
-					var tuple = arr.Length > 1
-						? (arr[0], arr[1])
-						: (string.Empty, arr[0]);
-					list.Add(tuple);
+					var nameAndValue = name.Split(_equals, 2, StringSplitOptions.RemoveEmptyEntries);
+					var part = nameAndValue.Length > 1
+						? (nameAndValue[0], nameAndValue[1])
+						: (string.Empty, nameAndValue[0]);
+					list.Add(part);
 				}
 			}
 
@@ -135,9 +135,9 @@ namespace Zendedex.DirectoryServices
 		{
 			// Attribute names and values are re-escaped, so round-tripping a parsed name re-adds
 			// backslashes before special characters.
-			var arr = _parts.Select(p => $"{DistinguishedNameEscape.Escape(p.Item1)}={DistinguishedNameEscape.Escape(p.Item2)}");
+			var components = _parts.Select(p => $"{DistinguishedNameEscape.Escape(p.Item1)}={DistinguishedNameEscape.Escape(p.Item2)}");
 
-			return string.Join(",", arr);
+			return string.Join(",", components);
 		}
 	}
 }
