@@ -4,7 +4,6 @@ namespace Zendedex.DirectoryServices.Clients
 	using System.Net;
 	using System.DirectoryServices.ActiveDirectory;
 	using System.DirectoryServices;
-	using Zendedex.Data.Contracts.Agent.DirectoryServices.Constants;
 
 	public class DirectoryEntryFactory : IDirectoryEntryFactory
 	{
@@ -37,7 +36,7 @@ namespace Zendedex.DirectoryServices.Clients
 				entry.Dispose();
 				// Extended error 8333 is treated as object not found; every other COM error
 				// becomes a bind failure.
-				if (dse.ExtendedError == DsErrorCodes.ERROR_DS_OBJ_NOT_FOUND)
+				if (dse.ExtendedError == 8333)
 				{
 					throw new DirectoryEntryNotFoundException($"Unable to find directory object \"{path}\"", dse) { Path = path };
 				}
