@@ -1,14 +1,12 @@
 using Elderen;
 using Elderen.Data.Contracts.Agent.ClientItems;
 using Elderen.Data.Contracts.Agent.FileInventory.Filters;
-using Elderen.Data.Contracts.Agent.FlagEnum;
 using Elderen.Diagnostics;
 using System;
 using System.IO;
 using Zendedex.Agent.Common.Runtime;
 using Zendedex.Agent.FileInventory.MachO;
 using Unity;
-using Unity.Resolution;
 
 namespace Zendedex.Agent.FileInventory.Filters
 {
@@ -16,7 +14,7 @@ namespace Zendedex.Agent.FileInventory.Filters
 	/// Registered under the generic filter interface for MachOHeaderFilterContract.
 	/// </summary>
 	[Export(typeof(IFileFilterMatch<MachOHeaderFilterContract>))]
-	public sealed class MachOHeaderFilterMatch : IFileFilterMatch<MachOHeaderFilterContract>, IFileFilterMatch
+	public sealed class MachOHeaderFilterMatch : IFileFilterMatch<MachOHeaderFilterContract>
 	{
 		private readonly IMachOExecutableHelper _executableHelper;
 
@@ -25,13 +23,13 @@ namespace Zendedex.Agent.FileInventory.Filters
 		/// container.
 		/// </summary>
 		[InjectionConstructor]
-		public MachOHeaderFilterMatch() : this(Unity.UnityContainerExtensions.Resolve<IMachOExecutableHelper>(ServiceLocation.DefaultUnityContainer, Array.Empty<ResolverOverride>()))
+		public MachOHeaderFilterMatch() : this(ServiceLocation.DefaultUnityContainer.Resolve<IMachOExecutableHelper>())
 		{
 		}
 
 		public MachOHeaderFilterMatch(IMachOExecutableHelper executableHelper)
 		{
-			_executableHelper = (executableHelper ?? throw new ArgumentNullException("executableHelper"));
+			_executableHelper = executableHelper ?? throw new ArgumentNullException("executableHelper");
 		}
 
 		/// <summary>
@@ -57,47 +55,47 @@ namespace Zendedex.Agent.FileInventory.Filters
 			// Directories always pass, because the header tests apply only to files.
 			if (Directory.Exists(path))
 			{
-				Logger.Verbose("Path '" + path + "' is a directory. Skipping.", Array.Empty<object>());
+				Logger.Verbose("Path '" + path + "' is a directory. Skipping.");
 				return true;
 			}
 			if (!_executableHelper.VerifyFileIsRegularFile(path))
 			{
-				Logger.Verbose("File '" + path + "' is not a regular file and thus won't be processed.", Array.Empty<object>());
+				Logger.Verbose("File '" + path + "' is not a regular file and thus won't be processed.");
 				return false;
 			}
 			// A file whose header can't be read fails the filter instead of throwing.
-			MachHeader headerForExecutable = _executableHelper.GetHeaderForExecutable(path);
-			if (headerForExecutable == null)
+			MachHeader header = _executableHelper.GetHeaderForExecutable(path);
+			if (header == null)
 			{
-				Logger.Verbose("Unable to get header for '" + path + "'.", Array.Empty<object>());
+				Logger.Verbose("Unable to get header for '" + path + "'.");
 				return false;
 			}
 			// A TestValue of zero means this field is not tested. Casting to uint widens without
 			// sign extension, so a CpuType with its top bit set compares as a positive long.
-			if (((FlagEnumTest)machOHeaderFilterContract.CpuType).TestValue != 0L)
+			if (machOHeaderFilterContract.CpuType.TestValue != 0L)
 			{
-				Logger.Verbose(string.Format("Matching CpuType {0} and test value {1}.", headerForExecutable.CpuType, ((FlagEnumTest)machOHeaderFilterContract.CpuType).TestValue), Array.Empty<object>());
-				if (((FlagEnumTest)machOHeaderFilterContract.CpuType).TestValue != (long)((ulong)((uint)headerForExecutable.CpuType)))
+				Logger.Verbose(string.Format("Matching CpuType {0} and test value {1}.", header.CpuType, machOHeaderFilterContract.CpuType.TestValue));
+				if (machOHeaderFilterContract.CpuType.TestValue != (uint)header.CpuType)
 				{
 					return false;
 				}
 			}
-			if (((FlagEnumTest)machOHeaderFilterContract.FileType).TestValue != 0L)
+			if (machOHeaderFilterContract.FileType.TestValue != 0L)
 			{
-				Logger.Verbose(string.Format("Matching FileType {0} and test value {1}.", headerForExecutable.FileType, ((FlagEnumTest)machOHeaderFilterContract.FileType).TestValue), Array.Empty<object>());
-				if (((FlagEnumTest)machOHeaderFilterContract.FileType).TestValue != (long)((ulong)((uint)headerForExecutable.FileType)))
+				Logger.Verbose(string.Format("Matching FileType {0} and test value {1}.", header.FileType, machOHeaderFilterContract.FileType.TestValue));
+				if (machOHeaderFilterContract.FileType.TestValue != (uint)header.FileType)
 				{
 					return false;
 				}
 			}
-			if (((FlagEnumTest)machOHeaderFilterContract.Flags).TestValue != 0L)
+			if (machOHeaderFilterContract.Flags.TestValue != 0L)
 			{
-				Logger.Verbose(string.Format("Matching Flags {0} and test value {1}.", headerForExecutable.Flags, machOHeaderFilterContract.Flags.CompareValue), Array.Empty<object>());
+				Logger.Verbose(string.Format("Matching Flags {0} and test value {1}.", header.Flags, machOHeaderFilterContract.Flags.CompareValue));
 				// The masked flags must equal TestValue, or must differ from it when CompareEquals
 				// is false. For example, flags 0x85 with mask 0x4 and test 0x4 match. This is the
 				// last test, so its outcome is the result.
-				bool flag = ((long)((ulong)((uint)headerForExecutable.Flags)) & machOHeaderFilterContract.Flags.CompareValue) == ((FlagEnumTest)machOHeaderFilterContract.Flags).TestValue;
-				return machOHeaderFilterContract.Flags.CompareEquals == flag;
+				bool flagsMatch = ((uint)header.Flags & machOHeaderFilterContract.Flags.CompareValue) == machOHeaderFilterContract.Flags.TestValue;
+				return machOHeaderFilterContract.Flags.CompareEquals == flagsMatch;
 			}
 			return true;
 		}
