@@ -22,7 +22,7 @@ namespace Zendedex.Agent.FileInventory
                 }
             }
 
-            public static T LogFunctionTimeInMillseconds<T>(string message, Func<T> function)
+            public static T LogFunctionTimeInMilliseconds<T>(string message, Func<T> function)
             {
                 Stopwatch stopWatch = Stopwatch.StartNew();
                 // On an exception the log shows default(T) as the result.

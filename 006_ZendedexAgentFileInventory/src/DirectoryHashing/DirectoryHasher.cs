@@ -46,13 +46,12 @@ namespace Zendedex.Agent.FileInventory.DirectoryHashing
 			}
 			this._hashAlgorithmProvider = (hashAlgorithmProvider ?? throw new ArgumentNullException("hashAlgorithmProvider"));
 			this._rootDirectory = rootDirectory;
-			this._excludedRelativeDirectories = ((excludedRelativeDirectories == null) ? new List<string>() : excludedRelativeDirectories.ToList<string>());
+			this._excludedRelativeDirectories = ((excludedRelativeDirectories == null) ? new List<string>() : excludedRelativeDirectories.ToList());
 		}
 
 		public static IDictionary<Guid, string> HashDirectory(string rootDirectory, IHashAlgorithmProvider hashAlgorithmProvider, IEnumerable<string> excludedRelativeDirectories = null)
 		{
-			DirectoryHasher directoryHasher = new DirectoryHasher(rootDirectory, hashAlgorithmProvider, excludedRelativeDirectories);
-			return directoryHasher.Hash();
+			return new DirectoryHasher(rootDirectory, hashAlgorithmProvider, excludedRelativeDirectories).Hash();
 		}
 
 		public IDictionary<Guid, string> Hash()
@@ -61,33 +60,28 @@ namespace Zendedex.Agent.FileInventory.DirectoryHashing
 			{
 				throw new InvalidOperationException("The hash was already calculated. To recalculate the hash use a new instance of DirectoryHasher.");
 			}
-			Logger.Verbose("Hashing directory \"{0}\"", new object[]
-			{
-				this._rootDirectory
-			});
+			Logger.Verbose("Hashing directory \"{0}\"", this._rootDirectory);
 			this._hashed = true;
 			// Traversal must finish before the concatenator pulls streams, because GetNextStream
 			// treats an empty queue as the end of the files.
-			return Utility.Monitoring.LogFunctionTimeInMillseconds<IDictionary<Guid, string>>("Hashing directory " + this._rootDirectory + ".", delegate()
+			return Utility.Monitoring.LogFunctionTimeInMilliseconds("Hashing directory " + this._rootDirectory + ".", () =>
 			{
 				this.PreTraverseSubTree();
-				IDictionary<Guid, string> allHashesForStream;
 				using (StreamConcatenator streamConcatenator = new StreamConcatenator(this))
 				{
-					allHashesForStream = this._hashAlgorithmProvider.GetAllHashesForStream(streamConcatenator);
+					return this._hashAlgorithmProvider.GetAllHashesForStream(streamConcatenator);
 				}
-				return allHashesForStream;
 			});
 		}
 
 		private void PreTraverseSubTree()
 		{
-			Utility.FileSystem.NavigateDirectory(this._rootDirectory, delegate (string dir)
+			Utility.FileSystem.NavigateDirectory(this._rootDirectory, dir =>
 			{
 				// Reparse-point directories are left out of the path list.
 				if (Utility.FileSystem.IsReparsePoint(dir))
 				{
-					Logger.Verbose("Skipping " + dir + " in PreTraverseSubTree because it's a symlink!", Array.Empty<object>());
+					Logger.Verbose("Skipping " + dir + " in PreTraverseSubTree because it's a symlink!");
 					return false;
 				}
 				if (!this.IncludeDirectory(dir))
@@ -98,7 +92,7 @@ namespace Zendedex.Agent.FileInventory.DirectoryHashing
 				// directories still change the result.
 				this._allIncludedPathsInSubTree.AppendLine(dir);
 				return true;
-			}, delegate (string file)
+			}, file =>
 			{
 				this._filesToHash.Enqueue(file);
 			});
@@ -106,12 +100,12 @@ namespace Zendedex.Agent.FileInventory.DirectoryHashing
 
 		private bool IncludeDirectory(string directory)
 		{
-			foreach (string text in this._excludedRelativeDirectories)
+			foreach (string excludedRelativeDirectory in this._excludedRelativeDirectories)
 			{
-				string text2 = Path.Combine(this._rootDirectory, text);
+				string excludedDirectory = Path.Combine(this._rootDirectory, excludedRelativeDirectory);
 				// Exclusions are relative to the root and match whole full paths,
 				// case-sensitively. For example, "obj" excludes root/obj but not root/src/obj.
-				if (Path.GetFullPath(directory).Equals(Path.GetFullPath(text2), StringComparison.Ordinal))
+				if (Path.GetFullPath(directory).Equals(Path.GetFullPath(excludedDirectory), StringComparison.Ordinal))
 				{
 					return false;
 				}

@@ -49,7 +49,7 @@ namespace Zendedex.Agent.FileInventory.Filters
                 return false;
             }
 
-            return Monitoring.LogFunctionTimeInMillseconds(
+            return Monitoring.LogFunctionTimeInMilliseconds(
                 "Check child filters",
                 () =>
                 {
