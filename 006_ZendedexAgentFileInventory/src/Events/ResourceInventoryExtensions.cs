@@ -20,7 +20,7 @@ namespace Zendedex.Agent.FileInventory.Events
 
 		private static readonly Guid InfoPListDataClassId = new Guid("df847523-46cc-4d8a-bc6c-d63407790549");
 
-		private static readonly Guid RawDigitialSignatureClassId = new Guid("0430c012-f592-4ead-b21a-df137beb80f8");
+		private static readonly Guid RawDigitalSignatureDataClassId = new Guid("0430c012-f592-4ead-b21a-df137beb80f8");
 
 		/// <summary>
 		/// Stores at most the first 256 bytes as Base64 in a CDATA row, and a missing file adds
@@ -32,16 +32,16 @@ namespace Zendedex.Agent.FileInventory.Events
 			{
 				return;
 			}
-			byte[] array = new byte[256];
-			int count;
+			byte[] buffer = new byte[256];
+			int bytesRead;
 			using (FileStream fileStream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
 			{
-				// A single Read may return fewer bytes than requested, so count, not the buffer
+				// A single Read may return fewer bytes than requested, so bytesRead, not the buffer
 				// length, bounds the encoded part.
-				count = fileStream.Read(array, 0, 256);
+				bytesRead = fileStream.Read(buffer, 0, 256);
 			}
-			string value = Convert.ToBase64String(array, 0, count);
-			fileResource.ResourceData.DataClasses[ResourceInventoryExtensions.RawFileHeaderDataClassId].AddRow().Element.Add(new XElement("c1", new XCData(value)));
+			string base64Header = Convert.ToBase64String(buffer, 0, bytesRead);
+			fileResource.ResourceData.DataClasses[RawFileHeaderDataClassId].AddRow().Element.Add(new XElement("c1", new XCData(base64Header)));
 		}
 
 		public static void AddHashInventory(this ResourceInventory fileInventory, FileHash fileHash, long fileSize)
@@ -53,26 +53,24 @@ namespace Zendedex.Agent.FileInventory.Events
 			resourceDataClassRow.Element.SetAttributeValue("c2", fileHash.HashBase64);
 			// Only the first call for a resource creates the size key. Its value is the hash bytes
 			// in hex, a dot, then the file size.
-			XElement xelement = fileInventory.Resource.Element.Element("resourceKeys");
-			if (xelement == null)
+			XElement resourceKeysElement = fileInventory.Resource.Element.Element("resourceKeys");
+			if (resourceKeysElement == null)
 			{
-				xelement = new XElement("resourceKeys");
-				fileInventory.Resource.Element.Add(xelement);
+				resourceKeysElement = new XElement("resourceKeys");
+				fileInventory.Resource.Element.Add(resourceKeysElement);
 			}
-			XElement xelement2 = (from el in xelement.Elements("resourceKey")
+			XElement sizeKeyElement = (from el in resourceKeysElement.Elements("resourceKey")
 			where (string)el.Attribute("name") == "filehash.size"
-			select el).FirstOrDefault<XElement>();
-			if (xelement2 == null)
+			select el).FirstOrDefault();
+			if (sizeKeyElement == null)
 			{
-				xelement2 = new XElement("resourceKey", new object[]
-				{
+				sizeKeyElement = new XElement("resourceKey",
 					new XAttribute("name", "filehash.size"),
-					new XAttribute("value", string.Format("{0}.{1}", Utility.Encoding.ConvertByteArrayToHexString(Convert.FromBase64String(fileHash.HashBase64)), fileSize))
-				});
-				xelement.Add(xelement2);
+					new XAttribute("value", string.Format("{0}.{1}", Utility.Encoding.ConvertByteArrayToHexString(Convert.FromBase64String(fileHash.HashBase64)), fileSize)));
+				resourceKeysElement.Add(sizeKeyElement);
 			}
 			// A file-details row with the size is added on every call.
-			fileInventory.ResourceData.DataClasses[ResourceInventoryExtensions.FileDetailsDataClassId].AddRow().Element.SetAttributeValue("c1", fileSize);
+			fileInventory.ResourceData.DataClasses[FileDetailsDataClassId].AddRow().Element.SetAttributeValue("c1", fileSize);
 		}
 
 		public static void AddMachOHeader(this ResourceInventory fileInventory, MachHeader header)
@@ -82,7 +80,7 @@ namespace Zendedex.Agent.FileInventory.Events
 				return;
 			}
 			// Enum fields are written as uint so the columns hold the raw header numbers.
-			ResourceDataClassRow resourceDataClassRow = fileInventory.ResourceData.DataClasses[ResourceInventoryExtensions.MachOHeaderDataClassId].AddRow();
+			ResourceDataClassRow resourceDataClassRow = fileInventory.ResourceData.DataClasses[MachOHeaderDataClassId].AddRow();
 			resourceDataClassRow.Element.SetAttributeValue("c1", header.Magic);
 			resourceDataClassRow.Element.SetAttributeValue("c2", (uint)header.CpuType);
 			resourceDataClassRow.Element.SetAttributeValue("c3", (uint)header.CpuSubType);
@@ -99,29 +97,29 @@ namespace Zendedex.Agent.FileInventory.Events
 				return;
 			}
 			// Missing keys are written as empty strings, so all eleven columns are always set.
-			ResourceDataClassRow resourceDataClassRow = fileInventory.ResourceData.DataClasses[ResourceInventoryExtensions.InfoPListDataClassId].AddRow();
-			string valueForKey = propertyList.GetValueForKey("CFBundleIdentifier", string.Empty);
-			string valueForKey2 = propertyList.GetValueForKey("CFBundleName", string.Empty);
-			string valueForKey3 = propertyList.GetValueForKey("CFBundleDisplayName", string.Empty);
-			string valueForKey4 = propertyList.GetValueForKey("CFBundleVersion", string.Empty);
-			string valueForKey5 = propertyList.GetValueForKey("CFBundleShortVersionString", string.Empty);
-			string valueForKey6 = propertyList.GetValueForKey("CFBundlePackageType", string.Empty);
-			string valueForKey7 = propertyList.GetValueForKey("CFBundleDevelopmentRegion", string.Empty);
-			string valueForKey8 = propertyList.GetValueForKey("CFBundleExecutable", string.Empty);
-			string valueForKey9 = propertyList.GetValueForKey("LSMinimumSystemVersion", string.Empty);
-			string valueForKey10 = propertyList.GetValueForKey("LSApplicationCategoryType", string.Empty);
-			string valueForKey11 = propertyList.GetValueForKey("NSHumanReadableCopyright", string.Empty);
-			resourceDataClassRow.Element.SetAttributeValue("c1", valueForKey);
-			resourceDataClassRow.Element.SetAttributeValue("c2", valueForKey2);
-			resourceDataClassRow.Element.SetAttributeValue("c3", valueForKey3);
-			resourceDataClassRow.Element.SetAttributeValue("c4", valueForKey4);
-			resourceDataClassRow.Element.SetAttributeValue("c5", valueForKey5);
-			resourceDataClassRow.Element.SetAttributeValue("c6", valueForKey6);
-			resourceDataClassRow.Element.SetAttributeValue("c7", valueForKey7);
-			resourceDataClassRow.Element.SetAttributeValue("c8", valueForKey8);
-			resourceDataClassRow.Element.SetAttributeValue("c9", valueForKey9);
-			resourceDataClassRow.Element.SetAttributeValue("c10", valueForKey10);
-			resourceDataClassRow.Element.SetAttributeValue("c11", valueForKey11);
+			ResourceDataClassRow resourceDataClassRow = fileInventory.ResourceData.DataClasses[InfoPListDataClassId].AddRow();
+			string bundleIdentifier = propertyList.GetValueForKey("CFBundleIdentifier", string.Empty);
+			string bundleName = propertyList.GetValueForKey("CFBundleName", string.Empty);
+			string bundleDisplayName = propertyList.GetValueForKey("CFBundleDisplayName", string.Empty);
+			string bundleVersion = propertyList.GetValueForKey("CFBundleVersion", string.Empty);
+			string bundleShortVersionString = propertyList.GetValueForKey("CFBundleShortVersionString", string.Empty);
+			string bundlePackageType = propertyList.GetValueForKey("CFBundlePackageType", string.Empty);
+			string bundleDevelopmentRegion = propertyList.GetValueForKey("CFBundleDevelopmentRegion", string.Empty);
+			string bundleExecutable = propertyList.GetValueForKey("CFBundleExecutable", string.Empty);
+			string minimumSystemVersion = propertyList.GetValueForKey("LSMinimumSystemVersion", string.Empty);
+			string applicationCategoryType = propertyList.GetValueForKey("LSApplicationCategoryType", string.Empty);
+			string humanReadableCopyright = propertyList.GetValueForKey("NSHumanReadableCopyright", string.Empty);
+			resourceDataClassRow.Element.SetAttributeValue("c1", bundleIdentifier);
+			resourceDataClassRow.Element.SetAttributeValue("c2", bundleName);
+			resourceDataClassRow.Element.SetAttributeValue("c3", bundleDisplayName);
+			resourceDataClassRow.Element.SetAttributeValue("c4", bundleVersion);
+			resourceDataClassRow.Element.SetAttributeValue("c5", bundleShortVersionString);
+			resourceDataClassRow.Element.SetAttributeValue("c6", bundlePackageType);
+			resourceDataClassRow.Element.SetAttributeValue("c7", bundleDevelopmentRegion);
+			resourceDataClassRow.Element.SetAttributeValue("c8", bundleExecutable);
+			resourceDataClassRow.Element.SetAttributeValue("c9", minimumSystemVersion);
+			resourceDataClassRow.Element.SetAttributeValue("c10", applicationCategoryType);
+			resourceDataClassRow.Element.SetAttributeValue("c11", humanReadableCopyright);
 		}
 
 		/// <summary>
@@ -130,9 +128,9 @@ namespace Zendedex.Agent.FileInventory.Events
 		/// </summary>
 		public static void AddRawDigitalSignature(this ResourceInventory fileInventory, byte[] rawSignature, bool verified)
 		{
-			string value = Convert.ToBase64String(rawSignature);
-			ResourceDataClassRow resourceDataClassRow = fileInventory.ResourceData.DataClasses[ResourceInventoryExtensions.RawDigitialSignatureClassId].AddRow();
-			resourceDataClassRow.Element.Add(new XElement("c1", new XCData(value)));
+			string base64Signature = Convert.ToBase64String(rawSignature);
+			ResourceDataClassRow resourceDataClassRow = fileInventory.ResourceData.DataClasses[RawDigitalSignatureDataClassId].AddRow();
+			resourceDataClassRow.Element.Add(new XElement("c1", new XCData(base64Signature)));
 			resourceDataClassRow.Element.SetAttributeValue("c2", verified ? 1 : 0);
 		}
 	}
