@@ -209,24 +209,24 @@ namespace Zendedex.Agent.FileInventory.MachO
                         // Now parse the sections for the info plist section
                         for (uint j = 0; j < sc.NumberOfSections; ++j)
                         {
-                            var s = Section.GetSectionForFileStream(fs, machHeader.BitsReversed);
-                            if (s == null)
+                            var section = Section.GetSectionForFileStream(fs, machHeader.BitsReversed);
+                            if (section == null)
                             {
                                 Logger.Verbose(
                                     $"Unable to get Section from Mach-O file '{fullFilePath}' at position {pos}.");
                                 return null;
                             }
 
-                            if (!s.SectionName.Equals("__info_plist")) continue;
+                            if (!section.SectionName.Equals("__info_plist")) continue;
 
                             // Seeking here moves the stream off the section list; a failed read
                             // that continues will parse the next section from the plist's
                             // location.
-                            fs.Position = s.FileOffset;
+                            fs.Position = section.FileOffset;
 
                             // Memory size is used as the byte count; for this section it equals
                             // the on-disk size.
-                            if (!fs.TryGetUtf8String((uint) s.MemorySize, out var xml))
+                            if (!fs.TryGetUtf8String((uint) section.MemorySize, out var xml))
                             {
                                 Logger.Warning("Unable to read full section plist xml.");
                                 continue;

@@ -51,7 +51,7 @@ namespace Zendedex.Agent.FileInventory.MachO
         /// <summary>
         /// The file offset of the relocation entries for this section.
         /// </summary>
-        public uint RelationEntriesOffset { get; private set; }
+        public uint RelocationEntriesOffset { get; private set; }
 
         /// <summary>
         /// The number of relocation entires this section has.
@@ -181,7 +181,7 @@ namespace Zendedex.Agent.FileInventory.MachO
                     MemorySize = size,
                     FileOffset = offset,
                     SectionAlignment = align,
-                    RelationEntriesOffset = relOff,
+                    RelocationEntriesOffset = relOff,
                     NumberOfRelocationEntries = numRel,
                     Flags = flags,
                     Reserved1 = r1,
