@@ -12,9 +12,9 @@ namespace Zendedex.Agent.FileInventory
             public static string ConvertByteArrayToHexString(byte[] array)
             {
                 var builder = new StringBuilder(array.Length * 2);
-                foreach (var unused in array)
+                foreach (var b in array)
                 {
-                    builder.AppendFormat("{0:X2}", unused);
+                    builder.AppendFormat("{0:X2}", b);
                 }
 
                 return builder.ToString();

@@ -212,7 +212,7 @@ namespace Zendedex.Agent.FileInventory.ResourceDiscovery
                 {
                     if (d.Attribute("guid") != null)
                     {
-                        if (d.Attribute("guid").Value.Equals(Elderen.Data.Contracts.Agent.Constants.ResourceTypeKeys.Hash.ToString(), StringComparison.OrdinalIgnoreCase))
+                        if (d.Attribute("guid").Value.Equals(ContractsConstants.ResourceTypeKeys.Hash.ToString(), StringComparison.OrdinalIgnoreCase))
                         {
                             return d.Attributes().Any(a =>
                                 (a.Name == "AlgorithmId" || a.Name == "AlgorithmGuid") &&
