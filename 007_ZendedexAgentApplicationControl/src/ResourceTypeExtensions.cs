@@ -54,13 +54,13 @@ namespace Zendedex.Agent.ApplicationControl
 
     }
 
-    public static ResourceInventory AddGlobalAccountResource(this InventoryEvent _this, string userSid, Guid resourceTypeId)
+    public static ResourceInventory AddGlobalAccountResource(this InventoryEvent invEvt, string userSid, Guid resourceTypeId)
     {
       // Used when SID resolution failed; the raw SID string serves as both name and key.
-      var globalAccount = _this.GetResource(userSid);
+      var globalAccount = invEvt.GetResource(userSid);
       if (globalAccount == null)
       {
-        globalAccount = _this.AddResource(userSid);
+        globalAccount = invEvt.AddResource(userSid);
         if (globalAccount != null)
         {
           globalAccount.Resource.ResourceTypeId = resourceTypeId;
@@ -85,15 +85,15 @@ namespace Zendedex.Agent.ApplicationControl
 
       return globalAccount;
     }
-    public static ResourceInventory AddGlobalUserResource(this InventoryEvent _this, SecurityIdentifierDetails userSid)
+    public static ResourceInventory AddGlobalUserResource(this InventoryEvent invEvt, SecurityIdentifierDetails userSid)
     {
-      var ret = _this.GetResource(userSid.Sid);
+      var ret = invEvt.GetResource(userSid.Sid);
       if (ret != null)
       {
         return ret;
       }
 
-      ret = _this.AddResource(userSid.Sid);
+      ret = invEvt.AddResource(userSid.Sid);
       if (ret == null)
       {
         Logger.Warning("CSidResourceEvent - Unable to resolve Global User SID ({0}).  Ignoring", userSid);
@@ -123,14 +123,14 @@ namespace Zendedex.Agent.ApplicationControl
       return ret;
     }
 
-    public static ResourceInventory GetResolvedSidResource(this InventoryEvent _this, string sid, bool bAdd = false)
+    public static ResourceInventory GetResolvedSidResource(this InventoryEvent invEvt, string sid, bool bAdd = false)
     {
-      return GetResolvedSidResource(_this, sid, null, bAdd);
+      return GetResolvedSidResource(invEvt, sid, null, bAdd);
     }
 
-    public static ResourceInventory GetResolvedSidResource(this InventoryEvent _this, string sid, Guid? resourceTypeId, bool bAdd = false)
+    public static ResourceInventory GetResolvedSidResource(this InventoryEvent invEvt, string sid, Guid? resourceTypeId, bool bAdd = false)
     {
-      var retResource = _this.GetResource(sid);
+      var retResource = invEvt.GetResource(sid);
 
       if (retResource != null)
         return retResource;
@@ -146,7 +146,7 @@ namespace Zendedex.Agent.ApplicationControl
       if (userSidDetails == null)
       {
         if (resourceTypeId.HasValue)
-          addedResource = _this.AddGlobalAccountResource(sid, resourceTypeId.Value);
+          addedResource = invEvt.AddGlobalAccountResource(sid, resourceTypeId.Value);
         else
           throw new InvalidOperationException("SID resolution failed, and resourceTypeId has no value.");
       }
@@ -155,9 +155,9 @@ namespace Zendedex.Agent.ApplicationControl
         // A domain equal to the machine name marks a local account, as Resolve sets for SIDs under
         // the machine SID prefix.
         if (userSidDetails.Domain == Environment.MachineName)
-          addedResource = _this.AddLocalUserResource(userSidDetails);
+          addedResource = invEvt.AddLocalUserResource(userSidDetails);
         else
-          addedResource = _this.AddGlobalUserResource(userSidDetails);
+          addedResource = invEvt.AddGlobalUserResource(userSidDetails);
       }
       // Resolved SIDs of any other SidNameUse fall through and return null.
       return addedResource;

@@ -29,26 +29,26 @@ namespace Zendedex.Agent.ApplicationControl.Database.Model
         /// A null collection gives null, not an empty sequence. The projection is lazy and runs
         /// only when enumerated.
         /// </summary>
-        public static IEnumerable<FileHash> GetFileHashes(this ICollection<AcActionFileHash> _this)
+        public static IEnumerable<FileHash> GetFileHashes(this ICollection<AcActionFileHash> fileHashes)
         {
-            if (_this == null)
+            if (fileHashes == null)
             {
                 return null;
             }
-            return _this.Select(h => new FileHash { AlgorithmId = h.AlgorithmId, HashBase64 = h.HashBase64 });
+            return fileHashes.Select(h => new FileHash { AlgorithmId = h.AlgorithmId, HashBase64 = h.HashBase64 });
         }
 
         /// <summary>
         /// Same as the AcAction overload: null in gives null out, and the result is evaluated
         /// lazily.
         /// </summary>
-        public static IEnumerable<FileHash> GetFileHashes(this ICollection<AcJustificationFileHash> _this)
+        public static IEnumerable<FileHash> GetFileHashes(this ICollection<AcJustificationFileHash> fileHashes)
         {
-            if (_this == null)
+            if (fileHashes == null)
             {
                 return null;
             }
-            return _this.Select(h => new FileHash { AlgorithmId = h.AlgorithmId, HashBase64 = h.HashBase64 });
+            return fileHashes.Select(h => new FileHash { AlgorithmId = h.AlgorithmId, HashBase64 = h.HashBase64 });
         }
     }
 }
