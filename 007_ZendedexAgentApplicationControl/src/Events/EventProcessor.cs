@@ -160,7 +160,7 @@ namespace Zendedex.Agent.ApplicationControl.Events
             try
             {
                 // Only caches hashes; bundles are checked as directories, plain files as files.
-                EnsureFileHashExistsInFileHashDatabase(files.Select(file => new FileEvent { FilePath = file.FilePath, isAppBundle = file.Bundle == 1 }));
+                EnsureFileHashExistsInFileHashDatabase(files.Select(file => new FileEvent { FilePath = file.FilePath, IsAppBundle = file.Bundle == 1 }));
                 return true;
             }
             catch (Exception ex)
@@ -187,7 +187,7 @@ namespace Zendedex.Agent.ApplicationControl.Events
                         DateTime lastModified;
                         // Bundles take their modification time from the bundle helper rather than
                         // the directory timestamp.
-                        if (fileEvent.isAppBundle)
+                        if (fileEvent.IsAppBundle)
                         {
                             if (!Directory.Exists(fileEvent.FilePath))
                             {
@@ -218,7 +218,7 @@ namespace Zendedex.Agent.ApplicationControl.Events
                         }
                         else
                         {
-                            FileInventory.Utility.Hashing.GenerateHashes(fileEvent.FilePath, fileEvent.isAppBundle, fileItem, hashAlgorithmProvider);
+                            FileInventory.Utility.Hashing.GenerateHashes(fileEvent.FilePath, fileEvent.IsAppBundle, fileItem, hashAlgorithmProvider);
                         }
                         // The item is written whether hashes were supplied or generated here.
                         database.UpdateFileItem(fileItem);

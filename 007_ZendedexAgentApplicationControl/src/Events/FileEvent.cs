@@ -22,6 +22,6 @@ namespace Zendedex.Agent.ApplicationControl.Events
         /// <summary>
         /// An indication whether the file points to a macOS application bundle
         /// </summary>
-        public bool isAppBundle;
+        public bool IsAppBundle;
     }
 }
