@@ -39,8 +39,8 @@ namespace Zendedex.Agent.ApplicationControl
         {
             // Each stored entry must parse as a Guid; one bad entry makes the getter throw
             // FormatException. A missing key gives an empty array.
-            get { return _propertyList.GetValueForKey<IEnumerable<object>>("enabled_policies", new object[0]).Select(nep => new Guid(nep.ToString())).ToArray(); }
-            set { _propertyList.SetArray("enabled_policies", value.Select(nep => nep.ToString())); }
+            get { return _propertyList.GetValueForKey<IEnumerable<object>>("enabled_policies", new object[0]).Select(policyId => new Guid(policyId.ToString())).ToArray(); }
+            set { _propertyList.SetArray("enabled_policies", value.Select(policyId => policyId.ToString())); }
         }
 
         public Guid ServerId
@@ -71,7 +71,7 @@ namespace Zendedex.Agent.ApplicationControl
         {
             // Retries only IOException, up to 10 attempts, with delays growing by 15 ms: 15, 30
             // ... 135 ms, about 675 ms of sleep in total before the tenth failure is rethrown.
-            var origRetryCount = 10;
+            var attemptsLeft = 10;
             var msDelay = 0;
             while (true)
             {
@@ -83,7 +83,7 @@ namespace Zendedex.Agent.ApplicationControl
                 {
                     // Prefix decrement makes this the tenth and final attempt when the counter
                     // hits zero, so the original exception propagates unchanged.
-                    if (--origRetryCount <= 0) throw;
+                    if (--attemptsLeft <= 0) throw;
                     msDelay += 15;
                     Thread.Sleep(msDelay);
                     continue;
@@ -95,7 +95,7 @@ namespace Zendedex.Agent.ApplicationControl
         {
             // Same retry policy as Save: 10 attempts, linearly growing 15 ms delays, only
             // IOException retried; other exceptions propagate at once.
-            var origRetryCount = 10;
+            var attemptsLeft = 10;
             var msDelay = 0;
             PropertyList ret;
             while (true)
@@ -106,7 +106,7 @@ namespace Zendedex.Agent.ApplicationControl
                 }
                 catch (IOException)
                 {
-                    if (--origRetryCount <= 0) throw;
+                    if (--attemptsLeft <= 0) throw;
                     msDelay += 15;
                     Thread.Sleep(msDelay);
                     continue;
