@@ -259,10 +259,10 @@ namespace Zendedex.Agent.FileInventory.MachO
             try
             {
                 // Exit code zero from codesign means the signature verified.
-                using (var p = Script.RunAsync($"codesign --verify {QuoteForShell(fullFilePath)}"))
+                using (var process = Script.RunAsync($"codesign --verify {QuoteForShell(fullFilePath)}"))
                 {
-                    p.WaitForExit();
-                    return p.ExitCode == 0;
+                    process.WaitForExit();
+                    return process.ExitCode == 0;
                 }
             }
             catch (Exception ex)
