@@ -239,20 +239,20 @@ namespace Zendedex.Agent.ApplicationControl.Database
             // Filters in memory for the same reason as ClearEventsToReport: EventId has no column.
             var actions = AcActions.AsEnumerable().Where(a => a.EventId == guidEvent);
 
-            var numCleared = 0;
+            var numDeleted = 0;
             foreach (var action in actions)
             {
                 AcActions.Remove(action);
-                ++numCleared;
+                ++numDeleted;
             }
             var justifications = AcJustifications.AsEnumerable().Where(a => a.EventId == guidEvent);
             foreach (var justif in justifications)
             {
                 AcJustifications.Remove(justif);
-                ++numCleared;
+                ++numDeleted;
             }
 
-            Logger.Verbose($"Deleting {numCleared} stored events for event {guidEvent}");
+            Logger.Verbose($"Deleting {numDeleted} stored events for event {guidEvent}");
 
             // Cascade deletes of hash rows happen on this save. Any failure leaves the tagged
             // records in place.
