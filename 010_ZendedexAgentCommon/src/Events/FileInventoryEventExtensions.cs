@@ -146,30 +146,30 @@ namespace Zendedex.Agent.FileInventory.Events
 			}
 			// If a SHA-1 hash is present, it becomes the primary Hash key and is removed from the
 			// rest. Every AlgorithmId must parse as a Guid, or Guid.Parse throws.
-			FileHash fileHash = hashes.Where((FileHash x) => Guid.Parse(x.AlgorithmId) == HashAlgorithms.SHA1Id).FirstOrDefault<FileHash>();
-			if (fileHash != null)
+			FileHash sha1Hash = hashes.Where((FileHash x) => Guid.Parse(x.AlgorithmId) == HashAlgorithms.SHA1Id).FirstOrDefault<FileHash>();
+			if (sha1Hash != null)
 			{
 				ResourceTypeKey resourceTypeKey = resource.Resource.ResourceTypeKeys[ResourceTypeKeys.Hash];
 				resourceTypeKey.Create = true;
-				resourceTypeKey.Element.SetAttributeValue("AlgorithmGuid", fileHash.AlgorithmId);
-				resourceTypeKey.Element.SetAttributeValue("Hash", fileHash.HashBase64);
+				resourceTypeKey.Element.SetAttributeValue("AlgorithmGuid", sha1Hash.AlgorithmId);
+				resourceTypeKey.Element.SetAttributeValue("Hash", sha1Hash.HashBase64);
 				hashes = from h in hashes
-				where h.AlgorithmId != fileHash.AlgorithmId
+				where h.AlgorithmId != sha1Hash.AlgorithmId
 				select h;
 			}
 			// The remaining hashes fill the additional names in order. For example, seven
 			// non-SHA-1 hashes produce five keys and the last two are not recorded.
-			int num = 0;
-			int num2 = InventoryEventExtensions.Hash_AdditionalNames.Length;
-			foreach (FileHash fileHash2 in hashes)
+			int additionalNameIndex = 0;
+			int additionalNameCount = InventoryEventExtensions.Hash_AdditionalNames.Length;
+			foreach (FileHash hash in hashes)
 			{
-				Guid name = InventoryEventExtensions.Hash_AdditionalNames[num];
-				ResourceTypeKey resourceTypeKey2 = resource.Resource.ResourceTypeKeys[name];
-				resourceTypeKey2.Create = true;
-				resourceTypeKey2.Element.SetAttributeValue("AlgorithmGuid", fileHash2.AlgorithmId);
-				resourceTypeKey2.Element.SetAttributeValue("Hash", fileHash2.HashBase64);
-				num++;
-				if (num >= num2)
+				Guid name = InventoryEventExtensions.Hash_AdditionalNames[additionalNameIndex];
+				ResourceTypeKey additionalKey = resource.Resource.ResourceTypeKeys[name];
+				additionalKey.Create = true;
+				additionalKey.Element.SetAttributeValue("AlgorithmGuid", hash.AlgorithmId);
+				additionalKey.Element.SetAttributeValue("Hash", hash.HashBase64);
+				additionalNameIndex++;
+				if (additionalNameIndex >= additionalNameCount)
 				{
 					break;
 				}
