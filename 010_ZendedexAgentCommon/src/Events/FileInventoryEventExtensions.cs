@@ -39,7 +39,7 @@ namespace Zendedex.Agent.FileInventory.Events
 
 		public static void AddReportFilter(this InventoryEvent inventoryEvent, Guid reportSpecId)
 		{
-			inventoryEvent.ThisResource.ResourceData.DataClasses[InventoryEventExtensions.ReportFileInventoryDataClassId].AddFilter(string.Format("FilterGuid='{0}'", reportSpecId));
+			inventoryEvent.ThisResource.ResourceData.DataClasses[ReportFileInventoryDataClassId].AddFilter(string.Format("FilterGuid='{0}'", reportSpecId));
 		}
 
 		public static void AddFileReport(this InventoryEvent inventoryEvent, Guid reportSpecId, string fullFilePath, int folderResourceRefId, FileItem fileItem)
@@ -49,14 +49,14 @@ namespace Zendedex.Agent.FileInventory.Events
 
 		public static void AddAppBundleReport(this InventoryEvent inventoryEvent, Guid reportSpecId, string fullFilePath, int folderResourceRefId, FileItem fileItem)
 		{
-			AddReport(inventoryEvent, reportSpecId, fullFilePath, folderResourceRefId, fileItem, InventoryEventExtensions.ApplicationBundleResourceTypeId);
+			AddReport(inventoryEvent, reportSpecId, fullFilePath, folderResourceRefId, fileItem, ApplicationBundleResourceTypeId);
 		}
 
 		private static void AddReport(this InventoryEvent inventoryEvent, Guid reportSpecId, string fullFilePath, int folderResourceRefId, FileItem fileItem, Guid resourceType)
 		{
 			// Report row: c1 is the spec id, c4 the file name, c2 the file resource ref and c3 the
 			// folder ref.
-			ResourceDataClassRow resourceDataClassRow = inventoryEvent.ThisResource.ResourceData.DataClasses[InventoryEventExtensions.ReportFileInventoryDataClassId].AddRow();
+			ResourceDataClassRow resourceDataClassRow = inventoryEvent.ThisResource.ResourceData.DataClasses[ReportFileInventoryDataClassId].AddRow();
 			resourceDataClassRow.Element.SetAttributeValue("c1", reportSpecId);
 			resourceDataClassRow.Element.SetAttributeValue("c4", fileItem.Name);
 			ResourceInventory resourceInventory = inventoryEvent.AddResourceFromFileItem(fileItem, fullFilePath, resourceType);
@@ -77,8 +77,8 @@ namespace Zendedex.Agent.FileInventory.Events
 				return resourceInventory.ResourceRef;
 			}
 			IDictionary<Guid, string> allHashesForString = hashAlgorithmProvider.GetAllHashesForString(directoryPath);
-			resourceInventory = inventoryEvent.AddResource(directoryPath, new Guid?(InventoryEventExtensions.FolderResourceTypeId), directoryPath);
-			InventoryEventExtensions.AddResourceHashes(resourceInventory, from h in allHashesForString
+			resourceInventory = inventoryEvent.AddResource(directoryPath, FolderResourceTypeId, directoryPath);
+			AddResourceHashes(resourceInventory, from h in allHashesForString
 			select new FileHash
 			{
 				AlgorithmId = h.Key.ToString(),
@@ -94,12 +94,12 @@ namespace Zendedex.Agent.FileInventory.Events
 
 		public static void AddDiscoveredAppBundle(this InventoryEvent inventoryEvent, string fullFilePath, int folderResourceRefId, FileItem fileItem)
 		{
-			inventoryEvent.AddDiscoveredResource(fullFilePath, folderResourceRefId, fileItem, InventoryEventExtensions.ApplicationBundleResourceTypeId);
+			inventoryEvent.AddDiscoveredResource(fullFilePath, folderResourceRefId, fileItem, ApplicationBundleResourceTypeId);
 		}
 
 		private static void AddDiscoveredResource(this InventoryEvent inventoryEvent, string fullFilePath, int folderResourceRefId, FileItem fileItem, Guid resourceType)
 		{
-			ResourceDataClassRow resourceDataClassRow = inventoryEvent.ThisResource.ResourceData.DataClasses[InventoryEventExtensions.DiscoveredFileInventory].AddRow();
+			ResourceDataClassRow resourceDataClassRow = inventoryEvent.ThisResource.ResourceData.DataClasses[DiscoveredFileInventory].AddRow();
 			resourceDataClassRow.Element.SetAttributeValue("c3", fileItem.Name);
 			// Seconds precision with no offset, so the stored value carries no time zone.
 			resourceDataClassRow.Element.SetAttributeValue("c4", fileItem.LastModified.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
@@ -115,19 +115,19 @@ namespace Zendedex.Agent.FileInventory.Events
 
 		public static ResourceInventory AddApplicationBundleResource(this InventoryEvent inventoryEvent, FileItem fileItem, string fullFilePath)
 		{
-			return inventoryEvent.AddResourceFromFileItem(fileItem, fullFilePath, InventoryEventExtensions.ApplicationBundleResourceTypeId);
+			return inventoryEvent.AddResourceFromFileItem(fileItem, fullFilePath, ApplicationBundleResourceTypeId);
 		}
 
 		public static ResourceInventory AddFileResourceByPath(this InventoryEvent inventoryEvent, string fullFilePath, string fileName, IEnumerable<FileHash> fileHashes, Guid resourceType)
 		{
 			// Resources are looked up by path, type and name. An existing one is returned
 			// unchanged, so hashes passed on a later call are ignored.
-			ResourceInventory resourceInventory = inventoryEvent.GetResource(fullFilePath, new Guid?(resourceType), fileName);
+			ResourceInventory resourceInventory = inventoryEvent.GetResource(fullFilePath, resourceType, fileName);
 			if (resourceInventory == null)
 			{
-				resourceInventory = inventoryEvent.AddResource(fullFilePath, new Guid?(resourceType), fileName);
+				resourceInventory = inventoryEvent.AddResource(fullFilePath, resourceType, fileName);
 				resourceInventory.Element.SetAttributeValue("populateResourceKeyData", true);
-				InventoryEventExtensions.AddResourceHashes(resourceInventory, fileHashes);
+				AddResourceHashes(resourceInventory, fileHashes);
 			}
 			return resourceInventory;
 		}
@@ -140,13 +140,13 @@ namespace Zendedex.Agent.FileInventory.Events
 		private static void AddResourceHashes(ResourceInventory resource, IEnumerable<FileHash> hashes)
 		{
 			// Null or empty hashes throw, so every new resource carries at least one hash key.
-			if (hashes == null || hashes.Count<FileHash>() == 0)
+			if (hashes == null || hashes.Count() == 0)
 			{
 				throw new Exception("No hashes were provided, can't add file resource to event");
 			}
 			// If a SHA-1 hash is present, it becomes the primary Hash key and is removed from the
 			// rest. Every AlgorithmId must parse as a Guid, or Guid.Parse throws.
-			FileHash sha1Hash = hashes.Where((FileHash x) => Guid.Parse(x.AlgorithmId) == HashAlgorithms.SHA1Id).FirstOrDefault<FileHash>();
+			FileHash sha1Hash = hashes.Where(x => Guid.Parse(x.AlgorithmId) == HashAlgorithms.SHA1Id).FirstOrDefault();
 			if (sha1Hash != null)
 			{
 				ResourceTypeKey resourceTypeKey = resource.Resource.ResourceTypeKeys[ResourceTypeKeys.Hash];
@@ -160,10 +160,10 @@ namespace Zendedex.Agent.FileInventory.Events
 			// The remaining hashes fill the additional names in order. For example, seven
 			// non-SHA-1 hashes produce five keys and the last two are not recorded.
 			int additionalNameIndex = 0;
-			int additionalNameCount = InventoryEventExtensions.Hash_AdditionalNames.Length;
+			int additionalNameCount = Hash_AdditionalNames.Length;
 			foreach (FileHash hash in hashes)
 			{
-				Guid name = InventoryEventExtensions.Hash_AdditionalNames[additionalNameIndex];
+				Guid name = Hash_AdditionalNames[additionalNameIndex];
 				ResourceTypeKey additionalKey = resource.Resource.ResourceTypeKeys[name];
 				additionalKey.Create = true;
 				additionalKey.Element.SetAttributeValue("AlgorithmGuid", hash.AlgorithmId);
