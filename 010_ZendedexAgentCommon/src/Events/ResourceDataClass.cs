@@ -15,8 +15,7 @@ namespace Zendedex.Agent.Common.Events
             var element = new XElement("row");
             Element.Add(element);
 
-            var row = new ResourceDataClassRow {Element = element};
-            return row;
+            return new ResourceDataClassRow {Element = element};
         }
 
         private XElement AddFilter()

@@ -96,7 +96,7 @@ namespace Zendedex.Agent.Common.Runtime
             {
                 ServiceLocation.DefaultUnityContainer.RegisterType(export.ContractType, type, export.ContractName, new ContainerControlledLifetimeManager());
             }
-            // MEF's [Export] (002 uses it), read by name so this assembly needs no MEF reference.
+            // MEF's [Export] (the directory-services agent uses it), read by name so this assembly needs no MEF reference.
             foreach (var export in type.GetCustomAttributes(false).Where(a => a.GetType().FullName == "System.ComponentModel.Composition.ExportAttribute"))
             {
                 var contractType = (Type)export.GetType().GetProperty("ContractType").GetValue(export) ?? type;
