@@ -91,6 +91,32 @@ namespace Zendedex.Agent.Tests
         }
 
         [Fact]
+        public void ATimerThatComesBeforeTheOccurrenceRecordsTheRunAtItAndSchedulesTheNextOne()
+        {
+            using var host = new AgentTestHost(withServer: false);
+            var due = DateTime.Now.AddHours(1);
+            due = due.AddTicks(-(due.Ticks % TimeSpan.TicksPerSecond));
+            var job = new RemoteScheduledClientCommandContract { ItemId = Guid.NewGuid(), Name = "Schedule test early timer",
+                Triggers = new List<Trigger> { new DailyTrigger { StartBoundary = due, DaysInterval = 1 } } };
+            try
+            {
+                new TimerScheduleManager().UpdateSchedules(job);
+                // The timer comes before the occurrence, as one counting whole milliseconds can.
+                Scheduler.Tasks[job.ItemId.ToString()].Timer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+
+                Assert.True(AgentTestHost.WaitFor(() => LastRun(job) != null, 10), host.Output.ToString());
+                Assert.Equal(due, LastRun(job).Value.LocalDateTime);
+                Assert.True(AgentTestHost.WaitFor(() => Scheduler.Tasks.TryGetValue(job.ItemId.ToString(), out var next) && next.StartTime == due.AddDays(1), 10),
+                    host.Output.ToString());
+            }
+            finally
+            {
+                Scheduler.Cancel(job.ItemId.ToString());
+                ForgetRuns(job);
+            }
+        }
+
+        [Fact]
         public void RunsOfManyJobsAtOnceAreAllRecorded()
         {
             var manager = new TimerScheduleManager();

@@ -84,7 +84,7 @@ namespace Zendedex.Agent.TaskScheduler
                             contract.Name, next.Value, (int)next.Value.Subtract(DateTimeOffset.Now).TotalMinutes, contract.ItemId);
 
                         // let dispatcher manage the task schedule from here
-                        Scheduler.Schedule(contract.ItemId.ToString(), ProcessScheduleDue,
+                        Scheduler.Schedule(contract.ItemId.ToString(), c => ProcessScheduleDue(c, recordRun: true, due: next.Value),
                             contract, next.Value.LocalDateTime);
                     }
 
@@ -176,12 +176,22 @@ namespace Zendedex.Agent.TaskScheduler
         /// </summary>
         public void ProcessScheduleDue(RemoteScheduledClientCommandContract contract, bool recordRun)
         {
+            ProcessScheduleDue(contract, recordRun, DateTimeOffset.MinValue);
+        }
+
+        /// <summary>
+        /// A timed run passes the time it was due: its timer counts whole milliseconds and can come
+        /// a little before it, so the run is recorded no earlier, or that occurrence would resolve
+        /// as the next run again.
+        /// </summary>
+        private void ProcessScheduleDue(RemoteScheduledClientCommandContract contract, bool recordRun, DateTimeOffset due)
+        {
             var taskInstanceId = Guid.NewGuid();
 
             // Built unstarted so it is in the pool before it can run and finish; otherwise its
             // removal in finally could run before the add and leave it there for good.
             var scheduledItemTask = new Task(() =>
-                                        ProcessScheduleRun(contract, taskInstanceId, recordRun, _tokenSource.Token)
+                                        ProcessScheduleRun(contract, taskInstanceId, recordRun, due, _tokenSource.Token)
             );
 
             _scheduleTasks[taskInstanceId] = scheduledItemTask;
@@ -189,20 +199,15 @@ namespace Zendedex.Agent.TaskScheduler
             scheduledItemTask.Start();
         }
 
-        private void ProcessScheduleDue(RemoteScheduledClientCommandContract contract)
-        {
-            ProcessScheduleDue(contract, recordRun: true);
-        }
-
         /// <summary>
         /// Any run failure is logged and swallowed here, so one job cannot bring down the service.
         /// </summary>
-        private void ProcessScheduleRun(RemoteScheduledClientCommandContract contract, Guid taskInstanceId, bool recordRun, CancellationToken cancellationToken)
+        private void ProcessScheduleRun(RemoteScheduledClientCommandContract contract, Guid taskInstanceId, bool recordRun, DateTimeOffset due, CancellationToken cancellationToken)
         {
             try
             {
                 // stamp that this task has been run
-                if (recordRun) RecordRun(contract, DateTimeOffset.Now);
+                if (recordRun) RecordRun(contract, DateTimeOffset.Now < due ? due : DateTimeOffset.Now);
 
                 Logger.Trace("ScheduleManager invoking ScheduleProcessor for task \"{0}\" ({1})", contract.Name, contract.ItemId);
 
