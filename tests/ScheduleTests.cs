@@ -104,10 +104,10 @@ namespace Zendedex.Agent.Tests
                 // The timer comes before the occurrence, as one counting whole milliseconds can.
                 Scheduler.Tasks[job.ItemId.ToString()].Timer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
 
-                Assert.True(AgentTestHost.WaitFor(() => LastRun(job) != null, 10), host.Output.ToString());
-                Assert.Equal(due, LastRun(job).Value.LocalDateTime);
                 Assert.True(AgentTestHost.WaitFor(() => Scheduler.Tasks.TryGetValue(job.ItemId.ToString(), out var next) && next.StartTime == due.AddDays(1), 10),
                     host.Output.ToString());
+                // Read only after the run is recorded: a read while the run is written makes the write fail.
+                Assert.Equal(due, LastRun(job)?.LocalDateTime);
             }
             finally
             {
